@@ -1,0 +1,7 @@
+namespace PrilaNor.Chatter.Simconnect.Enums;
+
+internal enum DataDefinitions
+    {
+        LocationData,
+        RadioData,
+    }

@@ -1,0 +1,20 @@
+namespace PrilaNor.Enums
+{
+    public enum FlightAnnouncement
+    {
+        Preflight,
+        Boarding,
+        Pushback,
+        SafetyBriefing,
+        Taxi,
+        Takeoff,
+        InitialClimb,
+        Cruise,
+        TopOfDescent,
+        FinalApproach,
+        Landing,
+        Shutdown,
+        Disembark,
+        Custom
+    }
+}
