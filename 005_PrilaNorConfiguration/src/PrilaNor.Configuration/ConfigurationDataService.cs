@@ -17,7 +17,7 @@ public class ConfigurationDataService : IDisposable
     public ConfigurationDataService()
     {
         string programDataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "PrilaNor");
-        _connectionString = programDataPath + @"\SimsationAI.db";
+        _connectionString = Path.Combine(programDataPath, "SimsationAI.db");
         _migrationsPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Migrations");
         ApplyMigrations();
     }

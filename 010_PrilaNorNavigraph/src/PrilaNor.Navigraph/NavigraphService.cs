@@ -40,7 +40,7 @@ namespace PrilaNor.Navigraph
             });
 
             string applicationDataFolder = System.Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-            _basePath = Path.Combine(applicationDataFolder, "Prosim-AR") + @"\Navdata";
+            _basePath = Path.Combine(applicationDataFolder, "Prosim-AR", "Navdata");
             _dbPath = Path.Combine(_basePath, "ng_jeppesen_prosim.s3db");
             OpenConnection();
         }
