@@ -14,12 +14,12 @@ namespace PrilaNor.Prosim
 
         public static FlightVariable Create<T>(
             VariableType type,
-            Func<T> getValue,
-            Action<T> setValue,
-            object lockObject,
-            Action<VariableType, T, T> enqueueChange,
-            Func<DataRef, T> converter = null,
-            Action<T, T> onAfterSet = null,
+            Func<T> getter,
+            Action<T> setter,
+            object padlock,
+            Action<VariableType, T, T> notifier,
+            Func<DataRef, T> transformer = null,
+            Action<T, T> onDataChange = null,
             bool log = false,
             int interval = 1000)
         {
@@ -30,9 +30,9 @@ namespace PrilaNor.Prosim
             };
 
             // Default converter (fallback = ChangeType)
-            if (converter == null)
+            if (transformer == null)
             {
-                converter = r => (T)Convert.ChangeType(r.value, typeof(T));
+                transformer = r => (T)Convert.ChangeType(r.value, typeof(T));
             }
 
             // Handler for DataRef change
@@ -43,16 +43,16 @@ namespace PrilaNor.Prosim
                     if (r.DataRefState != DataRefStateEnum.OK)
                         return;
 
-                    T convertedValue = converter(r);
+                    T convertedValue = transformer(r);
 
-                    lock (lockObject)
+                    lock (padlock)
                     {
-                        T oldValue = getValue();
+                        T oldValue = getter();
                         if (!EqualityComparer<T>.Default.Equals(convertedValue, oldValue))
                         {
-                                setValue(convertedValue);
-                                onAfterSet?.Invoke(convertedValue, oldValue);
-                                enqueueChange?.Invoke(type, convertedValue, oldValue);
+                                setter(convertedValue);
+                                onDataChange?.Invoke(convertedValue, oldValue);
+                                notifier?.Invoke(type, convertedValue, oldValue);
 
                                 if (log)
                                     Logger.LogDebug($"{type} updated: {convertedValue}");
@@ -71,10 +71,10 @@ namespace PrilaNor.Prosim
         public static FlightVariable Create<T>(
             VariableType type,
             TrackedValue<T> trackedValue,
-            object lockObject,
-            Action<VariableType, T, T> enqueueChange,
-            Func<DataRef, T> converter = null,
-            Action<T, T> onAfterSet = null,
+            object padlock,
+            Action<VariableType, T, T> notifier,
+            Func<DataRef, T> transformer = null,
+            Action<T, T> onDataChange = null,
             bool log = true,
             int interval = 1000)
         {
@@ -82,10 +82,10 @@ namespace PrilaNor.Prosim
                 type,
                 () => trackedValue.Current,
                 v => trackedValue.Update(v),
-                lockObject,
-                enqueueChange,
-                converter,
-                onAfterSet,
+                padlock,
+                notifier,
+                transformer,
+                onDataChange,
                 log,
                 interval
             );

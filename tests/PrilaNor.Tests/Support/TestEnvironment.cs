@@ -6,7 +6,9 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading;
 using Newtonsoft.Json.Linq;
+using PrilaNor.Configuration;
 using PrilaNor.Web;
+using ProSim737;
 using WebSocketSharp;
 
 namespace PrilaNor.Tests.Support
@@ -36,13 +38,38 @@ namespace PrilaNor.Tests.Support
                 command.ExecuteNonQuery();
             }
 
+            var database = Path.Combine(ProgramData, "Prosim-AR", "Database");
+            Directory.CreateDirectory(database);
+            File.Copy(Data("airports.xml"), Path.Combine(database, "airports.xml"), true);
+
+            ProSim = new ProSim737StandIn(ProSimIp, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "datarefs.json"));
+            ProSim.Start();
             GlobalWebServer.GetInstance().Start();
             return true;
         });
 
         public static void Ensure() => _ = Ready.Value;
 
-        public static string Data(string name) => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", name);
+        /// <summary>ProSim's address, from config.yml.</summary>
+        public static string ProSimIp => ConfigurationService.Instance.GetConfigValue("GeneralConfig", "ProSimIP");
+
+        /// <summary>The ProSim737 stand-in, running in the tests' process.</summary>
+        public static ProSim737StandIn ProSim { get; private set; }
+
+        /// <summary>Waits until the condition holds; false after the timeout.</summary>
+        public static bool Eventually(Func<bool> condition, int timeoutMs = 10000)
+        {
+            var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+            while (!condition())
+            {
+                if (DateTime.UtcNow > deadline) return false;
+                Thread.Sleep(50);
+            }
+            return true;
+        }
+
+        public static string Data(string name) =>
+            new[] { "data", "" }.Select(d => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, d, name)).First(File.Exists);
 
         public static JToken GetJson(string path) => JToken.Parse(Http.GetStringAsync(path).Result);
     }
