@@ -43,7 +43,7 @@ namespace ProSim737
         private JObject _database;
         private readonly List<string> _traffic = new List<string>();
 
-        public ProSim737StandIn(string ipAddress, string dataFile)
+        private ProSim737StandIn(string ipAddress, string dataFile)
         {
             _dataFile = dataFile;
             _listener.Prefixes.Add($"http://{ipAddress}:{Port}/");
@@ -59,7 +59,7 @@ namespace ProSim737
             Thread.Sleep(Timeout.Infinite);
         }
 
-        public void Start()
+        private void Start()
         {
             _listener.Start();
             Task.Run(async () =>
@@ -72,9 +72,7 @@ namespace ProSim737
             });
         }
 
-        public void Stop() => _listener.Stop();
-
-        public void Reset()
+        private void Reset()
         {
             var data = JObject.Parse(File.ReadAllText(_dataFile));
             lock (_lock)
@@ -86,7 +84,7 @@ namespace ProSim737
         }
 
         /// <summary>Sets a data ref's value, writable or not, as ProSim itself does.</summary>
-        public void Set(string name, JToken value)
+        private void Set(string name, JToken value)
         {
             lock (_lock)
             {
@@ -103,10 +101,11 @@ namespace ProSim737
             }
         }
 
-        public JToken Get(string name)
+        /// <summary>Sets several data refs at once.</summary>
+        private void Set(JObject values)
         {
             lock (_lock)
-                return _dataRefs[name].Value;
+                foreach (var property in values.Properties()) Set(property.Name, property.Value);
         }
 
         private void Handle(HttpListenerContext context)
@@ -158,8 +157,7 @@ namespace ProSim737
                                 ? new JObject(new JProperty(name, request.QueryString["value"] is string text ? Parse(text) : (JToken)body))
                                 : JObject.Parse(body);
                             status = values.Properties().All(p => Known(p.Name)) ? 200 : 404;
-                            if (status == 200)
-                                foreach (var property in values.Properties()) Set(property.Name, property.Value);
+                            if (status == 200) Set(values);
                             answer = values;
                             break;
                         case "POST /traffic":

@@ -4,7 +4,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Http;
+using System.IO;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Newtonsoft.Json;
@@ -74,10 +75,9 @@ namespace ProSimSDK
         public event aiTrafficAddedDelegate onAiTrafficAdded;
         public event aiTrafficRemovedDelegate onAiTrafficRemoved;
 
-        private readonly HttpClient _http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
         private readonly List<DataRef> _registered = new List<DataRef>();
         private readonly Dictionary<string, AiTrafficObject> _traffic = new Dictionary<string, AiTrafficObject>();
-        private string _baseUrl;
+        private string _host;
         private Thread _poller;
         private volatile bool _polling;
 
@@ -87,11 +87,14 @@ namespace ProSimSDK
         public void Connect(string ipAddress, bool synchronous)
         {
             if (isConnected) return;
-            _baseUrl = $"http://{ipAddress}:{Port}";
+            _host = ipAddress;
             Get("/api/database");
             isConnected = true;
             _polling = true;
             _traffic.Clear();
+            // A new connection reports every registered value afresh.
+            lock (_registered)
+                foreach (var dataRef in _registered) dataRef.DataRefState = DataRefStateEnum.NotReady;
             _poller = new Thread(Poll) { IsBackground = true, Name = "ProSimConnect" };
             _poller.Start();
             Raise(onConnect);
@@ -128,20 +131,25 @@ namespace ProSimSDK
                 _registered.Remove(dataRef);
         }
 
-        internal void Write(string name, object value)
-        {
-            var body = new StringContent(JsonConvert.SerializeObject(value), Encoding.UTF8, "application/json");
-            var response = _http.PostAsync($"{_baseUrl}/api/value?name={Uri.EscapeDataString(name)}", body).Result;
-            if (!response.IsSuccessStatusCode)
-                throw new InvalidOperationException($"Writing {name} failed: {response.Content.ReadAsStringAsync().Result}");
-        }
+        internal void Write(string name, object value) =>
+            Send("POST", "/api/value?name=" + Uri.EscapeDataString(name), JsonConvert.SerializeObject(value));
 
-        private string Get(string path)
+        private string Get(string path) => Send("GET", path, "");
+
+        /// <summary>One HTTP/1.0 exchange over a blocking socket (no thread pool work, whoever calls).</summary>
+        private string Send(string method, string path, string body)
         {
-            var response = _http.GetAsync(_baseUrl + path).Result;
-            var text = response.Content.ReadAsStringAsync().Result;
-            if (!response.IsSuccessStatusCode)
-                throw new InvalidOperationException($"ProSim answered {(int)response.StatusCode} to {path}: {text}");
+            using var client = new TcpClient(_host, Port) { ReceiveTimeout = 5000, SendTimeout = 5000 };
+            using var stream = client.GetStream();
+            var content = Encoding.UTF8.GetBytes(body);
+            var head = Encoding.ASCII.GetBytes($"{method} {path} HTTP/1.0\r\nHost: {_host}\r\nContent-Type: application/json\r\nContent-Length: {content.Length}\r\n\r\n");
+            stream.Write(head, 0, head.Length);
+            stream.Write(content, 0, content.Length);
+            var response = new StreamReader(stream, Encoding.UTF8).ReadToEnd();
+            var text = response.Substring(response.IndexOf("\r\n\r\n", StringComparison.Ordinal) + 4);
+            var status = int.Parse(response.Split(' ')[1]);
+            if (status >= 400)
+                throw new InvalidOperationException($"ProSim answered {status} to {method} {path}: {text}");
             return text;
         }
 
@@ -213,7 +221,7 @@ namespace ProSimSDK
 
         public string name { get; }
         public bool registered { get; private set; }
-        public DataRefStateEnum DataRefState { get; private set; } = DataRefStateEnum.NotReady;
+        public DataRefStateEnum DataRefState { get; internal set; } = DataRefStateEnum.NotReady;
 
         public DataRef(string name, int interval, ProSimConnect connection, bool register = true)
         {
@@ -240,7 +248,7 @@ namespace ProSimSDK
         internal bool Receive(object newValue)
         {
             var now = DateTime.UtcNow;
-            if ((now - _lastCheck).TotalMilliseconds < _interval) return false;
+            if (DataRefState == DataRefStateEnum.OK && (now - _lastCheck).TotalMilliseconds < _interval) return false;
             _lastCheck = now;
             if (DataRefState == DataRefStateEnum.OK && Equals(newValue, _value)) return false;
             _value = newValue;

@@ -95,7 +95,7 @@ public class FlightService : IDisposable
     private BackgroundWorker _connectWorker;
     private Dictionary<VariableType, DataRef> _dataRefs = new();
     private ProsimService _prosim;
-    private FlightPhase _flightPhase = FlightPhase.ERRORFlightPhase;
+    private FlightPhase _flightPhase = FlightPhase.Unknown;
     private readonly object _flightStatusLock = new object();
     private readonly WebSocketManager socketManager;
     private FlightMonitorService _flightMonitorService;
@@ -260,15 +260,15 @@ public class FlightService : IDisposable
         
         List<(VariableType type, int intervalMs, Action<object?> handler)> subscriptions = new()
         {
-            (VariableType.FlightPlan, 2000, OnDataChange_FlightPlan),
-            (VariableType.Altitude, 2000, OnDataChange_Altitude),
-            (VariableType.Longitude, 1000, OnDataChange_Longitude),
-            (VariableType.Latitude, 1000, OnDataChange_Latitude),
-            (VariableType.SpeedGround, 1000, OnDataChange_SpeedGround),
-            (VariableType.SpeedIas, 1000, OnDataChange_SpeedIas),
-            (VariableType.SpeedTas, 1000, OnDataChange_SpeedTas),
-            (VariableType.Heading, 1000, OnDataChange_Heading),
-            (VariableType.VerticalSpeed, 1000, OnDataChange_VerticalSpeed),
+            (VariableType.FLIGHT_PLAN, 2000, OnDataChange_FlightPlan),
+            (VariableType.ALTITUDE, 2000, OnDataChange_Altitude),
+            (VariableType.LONGITUDE, 1000, OnDataChange_Longitude),
+            (VariableType.LATITUDE, 1000, OnDataChange_Latitude),
+            (VariableType.SPEED_GROUND, 1000, OnDataChange_SpeedGround),
+            (VariableType.SPEED_IAS, 1000, OnDataChange_SpeedIas),
+            (VariableType.SPEED_TAS, 1000, OnDataChange_SpeedTas),
+            (VariableType.MAGNETIC_HEADING, 1000, OnDataChange_Heading),
+            (VariableType.VERTICAL_SPEED, 1000, OnDataChange_VerticalSpeed),
         };
         _flightMonitorService = new FlightMonitorService(_prosim, subscriptions);
         _flightMonitorService.OnVariablePolled += FlightMonitorServiceOnVariablePolled;
@@ -337,7 +337,7 @@ public class FlightService : IDisposable
         try
         {
             dynamic data = await GlobalWebServer.ReadJsonBodyAsync<dynamic>(context);
-            DataRef @ref = _prosim.RegisterDataRef(VariableType.Route, 100, true);
+            DataRef @ref = _prosim.RegisterDataRef(VariableType.ROUTE, 100, true);
             @ref.value = data.route;
 
             await GlobalWebServer.Json(context, data);
@@ -432,20 +432,20 @@ public class FlightService : IDisposable
         try
         {
             List<FlightVariable> monitorVariables = [
-                FlightVariable.Create<string>(VariableType.Destination,
+                FlightVariable.Create<string>(VariableType.DEST_AIPORT,
                     getter: () => _Destination,
                     setter: v => _Destination = v,
-                    padlock: GetLock(VariableType.Destination),
+                    padlock: GetLock(VariableType.DEST_AIPORT),
                     notifier: EnqueueFlightChange,
                     onDataChange: (newVal, oldVal) =>
                     {
                         _DestinationAirport = _airportLoaderService.GetAirportByICAO(newVal);
                     }
                 ),
-                FlightVariable.Create<string>(VariableType.Origin,
+                FlightVariable.Create<string>(VariableType.ORIGIN_AIRPORT,
                     getter: () => _Origin,
                     setter: v => _Origin = v,
-                    padlock: GetLock(VariableType.Origin),
+                    padlock: GetLock(VariableType.ORIGIN_AIRPORT),
                     notifier: EnqueueFlightChange,
                     onDataChange: (newVal, oldVal) =>
                     {
@@ -457,33 +457,33 @@ public class FlightService : IDisposable
                         }
                     }
                 ),
-                FlightVariable.Create<int>(VariableType.Qnh,
+                FlightVariable.Create<int>(VariableType.QNH,
                     getter: () => Qnh,
                     setter: v => Qnh = v,
-                    padlock: GetLock(VariableType.Qnh),
+                    padlock: GetLock(VariableType.QNH),
                     notifier: EnqueueFlightChange,
                     onDataChange: (newVal, oldVal) =>
                     {
                         _IsStandardQnh = newVal == 1013;
                     }
                 ),
-                FlightVariable.Create<bool>(VariableType.IsOnGround,
+                FlightVariable.Create<bool>(VariableType.ON_GROUND,
                     getter: () => _IsOnGround,
                     setter: v => _IsOnGround = v,
-                    padlock: GetLock(VariableType.IsOnGround),
+                    padlock: GetLock(VariableType.ON_GROUND),
                     notifier: EnqueueFlightChange,
                     onDataChange: (newVal, oldVal) =>
                     {
                         var airport = GetAirport();
                         if (airport?.ICAO != _CurrentAirport?.ICAO)
                         {
-                            NotifyFlightChange(VariableType.CurrentAirport, airport?.ICAO, _CurrentAirport?.ICAO, _CurrentAirport  );
+                            NotifyFlightChange(VariableType.CURRENT_AIRPORT, airport?.ICAO, _CurrentAirport?.ICAO, _CurrentAirport  );
                             _CurrentAirport = airport;
 
                             if (_OriginAirport == null)
                             {
                                 _OriginAirport = airport;
-                                NotifyFlightChange(VariableType.Origin, airport?.ICAO, _OriginAirport?.ICAO, _OriginAirport);
+                                NotifyFlightChange(VariableType.ORIGIN_AIRPORT, airport?.ICAO, _OriginAirport?.ICAO, _OriginAirport);
                                 _Origin = airport?.ICAO;
                             }
                             
@@ -492,294 +492,294 @@ public class FlightService : IDisposable
                         if (newVal)
                         {
                             _Gate = AtGate() ;
-                            NotifyFlightChange(VariableType.Gate, _Gate?.Name, data: _Gate);
+                            NotifyFlightChange(VariableType.GATE, _Gate?.Name, data: _Gate);
                         }
                     }
                 ),  
-                FlightVariable.Create<FlapPosition>(VariableType.LandingFlaps,
+                FlightVariable.Create<FlapPosition>(VariableType.LANDING_FLAPS,
                     getter: () => _LandingFlaps,
                     setter: v => _LandingFlaps = v,
-                    padlock: GetLock(VariableType.LandingFlaps),
+                    padlock: GetLock(VariableType.LANDING_FLAPS),
                     notifier: EnqueueFlightChange,
                     transformer: v => Enum.TryParse(v.value.ToString(), out FlapPosition flaps) ? flaps : (FlapPosition)(-1)
                 ), 
-                FlightVariable.Create<FlapPosition>(VariableType.TakeOffFlaps,
+                FlightVariable.Create<FlapPosition>(VariableType.TAKE_OFF_FLAPS,
                     getter: () => _TakeOffFlaps,
                     setter: v => _TakeOffFlaps = v,
-                    padlock: GetLock(VariableType.TakeOffFlaps),
+                    padlock: GetLock(VariableType.TAKE_OFF_FLAPS),
                     notifier: EnqueueFlightChange,
                     transformer: v => Enum.TryParse(v.value.ToString(), out FlapPosition flaps) ? flaps : (FlapPosition)(-1)
                 ), 
-                FlightVariable.Create<FlapPosition>(VariableType.FlapPosition,
+                FlightVariable.Create<FlapPosition>(VariableType.FLAP_POSITION,
                     getter: () => _FlapPosition,
                     setter: v => _FlapPosition = v,
-                    padlock: GetLock(VariableType.FlapPosition),
+                    padlock: GetLock(VariableType.FLAP_POSITION),
                     notifier: EnqueueFlightChange,
                     transformer: v => Enum.TryParse(v.value.ToString(), out FlapPosition flaps) ? flaps : (FlapPosition)(-1)
                 ),
-                FlightVariable.Create<bool>(VariableType.SimulatorReady,
+                FlightVariable.Create<bool>(VariableType.SIMULATOR_READY,
                     getter: () => _SimulatorReady,
                     setter: v => _SimulatorReady = v,
-                    padlock: GetLock(VariableType.SimulatorReady),
+                    padlock: GetLock(VariableType.SIMULATOR_READY),
                     notifier: EnqueueFlightChange
                 ),
-                FlightVariable.Create<bool>(VariableType.McpAutoTrottle,
+                FlightVariable.Create<bool>(VariableType.MCP_AT,
                     getter: () => _McpAutoTrottle,
                     setter: v => _McpAutoTrottle = v,
-                    padlock: GetLock(VariableType.McpAutoTrottle),
+                    padlock: GetLock(VariableType.MCP_AT),
                     notifier: EnqueueFlightChange
                 ),
-                FlightVariable.Create<int>(VariableType.CruiseAltitude,
+                FlightVariable.Create<int>(VariableType.CRUISE_ALT,
                     getter: () => _CruiseAltitude,
                     setter: v => _CruiseAltitude = v,
-                    padlock: GetLock(VariableType.CruiseAltitude),
+                    padlock: GetLock(VariableType.CRUISE_ALT),
                     notifier: EnqueueFlightChange
                 ),
-                FlightVariable.Create<string>(VariableType.Route,
+                FlightVariable.Create<string>(VariableType.ROUTE,
                     getter: () => _Route,
                     setter: v => _Route = v,
-                    padlock: GetLock(VariableType.Route),
+                    padlock: GetLock(VariableType.ROUTE),
                     notifier: EnqueueFlightChange
                 ),
-                FlightVariable.Create<bool>(VariableType.IsGearDown,
+                FlightVariable.Create<bool>(VariableType.GEAR_DOWN,
                     getter: () => _IsGearDown,
                     setter: v => _IsGearDown = v,
-                    padlock: GetLock(VariableType.IsGearDown),
+                    padlock: GetLock(VariableType.GEAR_DOWN),
                     notifier: EnqueueFlightChange
                 ),
-                FlightVariable.Create<bool>(VariableType.IsVorLoc,
+                FlightVariable.Create<bool>(VariableType.VOR_LOC,
                     getter: () => _IsVorLoc,
                     setter: v => _IsVorLoc = v,
-                    padlock: GetLock(VariableType.IsVorLoc),
+                    padlock: GetLock(VariableType.VOR_LOC),
                     notifier: EnqueueFlightChange
                 ),
                 
-                FlightVariable.Create<bool>(VariableType.ParkingBrake,
+                FlightVariable.Create<bool>(VariableType.PARKING_BRAKE,
                     getter: () => _ParkingBrake,
                     setter: v => _ParkingBrake = v,
-                    padlock: GetLock(VariableType.ParkingBrake),
+                    padlock: GetLock(VariableType.PARKING_BRAKE),
                     notifier: EnqueueFlightChange,
                     onDataChange: (newVal, oldVal) =>
                     {
                         _ParkingBrakeReleased = oldVal == true && newVal == false;
                     }
                 ),
-                FlightVariable.Create<bool>(VariableType.McpApproach,
+                FlightVariable.Create<bool>(VariableType.MCP_APP,
                     getter: () => _McpApproach,
                     setter: v => _McpApproach = v,
-                    padlock: GetLock(VariableType.McpApproach),
+                    padlock: GetLock(VariableType.MCP_APP),
                     notifier: EnqueueFlightChange
                 ),
-                FlightVariable.Create<bool>(VariableType.McpCommandA,
+                FlightVariable.Create<bool>(VariableType.MCP_CMD_A,
                     getter: () => _McpCmdA,
                     setter: v => _McpCmdA = v,
-                    padlock: GetLock(VariableType.McpCommandA),
+                    padlock: GetLock(VariableType.MCP_CMD_A),
                     notifier: EnqueueFlightChange
                 ),
-                FlightVariable.Create<bool>(VariableType.McpCommandB,
+                FlightVariable.Create<bool>(VariableType.MCP_CMD_B,
                     getter: () => _McpCmdB,
                     setter: v => _McpCmdB = v,
-                    padlock: GetLock(VariableType.McpCommandB),
+                    padlock: GetLock(VariableType.MCP_CMD_B),
                     notifier: EnqueueFlightChange
                 ),
                 
-                FlightVariable.Create<int>(VariableType.EngStartLeft,
+                FlightVariable.Create<int>(VariableType.OH_ENG_START_L,
                     getter: () => _EngStartLeft,
                     setter: v => _EngStartLeft = v,
-                    padlock: GetLock(VariableType.EngStartLeft),
+                    padlock: GetLock(VariableType.OH_ENG_START_L),
                     notifier: EnqueueFlightChange
                 ),
-                FlightVariable.Create<int>(VariableType.EngStartRight,
+                FlightVariable.Create<int>(VariableType.OH_ENG_START_R,
                     getter: () => _EngStartRight,
                     setter: v => _EngStartRight = v,
-                    padlock: GetLock(VariableType.EngStartRight),
+                    padlock: GetLock(VariableType.OH_ENG_START_R),
                     notifier: EnqueueFlightChange
                 ),
-                FlightVariable.Create<double>(VariableType.IlsGlideslopeDistance,
+                FlightVariable.Create<double>(VariableType.ILS_DISTANCE_GLIDESLOPE,
                     getter: () => _IlsDistanceGlideslope,
                     setter: v => _IlsDistanceGlideslope = v,
-                    padlock: GetLock(VariableType.IlsGlideslopeDistance),
+                    padlock: GetLock(VariableType.ILS_DISTANCE_GLIDESLOPE),
                     notifier: EnqueueFlightChange
                 ),
-                FlightVariable.Create<double>(VariableType.IlsLocalizerDistance,
+                FlightVariable.Create<double>(VariableType.ILS_DISTANCE_LOCALIZER,
                     getter: () => _IlsDistanceLocalizer,
                     setter: v => _IlsDistanceLocalizer = v,
-                    padlock: GetLock(VariableType.IlsLocalizerDistance),
+                    padlock: GetLock(VariableType.ILS_DISTANCE_LOCALIZER),
                     notifier: EnqueueFlightChange
                 ),
-                FlightVariable.Create<bool>(VariableType.Engine1,
+                FlightVariable.Create<bool>(VariableType.ENGINE1_RUNNING,
                     getter: () => _IsEngine1_Running,
                     setter: v => _IsEngine1_Running = v,
-                    padlock: GetLock(VariableType.Engine1),
+                    padlock: GetLock(VariableType.ENGINE1_RUNNING),
                     notifier: EnqueueFlightChange
                 ),
-                FlightVariable.Create<bool>(VariableType.Engine2,
+                FlightVariable.Create<bool>(VariableType.ENGINE2_RUNNING,
                     getter: () => _IsEngine2_Running,
                     setter: v => _IsEngine2_Running = v,
-                    padlock: GetLock(VariableType.Engine2),
+                    padlock: GetLock(VariableType.ENGINE2_RUNNING),
                     notifier: EnqueueFlightChange
                 ),
                 
-                FlightVariable.Create<int>(VariableType.FuelCutOffLeft,
+                FlightVariable.Create<int>(VariableType.THROTTLE_FUEL_CUTOFF1,
                     getter: () => _FuelCutOff1,
                     setter: v => _FuelCutOff1 = v,
-                    padlock: GetLock(VariableType.FuelCutOffLeft),
+                    padlock: GetLock(VariableType.THROTTLE_FUEL_CUTOFF1),
                     notifier: EnqueueFlightChange
                 ),
-                FlightVariable.Create<int>(VariableType.FuelCutOffRight,
+                FlightVariable.Create<int>(VariableType.THROTTLE_FUEL_CUTOFF2,
                     getter: () => _FuelCutOff2,
                     setter: v => _FuelCutOff2 = v,
-                    padlock: GetLock(VariableType.FuelCutOffRight),
+                    padlock: GetLock(VariableType.THROTTLE_FUEL_CUTOFF2),
                     notifier: EnqueueFlightChange
                 ),
-                FlightVariable.Create<int>(VariableType.PackLeft,
+                FlightVariable.Create<int>(VariableType.OH_PACK_L,
                     getter: () => _PackLeft,
                     setter: v => _PackLeft = v,
-                    padlock: GetLock(VariableType.PackLeft),
+                    padlock: GetLock(VariableType.OH_PACK_L),
                     notifier: EnqueueFlightChange
                 ),
-                FlightVariable.Create<int>(VariableType.PackRight,
+                FlightVariable.Create<int>(VariableType.OH_PACK_R,
                     getter: () => _PackRight,
                     setter: v => _PackRight = v,
-                    padlock: GetLock(VariableType.PackRight),
+                    padlock: GetLock(VariableType.OH_PACK_R),
                     notifier: EnqueueFlightChange
                 ),
 
                 #region Lights
-                FlightVariable.Create<int>(VariableType.LightTaxi,
+                FlightVariable.Create<int>(VariableType.LIGHTS_TAXI,
                     getter: () => _LightTaxi,
                     setter: v => _LightTaxi = v,
-                    padlock: GetLock(VariableType.LightTaxi),
+                    padlock: GetLock(VariableType.LIGHTS_TAXI),
                     notifier: EnqueueFlightChange
                 ),
-                FlightVariable.Create<int>(VariableType.LightMainFixed1,
+                FlightVariable.Create<int>(VariableType.LIGHT_MAIN_FIXED1,
                     getter: () => _LightMainFixed1,
                     setter: v => _LightMainFixed1 = v,
-                    padlock: GetLock(VariableType.LightMainFixed1),
+                    padlock: GetLock(VariableType.LIGHT_MAIN_FIXED1),
                     notifier: EnqueueFlightChange
                 ),
-                FlightVariable.Create<int>(VariableType.LightRwy1,
+                FlightVariable.Create<int>(VariableType.LIGHTS_RWY1,
                     getter: () => _LightRwy1,
                     setter: v => _LightRwy1 = v,
-                    padlock: GetLock(VariableType.LightRwy1),
+                    padlock: GetLock(VariableType.LIGHTS_RWY1),
                     notifier: EnqueueFlightChange
                 ),
-                FlightVariable.Create<int>(VariableType.LightRwy2,
+                FlightVariable.Create<int>(VariableType.LIGHTS_RWY2,
                     getter: () => _LightRwy2,
                     setter: v => _LightRwy2 = v,
-                    padlock: GetLock(VariableType.LightRwy2),
+                    padlock: GetLock(VariableType.LIGHTS_RWY2),
                     notifier: EnqueueFlightChange
                 ),
-                FlightVariable.Create<int>(VariableType.LightMainFixed2,
+                FlightVariable.Create<int>(VariableType.LIGHT_MAIN_FIXED2,
                     getter: () => _LightMainFixed2,
                     setter: v => _LightMainFixed2 = v,
-                    padlock: GetLock(VariableType.LightMainFixed2),
+                    padlock: GetLock(VariableType.LIGHT_MAIN_FIXED2),
                     notifier: EnqueueFlightChange
                 ),
                 #endregion
-                FlightVariable.Create<int>(VariableType.TogaPushed,
+                FlightVariable.Create<int>(VariableType.THROTTLE_TOGA,
                     getter: () => _TogaPushed,
                     setter: v => _TogaPushed = v,
-                    padlock: GetLock(VariableType.TogaPushed),
+                    padlock: GetLock(VariableType.THROTTLE_TOGA),
                     notifier: EnqueueFlightChange
                 ),
-                FlightVariable.Create<int>(VariableType.Seatbelt,
+                FlightVariable.Create<int>(VariableType.SEATBELT,
                     getter: () => _SeatBelt,
                     setter: v => _SeatBelt = v,
-                    padlock: GetLock(VariableType.Seatbelt),
+                    padlock: GetLock(VariableType.SEATBELT),
                     notifier: EnqueueFlightChange
                 ),
-                FlightVariable.Create<bool>(VariableType.GearInTransit,
+                FlightVariable.Create<bool>(VariableType.GEAR_IN_TRANSIT,
                     getter: () => _GearInTransit,
                     setter: v => _GearInTransit = v,
-                    padlock: GetLock(VariableType.GearInTransit),
+                    padlock: GetLock(VariableType.GEAR_IN_TRANSIT),
                     notifier: EnqueueFlightChange
                 ),
                 
-                FlightVariable.Create<bool>(VariableType.Com1Active,
+                FlightVariable.Create<bool>(VariableType.COM1_ACTIVE,
                     getter: () => _Com1Active,
                     setter: v => _Com1Active = v,
-                    padlock: GetLock(VariableType.Com1Active),
+                    padlock: GetLock(VariableType.COM1_ACTIVE),
                     notifier: EnqueueFlightChange
                 ),
-                FlightVariable.Create<bool>(VariableType.Com2Active,
+                FlightVariable.Create<bool>(VariableType.COM2_ACTIVE,
                     getter: () => _Com2Active,
                     setter: v => _Com2Active = v,
-                    padlock: GetLock(VariableType.Com2Active),
+                    padlock: GetLock(VariableType.COM2_ACTIVE),
                     notifier: EnqueueFlightChange
                 ),
-                FlightVariable.Create<int>(VariableType.COM1Active,
+                FlightVariable.Create<int>(VariableType.COM1_FREQ_ACTIVE,
                     getter: () => _Com1FreqActive,
                     setter: v => _Com1FreqActive = v,
-                    padlock: GetLock(VariableType.COM1Active),
+                    padlock: GetLock(VariableType.COM1_FREQ_ACTIVE),
                     notifier: EnqueueFlightChange
                 ),
-                FlightVariable.Create<int>(VariableType.COM1Standby,
+                FlightVariable.Create<int>(VariableType.COM1_FREQ_STANDBY,
                     getter: () => _Com1FreqStandby,
                     setter: v => _Com1FreqStandby = v,
-                    padlock: GetLock(VariableType.COM1Standby),
+                    padlock: GetLock(VariableType.COM1_FREQ_STANDBY),
                     notifier: EnqueueFlightChange
                 ),
-                FlightVariable.Create<int>(VariableType.COM2Active,
+                FlightVariable.Create<int>(VariableType.COM2_FREQ_ACTIVE,
                     getter: () => _Com2FreqActive,
                     setter: v => _Com2FreqActive = v,
-                    padlock: GetLock(VariableType.COM2Active),
+                    padlock: GetLock(VariableType.COM2_FREQ_ACTIVE),
                     notifier: EnqueueFlightChange
                 ),
-                FlightVariable.Create<int>(VariableType.COM2Standby,
+                FlightVariable.Create<int>(VariableType.COM2_FREQ_STANDBY,
                     getter: () => _Com2FreqStandby,
                     setter: v => _Com2FreqStandby = v,
-                    padlock: GetLock(VariableType.COM2Standby),
+                    padlock: GetLock(VariableType.COM2_FREQ_STANDBY),
                     notifier: EnqueueFlightChange
                 ),
-                FlightVariable.Create<double>(VariableType.Eng1N2,
+                FlightVariable.Create<double>(VariableType.ENG1_N2,
                     getter: () => _Eng1N2,
                     setter: v => _Eng1N2 = v,
-                    padlock: GetLock(VariableType.Eng1N2),
+                    padlock: GetLock(VariableType.ENG1_N2),
                     notifier: EnqueueFlightChange
                 ),
-                FlightVariable.Create<double>(VariableType.Eng2N2,
+                FlightVariable.Create<double>(VariableType.ENG2_N2,
                     getter: () => _Eng2N2,
                     setter: v => _Eng2N2 = v,
-                    padlock: GetLock(VariableType.Eng2N2),
+                    padlock: GetLock(VariableType.ENG2_N2),
                     notifier: EnqueueFlightChange
                 ),
-                FlightVariable.Create<double>(VariableType.Gen1Amps,
+                FlightVariable.Create<double>(VariableType.GEN1_AMPS,
                     getter: () => _Gen1Amps,
                     setter: v => _Gen1Amps = v,
-                    padlock: GetLock(VariableType.Gen1Amps),
+                    padlock: GetLock(VariableType.GEN1_AMPS),
                     notifier: EnqueueFlightChange
                 ),
-                FlightVariable.Create<double>(VariableType.Gen2Amps,
+                FlightVariable.Create<double>(VariableType.GEN2_AMPS,
                     getter: () => _Gen2Amps,
                     setter: v => _Gen2Amps = v,
-                    padlock: GetLock(VariableType.Gen2Amps),
+                    padlock: GetLock(VariableType.GEN2_AMPS),
                     notifier: EnqueueFlightChange
                 ),
                 
-                FlightVariable.Create<int>(VariableType.Strobes,
+                FlightVariable.Create<int>(VariableType.LIGHTS_STROBE,
                     getter: () => _Strobes,
                     setter: v => _Strobes = v,
-                    padlock: GetLock(VariableType.Strobes),
+                    padlock: GetLock(VariableType.LIGHTS_STROBE),
                     notifier: EnqueueFlightChange
                 ),
                 
-                FlightVariable.Create<bool>(VariableType.StartSolenoid1,
+                FlightVariable.Create<bool>(VariableType.STARTER1_SOLENOID,
                     getter: () => _StartSolenoid1,
                     setter: v => _StartSolenoid1 = v,
-                    padlock: GetLock(VariableType.StartSolenoid1),
+                    padlock: GetLock(VariableType.STARTER1_SOLENOID),
                     notifier: EnqueueFlightChange
                 ),
-                FlightVariable.Create<bool>(VariableType.StartSolenoid2,
+                FlightVariable.Create<bool>(VariableType.STARTER2_SOLENOID,
                     getter: () => _StartSolenoid2,
                     setter: v => _StartSolenoid2 = v,
-                    padlock: GetLock(VariableType.StartSolenoid2),
+                    padlock: GetLock(VariableType.STARTER2_SOLENOID),
                     notifier: EnqueueFlightChange
                 ),
-                FlightVariable.Create<bool>(VariableType.FmaToga,
+                FlightVariable.Create<bool>(VariableType.FMA_TOGA,
                     getter: () => _FmaToga,
                     setter: v => _FmaToga = v,
-                    padlock: GetLock(VariableType.FmaToga),
+                    padlock: GetLock(VariableType.FMA_TOGA),
                     notifier: EnqueueFlightChange
                 ),
                 
@@ -871,7 +871,7 @@ public class FlightService : IDisposable
         var val = Convert.ToDouble(@ref);
         if (val != this._Latitude)
         {
-            NotifyFlightChange(VariableType.Latitude, val, this._Latitude);
+            NotifyFlightChange(VariableType.LATITUDE, val, this._Latitude);
             this._Latitude = val;
             DetermineFlightStatus();
         }
@@ -882,7 +882,7 @@ public class FlightService : IDisposable
         var val = Convert.ToDouble(@ref);
         if (val != this._Altitude)
         {
-            NotifyFlightChange(VariableType.Altitude, val, this._Altitude);
+            NotifyFlightChange(VariableType.ALTITUDE, val, this._Altitude);
             this._Altitude = val;
             DetermineFlightStatus();
         }
@@ -893,7 +893,7 @@ public class FlightService : IDisposable
         var val = Convert.ToDouble(@ref);
         if (val != this._Longitude)
         {
-            NotifyFlightChange(VariableType.Longitude, val, this._Longitude);
+            NotifyFlightChange(VariableType.LONGITUDE, val, this._Longitude);
             this._Longitude = val;
             DetermineFlightStatus();
         }
@@ -904,7 +904,7 @@ public class FlightService : IDisposable
         var val = Convert.ToDouble(@ref);
         if (val != this._Heading)
         {
-            NotifyFlightChange(VariableType.Heading, val, this._Heading);
+            NotifyFlightChange(VariableType.MAGNETIC_HEADING, val, this._Heading);
             this._Heading = val;
             DetermineFlightStatus();
         }
@@ -915,7 +915,7 @@ public class FlightService : IDisposable
         var val = Convert.ToDouble(@ref);
         if (val != this._SpeedIas)
         {
-            NotifyFlightChange(VariableType.SpeedIas, val, this._SpeedIas);
+            NotifyFlightChange(VariableType.SPEED_IAS, val, this._SpeedIas);
             this._SpeedIas = val;
             DetermineFlightStatus();
         }
@@ -926,7 +926,7 @@ public class FlightService : IDisposable
         var val = Convert.ToDouble(@ref);
         if (val != this._VerticalSpeed)
         {
-            NotifyFlightChange(VariableType.VerticalSpeed, val, this._VerticalSpeed);
+            NotifyFlightChange(VariableType.VERTICAL_SPEED, val, this._VerticalSpeed);
             this._VerticalSpeed = val;
             DetermineFlightStatus();
         }
@@ -937,7 +937,7 @@ public class FlightService : IDisposable
         var val = Convert.ToDouble(@ref);
         if (val != this._SpeedTas)
         {
-            NotifyFlightChange(VariableType.SpeedTas, val, this._SpeedTas);
+            NotifyFlightChange(VariableType.SPEED_TAS, val, this._SpeedTas);
             this._SpeedTas = val;
             DetermineFlightStatus();
         }
@@ -948,7 +948,7 @@ public class FlightService : IDisposable
         var val = Convert.ToDouble(@ref);
         if (val != this._SpeedGround)
         {
-            NotifyFlightChange(VariableType.SpeedGround, val, this._SpeedGround);
+            NotifyFlightChange(VariableType.SPEED_GROUND, val, this._SpeedGround);
             this._SpeedGround = val;
             DetermineFlightStatus();
         }
@@ -960,7 +960,7 @@ public class FlightService : IDisposable
         if (flightPlan != _FlightPlan)
         {
             _fmcService.Load(flightPlan);
-            NotifyFlightChange(VariableType.FlightPlan, flightPlan, this._FlightPlan);
+            NotifyFlightChange(VariableType.FLIGHT_PLAN, flightPlan, this._FlightPlan);
             this._FlightPlan = flightPlan;
             DetermineFlightStatus();
         }
@@ -1003,8 +1003,8 @@ public class FlightService : IDisposable
                 return null;
             }
 
-            double longitudeVal = longitude ?? Convert.ToDouble(_prosim.ReadDataRef(VariableType.Longitude));
-            double latitudeVal = latitude ?? Convert.ToDouble(_prosim.ReadDataRef(VariableType.Latitude));
+            double longitudeVal = longitude ?? Convert.ToDouble(_prosim.ReadDataRef(VariableType.LONGITUDE));
+            double latitudeVal = latitude ?? Convert.ToDouble(_prosim.ReadDataRef(VariableType.LATITUDE));
             var airport = _airportLoaderService.GetAirportByLatLong(latitudeVal, longitudeVal, distance);
             
             if (airport != null)
@@ -1030,8 +1030,8 @@ public class FlightService : IDisposable
                 return null;
             }
 
-            var long_ = _prosim.ReadDataRef(VariableType.Longitude);
-            var lat_ = _prosim.ReadDataRef(VariableType.Latitude);
+            var long_ = _prosim.ReadDataRef(VariableType.LONGITUDE);
+            var lat_ = _prosim.ReadDataRef(VariableType.LATITUDE);
 
             var airport = GetAirport(longitude: Convert.ToDouble(long_), latitude: Convert.ToDouble(lat_));
             var position = airport == null ? null : _airportLoaderService.FindNearestPosition(airport.ICAO, Convert.ToDouble(lat_), Convert.ToDouble(long_), 5);
@@ -1049,7 +1049,7 @@ public class FlightService : IDisposable
     {
         if (_dataRefs.TryGetValue(variableType, out var dataRef))
         {
-            if (dataRef.DataRefState == DataRefStateEnum.DATAREF_STATE_READY)
+            if (dataRef.DataRefState == DataRefStateEnum.OK)
             {
                 return dataRef.value;
             }

@@ -76,8 +76,8 @@ namespace PrilaNor.Fmc
         {
             if (e.Connected)
             {
-                _prosimService.RegisterDataRef(PrilaNor.Enums.VariableType.CDU_1_DISPLAY, onCdu1Display, 1000, true);
-                _prosimService.RegisterDataRef(PrilaNor.Enums.VariableType.CDU_2_DISPLAY, onCdu2Display, 1000, true);
+                _prosimService.RegisterDataRef(PrilaNor.Enums.VariableType.CDU1_DISPLAY, onCdu1Display, 1000, true);
+                _prosimService.RegisterDataRef(PrilaNor.Enums.VariableType.CDU2_DISPLAY, onCdu2Display, 1000, true);
             }
         }
 
@@ -355,36 +355,36 @@ namespace PrilaNor.Fmc
                 {
                     if (!Legs.Any() || currentLeg == null)
                     {
-                        newPhase = FlightFmcPhase.NO_FLIGHT_PLAN;
+                        newPhase = FlightFmcPhase.Unknown;
                     }
                     else if ((currentLeg.DisplayString.StartsWith("RW") && (currentLeg.Via == "Sid") && (Legs.IndexOf(currentLeg) == 0)) || Legs.FindAll(f => f.DisplayString.StartsWith("RW")).Count == 0)
                     {
-                        newPhase = FlightFmcPhase.PREFLIGHT;
+                        newPhase = FlightFmcPhase.AtOrigin;
                     }
                     else
                     {
                         switch (currentLeg.Via)
                         {
                             case "Sid":
-                                newPhase = FlightFmcPhase.CLIMB;
+                                newPhase = FlightFmcPhase.Departure;
                                 break;
 
                             case "Enroute":
-                                newPhase = FlightFmcPhase.CRUISE;
+                                newPhase = FlightFmcPhase.Enroute;
                                 break;
 
                             case "Arrival":
                             case "Star":
-                                newPhase = FlightFmcPhase.APPROACH;
+                                newPhase = FlightFmcPhase.Arrival;
                                 break;
 
                             case "Approach":
-                                newPhase = FlightFmcPhase.FINAL;
+                                newPhase = FlightFmcPhase.Approach;
                                 break;
 
                             default:
                                 {
-                                    newPhase = FlightFmcPhase.CRUISE;
+                                    newPhase = FlightFmcPhase.Enroute;
                                     break;
                                 }
                         }

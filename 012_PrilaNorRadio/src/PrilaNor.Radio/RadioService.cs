@@ -127,80 +127,80 @@ namespace PrilaNor.Radio
             {
                 prosimRefs =
                 [
-                    FlightVariable.Create(VariableType.COM1ACTIVE,
-                        () => Com1Active, v => Com1Active = v, GetLock(VariableType.COM1ACTIVE),
+                    FlightVariable.Create(VariableType.COM1_ACTIVE,
+                        () => Com1Active, v => Com1Active = v, GetLock(VariableType.COM1_ACTIVE),
                         null, onDataChange: (newVal, oldVal) =>
                         {
                             Com1Active = newVal;
                             SendRadiosToWebSocket();
                         }, interval: 1000),
 
-                    FlightVariable.Create(VariableType.COM2ACTIVE,
-                        () => Com2Active, v => Com2Active = v, GetLock(VariableType.COM2ACTIVE),
+                    FlightVariable.Create(VariableType.COM2_ACTIVE,
+                        () => Com2Active, v => Com2Active = v, GetLock(VariableType.COM2_ACTIVE),
                         null, onDataChange: (newVal, oldVal) =>
                         {
                             Com2Active = newVal;
                             SendRadiosToWebSocket();
                         }, interval: 1000),
 
-                    FlightVariable.Create(VariableType.COM1ACTIVEFREQ,
-                        () => Com1ActiveFreq, v => Com1ActiveFreq = v, GetLock(VariableType.COM1ACTIVEFREQ),
+                    FlightVariable.Create(VariableType.COM1_FREQ_ACTIVE,
+                        () => Com1ActiveFreq, v => Com1ActiveFreq = v, GetLock(VariableType.COM1_FREQ_ACTIVE),
                         null, onDataChange: (newVal, oldVal) =>
                         {
                             Com1ActiveFreq = newVal;
                             SendRadiosToWebSocket();
                         }, interval: 1000),
 
-                    FlightVariable.Create(VariableType.COM1STANDBYFREQ,
-                        () => Com1StandbyFreq, v => Com1StandbyFreq = v, GetLock(VariableType.COM1STANDBYFREQ),
+                    FlightVariable.Create(VariableType.COM1_FREQ_STANDBY,
+                        () => Com1StandbyFreq, v => Com1StandbyFreq = v, GetLock(VariableType.COM1_FREQ_STANDBY),
                         null, onDataChange: (newVal, oldVal) =>
                         {
                             Com1StandbyFreq = newVal;
                             SendRadiosToWebSocket();
                         }, interval: 1000),
 
-                    FlightVariable.Create(VariableType.COM2ACTIVEFREQ,
-                        () => Com2ActiveFreq, v => Com2ActiveFreq = v, GetLock(VariableType.COM2ACTIVEFREQ),
+                    FlightVariable.Create(VariableType.COM2_FREQ_ACTIVE,
+                        () => Com2ActiveFreq, v => Com2ActiveFreq = v, GetLock(VariableType.COM2_FREQ_ACTIVE),
                         null, onDataChange: (newVal, oldVal) =>
                         {
                             Com2ActiveFreq = newVal;
                             SendRadiosToWebSocket();
                         }, interval: 1000),
 
-                    FlightVariable.Create(VariableType.COM2STANDBYFREQ,
-                        () => Com2StandbyFreq, v => Com2StandbyFreq = v, GetLock(VariableType.COM2STANDBYFREQ),
+                    FlightVariable.Create(VariableType.COM2_FREQ_STANDBY,
+                        () => Com2StandbyFreq, v => Com2StandbyFreq = v, GetLock(VariableType.COM2_FREQ_STANDBY),
                         null, onDataChange: (newVal, oldVal) =>
                         {
                             Com2StandbyFreq = newVal;
                             SendRadiosToWebSocket();
                         }, interval: 1000),
 
-                    FlightVariable.Create(VariableType.NAV1ACTIVEFREQ,
-                        () => Nav1ActiveFreq, v => Nav1ActiveFreq = v, GetLock(VariableType.NAV1ACTIVEFREQ),
+                    FlightVariable.Create(VariableType.NAV1_ACTIVE,
+                        () => Nav1ActiveFreq, v => Nav1ActiveFreq = v, GetLock(VariableType.NAV1_ACTIVE),
                         null, onDataChange: (newVal, oldVal) =>
                         {
                             Nav1ActiveFreq = newVal;
                             SendRadiosToWebSocket();
                         }, interval: 1000),
 
-                    FlightVariable.Create(VariableType.NAV1STANDBYFREQ,
-                        () => Nav1StandbyFreq, v => Nav1StandbyFreq = v, GetLock(VariableType.NAV1STANDBYFREQ),
+                    FlightVariable.Create(VariableType.NAV1_STANDBY,
+                        () => Nav1StandbyFreq, v => Nav1StandbyFreq = v, GetLock(VariableType.NAV1_STANDBY),
                         null, onDataChange: (newVal, oldVal) =>
                         {
                             Nav1StandbyFreq = newVal;
                             SendRadiosToWebSocket();
                         }, interval: 1000),
 
-                    FlightVariable.Create(VariableType.NAV2ACTIVEFREQ,
-                        () => Nav2ActiveFreq, v => Nav2ActiveFreq = v, GetLock(VariableType.NAV2STANDBYFREQ),
+                    FlightVariable.Create(VariableType.NAV2_ACTIVE,
+                        () => Nav2ActiveFreq, v => Nav2ActiveFreq = v, GetLock(VariableType.NAV2_STANDBY),
                         null, onDataChange: (newVal, oldVal) =>
                         {
                             Nav2ActiveFreq = newVal;
                             SendRadiosToWebSocket();
                         }, interval: 1000),
 
-                    FlightVariable.Create(VariableType.NAV2STANDBYFREQ,
-                        () => Nav2StandbyFreq, v => Nav2StandbyFreq = v, GetLock(VariableType.NAV2STANDBYFREQ),
+                    FlightVariable.Create(VariableType.NAV2_STANDBY,
+                        () => Nav2StandbyFreq, v => Nav2StandbyFreq = v, GetLock(VariableType.NAV2_STANDBY),
                         null, onDataChange: (newVal, oldVal) =>
                         {
                             Nav2StandbyFreq = newVal;
@@ -263,15 +263,15 @@ namespace PrilaNor.Radio
         {
             var payload = await GlobalWebServer.ReadJsonBodyAsync<RadioModel>(context);
             
-            SetDataRefValue(VariableType.COM1ACTIVEFREQ, payload.Com1ActiveFreq);
-            SetDataRefValue(VariableType.COM1STANDBYFREQ, payload.Com1StandbyFreq);
-            SetDataRefValue(VariableType.COM2ACTIVEFREQ, payload.Com2ActiveFreq);
-            SetDataRefValue(VariableType.COM2STANDBYFREQ, payload.Com2StandbyFreq);
+            SetDataRefValue(VariableType.COM1_FREQ_ACTIVE, payload.Com1ActiveFreq);
+            SetDataRefValue(VariableType.COM1_FREQ_STANDBY, payload.Com1StandbyFreq);
+            SetDataRefValue(VariableType.COM2_FREQ_ACTIVE, payload.Com2ActiveFreq);
+            SetDataRefValue(VariableType.COM2_FREQ_STANDBY, payload.Com2StandbyFreq);
             
-            SetDataRefValue<int?>(VariableType.NAV1ACTIVEFREQ, payload.Nav1ActiveFreq);
-            SetDataRefValue<int?>(VariableType.NAV1STANDBYFREQ, payload.Nav1StandbyFreq);
-            SetDataRefValue<int?>(VariableType.NAV2ACTIVEFREQ, payload.Nav2ActiveFreq);
-            SetDataRefValue<int?>(VariableType.NAV2STANDBYFREQ, payload.Nav2StandbyFreq);
+            SetDataRefValue<int?>(VariableType.NAV1_ACTIVE, payload.Nav1ActiveFreq);
+            SetDataRefValue<int?>(VariableType.NAV1_STANDBY, payload.Nav1StandbyFreq);
+            SetDataRefValue<int?>(VariableType.NAV2_ACTIVE, payload.Nav2ActiveFreq);
+            SetDataRefValue<int?>(VariableType.NAV2_STANDBY, payload.Nav2StandbyFreq);
             
             await _webServer.SendJson(context, new
             {

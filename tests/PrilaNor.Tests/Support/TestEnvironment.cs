@@ -8,7 +8,8 @@ using System.Threading;
 using Newtonsoft.Json.Linq;
 using PrilaNor.Configuration;
 using PrilaNor.Web;
-using ProSim737;
+using System.Diagnostics;
+using System.Text;
 using WebSocketSharp;
 
 namespace PrilaNor.Tests.Support
@@ -42,7 +43,6 @@ namespace PrilaNor.Tests.Support
             Directory.CreateDirectory(database);
             File.Copy(Data("airports.xml"), Path.Combine(database, "airports.xml"), true);
 
-            ProSim = new ProSim737StandIn(ProSimIp, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "datarefs.json"));
             ProSim.Start();
             GlobalWebServer.GetInstance().Start();
             return true;
@@ -53,8 +53,8 @@ namespace PrilaNor.Tests.Support
         /// <summary>ProSim's address, from config.yml.</summary>
         public static string ProSimIp => ConfigurationService.Instance.GetConfigValue("GeneralConfig", "ProSimIP");
 
-        /// <summary>The ProSim737 stand-in, running in the tests' process.</summary>
-        public static ProSim737StandIn ProSim { get; private set; }
+        /// <summary>The ProSim737 stand-in, run as the README runs it.</summary>
+        public static readonly ProSimProcess ProSim = new ProSimProcess();
 
         /// <summary>Waits until the condition holds; false after the timeout.</summary>
         public static bool Eventually(Func<bool> condition, int timeoutMs = 10000)
@@ -85,6 +85,8 @@ namespace PrilaNor.Tests.Support
             _socket = new WebSocket($"ws://127.0.0.1:{WebSocketManager.Port}/");
             _socket.OnMessage += (_, e) => _messages.Add(JObject.Parse(e.Data));
             _socket.Connect();
+            // The server lists the session just after the handshake.
+            Thread.Sleep(300);
         }
 
         /// <summary>The next message of the topic that satisfies the condition, or null after the timeout.</summary>
@@ -102,5 +104,49 @@ namespace PrilaNor.Tests.Support
         }
 
         public void Dispose() => _socket.Close();
+    }
+}
+
+namespace PrilaNor.Tests.Support
+{
+    /// <summary>The ProSim737 stand-in as a process of its own at config.yml's ProSimIP, driven over its HTTP routes.</summary>
+    public class ProSimProcess
+    {
+        private Process _process;
+        private HttpClient Http => new HttpClient { BaseAddress = new Uri($"http://{TestEnvironment.ProSimIp}:8080") };
+
+        public void Start()
+        {
+            if (_process != null) return;
+            _process = Process.Start(new ProcessStartInfo("mono", $"ProSim737.exe {TestEnvironment.ProSimIp}")
+            {
+                WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory, UseShellExecute = false, RedirectStandardOutput = true
+            });
+            AppDomain.CurrentDomain.DomainUnload += (_, __) => Stop();
+            TestEnvironment.Eventually(() => { try { return Http.GetAsync("/api/database").Result.IsSuccessStatusCode; } catch (Exception) { return false; } });
+        }
+
+        public void Stop()
+        {
+            if (_process == null) return;
+            _process.Kill();
+            _process.WaitForExit();
+            _process = null;
+        }
+
+        public void Reset() => Post("/reset", "");
+
+        public void Set(JObject values) => Post("/set", values.ToString());
+
+        public void Set(string name, JToken value) => Set(new JObject(new JProperty(name, value)));
+
+        public JToken Get(string name) => JToken.Parse(Http.GetStringAsync("/api/value?name=" + Uri.EscapeDataString(name)).Result);
+
+        public void AddTraffic(string id) => Post("/traffic?id=" + id, "");
+
+        public void RemoveTraffic(string id) => Http.DeleteAsync("/traffic?id=" + id).Result.EnsureSuccessStatusCode();
+
+        private void Post(string path, string body) =>
+            Http.PostAsync(path, new StringContent(body, Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
     }
 }

@@ -26,7 +26,7 @@ namespace PrilaNor.Flight
         private readonly object _flightStatusLock = new object();
         private readonly object _flightPhaseLock = new object();
 
-        private FlightPhase _currentFlightPhase = FlightPhase.PREFLIGHT;
+        private FlightPhase _currentFlightPhase = FlightPhase.Unknown;
         private AirportPosition _Gate;
 
         private readonly BehaviorEvent<FlightStatusChangedEventArgs> _OnFlightPhaseUpdated = new BehaviorEvent<FlightStatusChangedEventArgs>();
@@ -78,8 +78,8 @@ namespace PrilaNor.Flight
                 if (!_flightService._IsOnGround)
                     return null;
 
-                object longData = _prosim.ReadDataRef(VariableType.Longitude);
-                object latData = _prosim.ReadDataRef(VariableType.Latitude);
+                object longData = _prosim.ReadDataRef(VariableType.LONGITUDE);
+                object latData = _prosim.ReadDataRef(VariableType.LATITUDE);
 
                 Airport airportData = _airportLoaderService.GetAirportByLatLong(Convert.ToDouble(latData), Convert.ToDouble(longData), 5);
                 AirportPosition airportPosition = airportData == null ? null : _airportLoaderService.FindNearestPosition(airportData.ICAO, Convert.ToDouble(latData), Convert.ToDouble(longData), 20);
@@ -159,7 +159,7 @@ namespace PrilaNor.Flight
             catch (Exception Ex)
             {
                 Logger.LogError("Error determining the flightService phases....", Ex);
-                return FlightPhase.PREFLIGHT;
+                return FlightPhase.Unknown;
             }
         }
 
@@ -171,27 +171,27 @@ namespace PrilaNor.Flight
                 return _currentFlightPhase;
 
             // At Origin Airport - Shutdown
-            if (_currentFlightPhase != FlightPhase.SHUTDOWN_ORIGIN
+            if (_currentFlightPhase != FlightPhase.Shutdown
                 && !_flightService._IsEngine1_Running && !_flightService._IsEngine2_Running
                 && _flightService._Gen1Amps == 0 && _flightService._Gen2Amps == 0
                 && _flightService._Eng1N2 < 1 && _flightService._Eng2N2 < 1
                 && _flightService._ParkingBrake == true)
             {
                 Logger.LogDebug("🟢 FlightService is shutdown.", null);
-                return FlightPhase.SHUTDOWN_ORIGIN;
+                return FlightPhase.Shutdown;
             }
 
             // At Origin Airport - Starting Engines
-            if (_currentFlightPhase != FlightPhase.STARTUP
+            if (_currentFlightPhase != FlightPhase.Startup
                 && (_flightService._StartSolenoid1 || _flightService._StartSolenoid2)
                 && _flightService._ParkingBrake == true)
             {
                 Logger.LogDebug("🟡 FlightService is starting engines.", null);
-                return FlightPhase.STARTUP;
+                return FlightPhase.Startup;
             }
 
             // At Origin Airport - Positioned on Runway
-            if (_currentFlightPhase != FlightPhase.POSITION_AND_HOLD)
+            if (_currentFlightPhase != FlightPhase.OnRunway)
             {
                 var currentRunway = _flightService._OriginRunwayData?.Length > 0 ? _flightService._OriginRunwayData[0] : null;
                 if (currentRunway != null)
@@ -207,7 +207,7 @@ namespace PrilaNor.Flight
                         out double _, out double _,
                         Convert.ToDouble(currentRunway["displaced_threshold_distance"]));
 
-                    if ((_currentFlightPhase != FlightPhase.POSITION_AND_HOLD
+                    if ((_currentFlightPhase != FlightPhase.OnRunway
                         && _flightService._IsEngine1_Running && _flightService._IsEngine2_Running)
                         && isGroundOnRunway
                         && _flightService._SpeedGround <= 10
@@ -215,13 +215,13 @@ namespace PrilaNor.Flight
                         && IsAlignedWithRunway(_flightService._Heading, Convert.ToDouble(currentRunway["runway_magnetic_bearing"] ?? 0), 15))
                     {
                         Logger.LogDebug("🟠 FlightService is positioned on the runway.", null);
-                        return FlightPhase.POSITION_AND_HOLD;
+                        return FlightPhase.OnRunway;
                     }
                 }
             }
 
             // At Origin Airport - Ready for Taxi
-            if (_currentFlightPhase != FlightPhase.READY_FOR_TAXI
+            if (_currentFlightPhase != FlightPhase.ReadyForTaxi
                 && _flightService._IsEngine1_Running && _flightService._IsEngine2_Running
                 && _flightService._Gen1Amps > 1 && _flightService._Gen2Amps > 1
                 && _flightService._PackLeft != 0 && _flightService._PackRight != 0
@@ -229,29 +229,29 @@ namespace PrilaNor.Flight
                 && _flightService.LightTaxi == 0)
             {
                 Logger.LogDebug("🟡 FlightService is ready for taxi.", null);
-                return FlightPhase.READY_FOR_TAXI;
+                return FlightPhase.ReadyForTaxi;
             }
 
             // At Origin Airport - Taxiing
-            if (_currentFlightPhase != FlightPhase.TAXI_TO_RWY
+            if (_currentFlightPhase != FlightPhase.Taxiing
                 && _flightService._IsEngine1_Running && _flightService._IsEngine2_Running
                 && _flightService._Gen1Amps > 1 && _flightService._Gen2Amps > 1
                 && _flightService._PackLeft != 0 && _flightService._PackRight != 0
                 && _flightService.LightTaxi == 1)
             {
                 Logger.LogDebug("🟡 FlightService is taxiing.", null);
-                return FlightPhase.TAXI_TO_RWY;
+                return FlightPhase.Taxiing;
             }
 
             // At Origin Airport - Take-off
-            if (_currentFlightPhase != FlightPhase.TAKEOFF
+            if (_currentFlightPhase != FlightPhase.Takeoff
                 && _flightService._IsEngine1_Running && _flightService._IsEngine2_Running
                 && _flightService._ParkingBrake == false
                 && _flightService._SpeedGround >= 60
                 && _flightService._FlapPosition == _flightService._TakeOffFlaps)
             {
                 Logger.LogDebug("🔴 FlightService is taking off.", null);
-                return FlightPhase.TAKEOFF;
+                return FlightPhase.Takeoff;
             }
 
             return _currentFlightPhase;
@@ -264,7 +264,7 @@ namespace PrilaNor.Flight
         private FlightPhase DestinationLogic()
         {
             // Touchdown
-            if (_currentFlightPhase != FlightPhase.TOUCHDOWN
+            if (_currentFlightPhase != FlightPhase.Landed
                 && _flightService._SpeedGround < 80 && _flightService._FlapPosition == _flightService._LandingFlaps
                 && _flightService._LightMainFixed1 == 1 && _flightService._LightMainFixed2 == 1
                 && _flightService._LightRwy1 == 1 && _flightService._LightRwy2 == 1
@@ -272,32 +272,32 @@ namespace PrilaNor.Flight
                 && _flightService._VerticalSpeed <= 0)
             {
                 Logger.LogDebug("FlightService is on the ground and landed.", null);
-                return FlightPhase.TOUCHDOWN;
+                return FlightPhase.Landed;
             }
 
             // Arrival
-            if (_currentFlightPhase != FlightPhase.SHUTDOWN_DESTINATION
+            if (_currentFlightPhase != FlightPhase.ShutdownAtDestination
                 && !_flightService._IsEngine1_Running && !_flightService._IsEngine2_Running
                 && _flightService._ParkingBrake == true
                 && _flightService.Seatbelt == 0)
             {
                 Logger.LogDebug("🟢 FlightService is shutdown at destination.", null);
-                return FlightPhase.SHUTDOWN_DESTINATION;
+                return FlightPhase.ShutdownAtDestination;
             }
 
             // Arrival
-            if (_currentFlightPhase != FlightPhase.AT_DESTINATION
+            if (_currentFlightPhase != FlightPhase.ParkedAtDestination
                 && _flightService._SpeedGround < 1
                 && (_flightService._IsEngine1_Running || _flightService._IsEngine2_Running)
                 && (_flightService._ParkingBrake == true && _flightService.LightTaxi == 0)
                 && _flightService.Seatbelt == 1)
             {
                 Logger.LogDebug("FlightService is on the ground and parked at destination.", null);
-                return FlightPhase.AT_DESTINATION;
+                return FlightPhase.ParkedAtDestination;
             }
 
             Logger.LogDebug("FlightService is taxiing in to the gate.", null);
-            return FlightPhase.TAXI_TO_GATE;
+            return FlightPhase.TaxiIn;
         }
 
         #endregion
@@ -307,59 +307,59 @@ namespace PrilaNor.Flight
         private FlightPhase InAirLogic()
         {
             // Final Approach
-            if (_currentFlightPhase != FlightPhase.LANDING
+            if (_currentFlightPhase != FlightPhase.FinalApproach
                 && _flightService._IsGearDown
                 && _flightService._FlapPosition == _flightService._LandingFlaps
-                && _fmcService.CurrentFmcPhase == FlightFmcPhase.DESCENT)
+                && _fmcService.CurrentFmcPhase == FlightFmcPhase.Approach)
             {
                 Logger.LogDebug("FlightService is on final approach and landing.", null);
-                return FlightPhase.LANDING;
+                return FlightPhase.FinalApproach;
             }
 
             // Approach
-            if (_currentFlightPhase != FlightPhase.APPROACH
-                && _currentFlightPhase != FlightPhase.LANDING
-                && _fmcService.CurrentFmcPhase == FlightFmcPhase.DESCENT)
+            if (_currentFlightPhase != FlightPhase.Approach
+                && _currentFlightPhase != FlightPhase.FinalApproach
+                && _fmcService.CurrentFmcPhase == FlightFmcPhase.Approach)
             {
                 Logger.LogDebug("FlightService is on approach.", null);
-                return FlightPhase.APPROACH;
+                return FlightPhase.Approach;
             }
 
             // Arrival
-            if (_fmcService.CurrentFmcPhase == FlightFmcPhase.ARRIVAL)
+            if (_fmcService.CurrentFmcPhase == FlightFmcPhase.Arrival)
             {
                 Logger.LogDebug("FlightService is on arrival.", null);
-                return FlightPhase.ARRIVAL;
+                return FlightPhase.Arrival;
             }
 
             // Climb
-            if (_currentFlightPhase != FlightPhase.CLIMB
-                && _currentFlightPhase != FlightPhase.CRUISE
-                && (!(!_flightService._FmaToga && _currentFlightPhase != FlightPhase.TAKEOFF)
-                    || _fmcService.CurrentFmcPhase == FlightFmcPhase.CLIMB))
+            if (_currentFlightPhase != FlightPhase.Climbing
+                && _currentFlightPhase != FlightPhase.Cruising
+                && (!(!_flightService._FmaToga && _currentFlightPhase != FlightPhase.Takeoff)
+                    || _fmcService.CurrentFmcPhase == FlightFmcPhase.Departure))
             {
                 Logger.LogDebug("FlightService is airborne and climbing.", null);
-                return FlightPhase.CLIMB;
+                return FlightPhase.Climbing;
             }
 
             // Early Cruise Detection
-            if (_currentFlightPhase == FlightPhase.CLIMB
-                && _currentFlightPhase != FlightPhase.CRUISE
+            if (_currentFlightPhase == FlightPhase.Climbing
+                && _currentFlightPhase != FlightPhase.Cruising
                 && _flightService._SeatBelt == 0  
-                && _fmcService.CurrentFmcPhase == FlightFmcPhase.CLIMB
-                && _flightService._FlapPosition == FlapPosition.UP)
+                && _fmcService.CurrentFmcPhase == FlightFmcPhase.Departure
+                && _flightService._FlapPosition == FlapPosition.Up)
             {
                 Logger.LogDebug("Early cruise detected — stable and seatbelt off.", null);
-                return FlightPhase.CRUISE;
+                return FlightPhase.Cruising;
             }
 
             // Cruise
-            if (_currentFlightPhase != FlightPhase.CRUISE
+            if (_currentFlightPhase != FlightPhase.Cruising
                 && ( (_flightService._CruiseAltitude > 0 && Math.Abs(_flightService._Altitude - _flightService._CruiseAltitude) <= 1000) ||
-                    _fmcService.CurrentFmcPhase == FlightFmcPhase.EN_ROUTE))
+                    _fmcService.CurrentFmcPhase == FlightFmcPhase.Enroute))
             {
                 Logger.LogDebug("FlightService is cruising.", null);
-                return FlightPhase.CRUISE;
+                return FlightPhase.Cruising;
             }
 
             return _currentFlightPhase;
