@@ -20,7 +20,7 @@ namespace PrilaNor.Tests
     public class FlightTests
     {
         /// <summary>ProsimService and FlightService joined as GlobalServices joins them, connected to the stand-in.</summary>
-        private static readonly Lazy<(ProsimService prosim, FlightService flight)> Services = new Lazy<(ProsimService, FlightService)>(() =>
+        internal static readonly Lazy<(ProsimService prosim, FlightService flight)> Services = new Lazy<(ProsimService, FlightService)>(() =>
         {
             var web = GlobalWebServer.GetInstance();
             var prosim = new ProsimService(TestEnvironment.ProSimIp, web, WebSocketManager.GetInstance());

@@ -602,7 +602,7 @@ namespace PrilaNor.Announcement
         {
             try
             {
-                if (dataRef.DataRefState == DataRefStateEnum.Ready)
+                if (dataRef.DataRefState == DataRefStateEnum.OK)
                 {
                 }
             }
@@ -650,8 +650,8 @@ namespace PrilaNor.Announcement
                     c = new List<AnnouncementModel>(announcements);
                 }
 
-                FlightFmcPhase fmcPhase = _fmcPhase?.CurrentPhase ?? FlightFmcPhase.DORMANT;
-                FlightPhase flightPhase = _flightPhase?.CurrentStatus ?? FlightPhase.GROUNDED;
+                FlightFmcPhase fmcPhase = _fmcPhase?.CurrentPhase ?? FlightFmcPhase.Unknown;
+                FlightPhase flightPhase = _flightPhase?.CurrentStatus ?? FlightPhase.Unknown;
 
                 var availableAnnouncements =
                     c?.Where(a =>
