@@ -146,7 +146,10 @@ namespace ProSimSDK
             stream.Write(head, 0, head.Length);
             stream.Write(content, 0, content.Length);
             var response = new StreamReader(stream, Encoding.UTF8).ReadToEnd();
-            var text = response.Substring(response.IndexOf("\r\n\r\n", StringComparison.Ordinal) + 4);
+            var headerEnd = response.IndexOf("\r\n\r\n", StringComparison.Ordinal);
+            if (headerEnd < 0)
+                throw new IOException($"ProSim closed the connection without answering {method} {path}");
+            var text = response.Substring(headerEnd + 4);
             var status = int.Parse(response.Split(' ')[1]);
             if (status >= 400)
                 throw new InvalidOperationException($"ProSim answered {status} to {method} {path}: {text}");

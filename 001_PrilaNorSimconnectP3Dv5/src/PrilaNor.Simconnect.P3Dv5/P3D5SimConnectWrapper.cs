@@ -226,7 +226,7 @@ public class P3D5SimConnectWrapper : ISimConnectWrapper, IDisposable
     }
 
     public void RegisterDefinition<T>(Enum dwId,
-        IEnumerable<(string name, string unit, SimDataType type, float epsilon)> variables)
+        IEnumerable<(string Name, string Unit, SimDataType Type, float Epsilon)> variables)
     {
         if (!_isConnected) return;
 
@@ -235,10 +235,10 @@ public class P3D5SimConnectWrapper : ISimConnectWrapper, IDisposable
 
         foreach (var variable in variables)
         {
-            string name = variable.name;
-            string unit = variable.unit;
-            SimDataType type = variable.type;
-            float epsilon = variable.epsilon;
+            string name = variable.Name;
+            string unit = variable.Unit;
+            SimDataType type = variable.Type;
+            float epsilon = variable.Epsilon;
 
             SIMCONNECT_DATATYPE dataType = MapSimDataType(type);
 
@@ -485,25 +485,25 @@ public class P3D5SimConnectWrapper : ISimConnectWrapper, IDisposable
     {
         switch (type)
         {
-            case SimDataType.INT32:
+            case SimDataType.Int32:
                 return SIMCONNECT_DATATYPE.INT32;
-            case SimDataType.INT64:
+            case SimDataType.Int64:
                 return SIMCONNECT_DATATYPE.INT64;
-            case SimDataType.FLOAT32:
+            case SimDataType.Float32:
                 return SIMCONNECT_DATATYPE.FLOAT32;
-            case SimDataType.FLOAT64:
+            case SimDataType.Float64:
                 return SIMCONNECT_DATATYPE.FLOAT64;
-            case SimDataType.STRING8:
+            case SimDataType.String8:
                 return SIMCONNECT_DATATYPE.STRING8;
-            case SimDataType.STRING32:
+            case SimDataType.String32:
                 return SIMCONNECT_DATATYPE.STRING32;
-            case SimDataType.STRING64:
+            case SimDataType.String64:
                 return SIMCONNECT_DATATYPE.STRING64;
-            case SimDataType.STRING128:
+            case SimDataType.String128:
                 return SIMCONNECT_DATATYPE.STRING128;
-            case SimDataType.STRING256:
+            case SimDataType.String256:
                 return SIMCONNECT_DATATYPE.STRING256;
-            case SimDataType.STRING260:
+            case SimDataType.String260:
                 return SIMCONNECT_DATATYPE.STRING260;
             default:
                 throw new ArgumentOutOfRangeException(nameof(type), $"Unsupported type: {type}");

@@ -8,6 +8,7 @@ using PrilaNor.Navigraph;
 using PrilaNor.Simconnect.Helper.Delegates;
 using PrilaNor.Simconnect.Helper.Enum;
 using PrilaNor.Simconnect.Helper.Interface;
+using PrilaNor.Simconnect.Helper.Model;
 
 namespace PrilaNor.Chatter;
 
@@ -125,6 +126,7 @@ public class ChatterService : IDisposable
 
     private void CreateDataRefs()
     {
+        MapClientEvents();
         _simconnectService.AddToDataDefinition(DataDefinitions.LocationData, "Plane Latitude",
             "degrees", SimDataType.Float64, 0);
         _simconnectService.AddToDataDefinition(DataDefinitions.LocationData, "Plane Longitude",
@@ -132,7 +134,7 @@ public class ChatterService : IDisposable
         _simconnectService.RegisterDataDefineStruct<LocationDataState>(DataDefinitions.LocationData);
 
         _simconnectService.RequestDataOnSimObject(DataRequests.LocationData,
-            DataDefinitions.LocationData, SimFrameType.Second, SimRequestType.Once, 0,
+            DataDefinitions.LocationData, SimFrameType.Second, SimRequestType.Default, 0,
             5, 0);
     }
 

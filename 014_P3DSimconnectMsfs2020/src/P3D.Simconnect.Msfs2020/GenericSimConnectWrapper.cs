@@ -417,10 +417,10 @@ namespace PrilaNor.Simconnect.Generic
         {
             return type switch
             {
-                SimFrameType.NEVER => SIMCONNECT_PERIOD.ONCE,
-                SimFrameType.ONCE => SIMCONNECT_PERIOD.SIM_FRAME,
-                SimFrameType.VISUAL_FRAME => SIMCONNECT_PERIOD.SECOND,
-                SimFrameType.SIM_FRAME => SIMCONNECT_PERIOD.NEVER,
+                SimFrameType.Once => SIMCONNECT_PERIOD.ONCE,
+                SimFrameType.SimFrame => SIMCONNECT_PERIOD.SIM_FRAME,
+                SimFrameType.Second => SIMCONNECT_PERIOD.SECOND,
+                SimFrameType.Never => SIMCONNECT_PERIOD.NEVER,
 
                 _ => throw new ArgumentOutOfRangeException(nameof(type), $"Unsupported period type: {type}")
             };
@@ -430,8 +430,8 @@ namespace PrilaNor.Simconnect.Generic
         {
             return type switch
             {
-                SimRequestType.DEFAULT => SIMCONNECT_DATA_REQUEST_FLAG.DEFAULT,
-                SimRequestType.CHANGED => SIMCONNECT_DATA_REQUEST_FLAG.CHANGED,
+                SimRequestType.Default => SIMCONNECT_DATA_REQUEST_FLAG.DEFAULT,
+                SimRequestType.Changed => SIMCONNECT_DATA_REQUEST_FLAG.CHANGED,
 
                 _ => throw new ArgumentOutOfRangeException(nameof(type), $"Unsupported request flag: {type}")
 
@@ -441,16 +441,16 @@ namespace PrilaNor.Simconnect.Generic
         {
             return type switch
             {
-                SimDataType.INVALID => SIMCONNECT_DATATYPE.INT32,
-                SimDataType.INT32 => SIMCONNECT_DATATYPE.INT64,
-                SimDataType.INT64 => SIMCONNECT_DATATYPE.FLOAT32,
-                SimDataType.FLOAT32 => SIMCONNECT_DATATYPE.FLOAT64,
-                SimDataType.FLOAT64 => SIMCONNECT_DATATYPE.STRING8,
-                SimDataType.STRING8 => SIMCONNECT_DATATYPE.STRING32,
-                SimDataType.STRING32 => SIMCONNECT_DATATYPE.STRING64,
-                SimDataType.STRING64 => SIMCONNECT_DATATYPE.STRING128,
-                SimDataType.STRING128 => SIMCONNECT_DATATYPE.STRING256,
-                SimDataType.STRING256 => SIMCONNECT_DATATYPE.STRING260,
+                SimDataType.Int32 => SIMCONNECT_DATATYPE.INT32,
+                SimDataType.Int64 => SIMCONNECT_DATATYPE.INT64,
+                SimDataType.Float32 => SIMCONNECT_DATATYPE.FLOAT32,
+                SimDataType.Float64 => SIMCONNECT_DATATYPE.FLOAT64,
+                SimDataType.String8 => SIMCONNECT_DATATYPE.STRING8,
+                SimDataType.String32 => SIMCONNECT_DATATYPE.STRING32,
+                SimDataType.String64 => SIMCONNECT_DATATYPE.STRING64,
+                SimDataType.String128 => SIMCONNECT_DATATYPE.STRING128,
+                SimDataType.String256 => SIMCONNECT_DATATYPE.STRING256,
+                SimDataType.String260 => SIMCONNECT_DATATYPE.STRING260,
                 _ => throw new ArgumentOutOfRangeException(nameof(type), $"Unsupported type: {type}")
             };
         }

@@ -270,7 +270,7 @@ namespace PrilaNor.Simconnect.Msfs2020
                 0,
                 eventId,
                 data,
-                (Enum)NotificationGroupsEnum.Priority0,
+                (Enum)NotificationGroupsEnum.GROUP0,
                 SIMCONNECT_EVENT_FLAG.GROUPID_IS_PRIORITY
             );
         }
@@ -401,7 +401,7 @@ namespace PrilaNor.Simconnect.Msfs2020
             {
                 case SimFrameType.Once:
                     return SIMCONNECT_PERIOD.ONCE;
-                case SimFrameType.Frame:
+                case SimFrameType.SimFrame:
                     return SIMCONNECT_PERIOD.SIM_FRAME;
                 case SimFrameType.Second:
                     return SIMCONNECT_PERIOD.SECOND;

@@ -538,7 +538,6 @@ namespace PrilaNor.Announcement
             foreach (var d in _dataRefs?.Values)
             {
                 d.onDataChange -= DataRef_onDataChange;
-                d.Dispose();
             }
             _dataRefs.Clear();
         }

@@ -57,7 +57,7 @@ namespace PrilaNor.Simconnect
             {
                 switch (simType)
                 {
-                    case SimType.P3d:
+                    case SimType.P3d5:
                         string p3dWrapperPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DLLs", "P3dv5", "PrilaNor.Simconnect.P3dv5.dll");
                         Logger.LogDebug("Attempting to load P3dV5 wrapper...", null);
                         Assembly p3dAssembly = Assembly.LoadFrom(p3dWrapperPath);
@@ -65,7 +65,7 @@ namespace PrilaNor.Simconnect
                         simConnect = Activator.CreateInstance(p3dWrapperType) as ISimConnectWrapper;
                         Logger.LogDebug("Simconnect wrapper loaded.", null);
                         break;
-                    case SimType.Msfs2020:
+                    case SimType.MSFS2020:
                         string msfsWrapperPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DLLs", "Msfs2020", "PrilaNor.Simconnect.Msfs2020.dll");
                         Logger.LogDebug("Attempting to load MSFS2020 wrapper...", null);
                         Assembly msfsAssembly = Assembly.LoadFrom(msfsWrapperPath);
@@ -117,6 +117,10 @@ namespace PrilaNor.Simconnect
         private void RegisterSimConnect()
         {
             if (!IsConnected) return;
+            simConnect.MapClientEventToSimEvent(EventsEnum.PAUSE, "PAUSE_TOGGLE");
+            simConnect.MapClientEventToSimEvent(EventsEnum.JETWAY, "TOGGLE_JETWAY");
+            simConnect.MapClientEventToSimEvent(EventsEnum.BAGGAGE_LOADERS, "TOGGLE_RAMPTRUCK");
+            simConnect.MapClientEventToSimEvent(EventsEnum.REFUELING, "REQUEST_FUEL_KEY");
         }
         private void AssignedObjectId(AssignedObjectIdEventArgs data)
         {
