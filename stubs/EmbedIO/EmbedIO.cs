@@ -36,6 +36,7 @@ namespace EmbedIO
     {
         int StatusCode { get; set; }
         string ContentType { get; set; }
+        long ContentLength64 { get; set; }
         Stream OutputStream { get; }
     }
 
@@ -69,20 +70,29 @@ namespace EmbedIO
             set => _context.Response.ContentType = value;
         }
 
-        public Stream OutputStream => _context.Response.OutputStream;
-    }
-
-    public static class HttpContextExtensions
-    {
-        public static async Task SendStringAsync(this IHttpContext context, string content, string contentType, Encoding encoding)
+        public long ContentLength64
         {
-            context.Response.ContentType = $"{contentType}; charset={encoding.WebName}";
-            var bytes = encoding.GetBytes(content ?? string.Empty);
-            await context.Response.OutputStream.WriteAsync(bytes, 0, bytes.Length);
+            get => _context.Response.ContentLength64;
+            set => _context.Response.ContentLength64 = value;
         }
 
-        /// <summary>Sends the data serialized as JSON.</summary>
-        public static Task SendDataAsync(this IHttpContext context, object data) =>
-            context.SendStringAsync(JsonConvert.SerializeObject(data), "application/json", Encoding.UTF8);
+        public Stream OutputStream => _context.Response.OutputStream;
     }
+}
+
+/// <summary>The send extensions, in the global namespace: their callers reach them with or without "using EmbedIO".</summary>
+public static class HttpContextExtensions
+{
+    public static async Task SendStringAsync(this EmbedIO.IHttpContext context, string content, string contentType, Encoding encoding)
+    {
+        context.Response.ContentType = $"{contentType}; charset={encoding.WebName}";
+        var bytes = encoding.GetBytes(content ?? string.Empty);
+        // With its length known, the answer is complete once written, whatever the handler does next.
+        context.Response.ContentLength64 = bytes.Length;
+        await context.Response.OutputStream.WriteAsync(bytes, 0, bytes.Length);
+    }
+
+    /// <summary>Sends the data serialized as JSON.</summary>
+    public static Task SendDataAsync(this EmbedIO.IHttpContext context, object data) =>
+        context.SendStringAsync(JsonConvert.SerializeObject(data), "application/json", Encoding.UTF8);
 }

@@ -3,7 +3,7 @@
 // LockheedMartin.Prepar3D.SimConnect (Prepar3D v5); only the members PrilaNor's wrappers call.
 // The stand-in simulator accepts the connection, keeps the user aircraft's simulation variables (its position at
 // Heathrow's Gate 501 to begin with; SetDataOnSimObject writes them), remembers data definitions and the struct
-// registered for each, answers RequestDataOnSimObject with OnRecvSimobjectData at the requested period through
+// registered for each, maps client events (an id once only), answers RequestDataOnSimObject with OnRecvSimobjectData at the requested period through
 // ReceiveMessage, and answers AI creation with OnRecvAssignedObjectId. It writes each call that reaches it to the console.
 using System;
 using System.Collections.Generic;
@@ -154,10 +154,16 @@ namespace LockheedMartin.Prepar3D.SimConnect
             Log($"SetDataOnSimObject {DefineID} object {ObjectID} {Flags}");
         }
 
+        /// <summary>Maps a client event id to a simulator event; an id mapped before keeps its first event, as SimConnect does.</summary>
         public void MapClientEventToSimEvent(Enum EventID, string EventName)
         {
-            lock (_lock) _events[Id(EventID)] = EventName;
-            Log($"MapClientEventToSimEvent {EventID} -> {EventName}");
+            string mapped;
+            lock (_lock)
+            {
+                if (!_events.TryGetValue(Id(EventID), out mapped))
+                    _events[Id(EventID)] = EventName;
+            }
+            Log($"MapClientEventToSimEvent {EventID} -> {EventName}" + (mapped == null ? "" : $" refused: event id {Id(EventID)} is mapped to {mapped}"));
         }
 
         public void TransmitClientEvent(uint ObjectID, Enum EventID, uint dwData, Enum GroupID, SIMCONNECT_EVENT_FLAG Flags)

@@ -159,10 +159,10 @@ namespace PrilaNor.Service
 
                         if (!Enum.TryParse<SimType>(simType, true, out var simTypeEnum))
                         {
-                            simTypeEnum = SimType.Error;
+                            simTypeEnum = SimType.None;
                         }
 
-                        if (simTypeEnum is SimType.MSFS2020 or SimType.XPTypeOne)
+                        if (simTypeEnum is SimType.MSFS2020 or SimType.P3d5)
                         {
                             SimconnectService = new SimconnectService(WebServer, simTypeEnum, WebSocketManager);
                             Logger!.Log("✅ SimconnectService instance created.");
