@@ -19,11 +19,13 @@ namespace PrilaNor.Tests
     public class ProgramFixture : IDisposable
     {
         private readonly StringBuilder _output = new StringBuilder();
+        private readonly string _simulatorType;
         public Process Program { get; private set; }
 
         public ProgramFixture()
         {
             TestEnvironment.Ensure();
+            _simulatorType = ConfigurationService.Instance.GetConfigValue("GeneralConfig", "SimulatorType");
             ConfigurationService.Instance.SetConfigValue("GeneralConfig", "SimulatorType", "MSFS2020");
             GlobalWebServer.GetInstance().Stop();
             TestEnvironment.ProSim.Stop();
@@ -56,7 +58,7 @@ namespace PrilaNor.Tests
         {
             Process.Start("pkill", "-f PrilaNor.exe").WaitForExit();
             Assert.True(TestEnvironment.Eventually(() => !Running()));
-            ConfigurationService.Instance.SetConfigValue("GeneralConfig", "SimulatorType", "None");
+            ConfigurationService.Instance.SetConfigValue("GeneralConfig", "SimulatorType", _simulatorType);
             TestEnvironment.ProSim.Start();
             GlobalWebServer.GetInstance().Start();
         }
