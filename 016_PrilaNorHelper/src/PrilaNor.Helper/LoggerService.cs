@@ -72,7 +72,6 @@ namespace PrilaNor.Helper
 
         public static void Log(string message) => Default.Log(message);
         public static void LogDebug(string message, object data = null) => Default.LogDebug(message, data);
-        public static void LogWarning(string message) => Default.LogWarning(message);
         public static void LogError(string message, Exception exception = null) => Default.LogError(message, exception);
     }
 }
