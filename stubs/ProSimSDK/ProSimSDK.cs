@@ -15,7 +15,6 @@ namespace ProSimSDK
 {
     public enum DataRefStateEnum
     {
-        NotReady,
         OK,
     }
 
@@ -94,7 +93,7 @@ namespace ProSimSDK
             _traffic.Clear();
             // A new connection reports every registered value afresh.
             lock (_registered)
-                foreach (var dataRef in _registered) dataRef.DataRefState = DataRefStateEnum.NotReady;
+                foreach (var dataRef in _registered) dataRef.HasValue = false;
             _poller = new Thread(Poll) { IsBackground = true, Name = "ProSimConnect" };
             _poller.Start();
             Raise(onConnect);
@@ -224,7 +223,10 @@ namespace ProSimSDK
 
         public string name { get; }
         public bool registered { get; private set; }
-        public DataRefStateEnum DataRefState { get; internal set; } = DataRefStateEnum.NotReady;
+        /// <summary>OK: until a value has come, reading it throws DataRefNotReady.</summary>
+        public DataRefStateEnum DataRefState => DataRefStateEnum.OK;
+
+        internal bool HasValue { get; set; }
 
         public DataRef(string name, int interval, ProSimConnect connection, bool register = true)
         {
@@ -237,7 +239,7 @@ namespace ProSimSDK
         /// <summary>The latest value reported; setting it writes it to ProSim.</summary>
         public object value
         {
-            get => DataRefState == DataRefStateEnum.OK ? _value : throw new DataRefNotReady(name);
+            get => HasValue ? _value : throw new DataRefNotReady(name);
             set => _connection.Write(name, value);
         }
 
@@ -251,11 +253,11 @@ namespace ProSimSDK
         internal bool Receive(object newValue)
         {
             var now = DateTime.UtcNow;
-            if (DataRefState == DataRefStateEnum.OK && (now - _lastCheck).TotalMilliseconds < _interval) return false;
+            if (HasValue && (now - _lastCheck).TotalMilliseconds < _interval) return false;
             _lastCheck = now;
-            if (DataRefState == DataRefStateEnum.OK && Equals(newValue, _value)) return false;
+            if (HasValue && Equals(newValue, _value)) return false;
             _value = newValue;
-            DataRefState = DataRefStateEnum.OK;
+            HasValue = true;
             return true;
         }
 
@@ -275,7 +277,6 @@ namespace ProSimSDK
 
         public new T value
         {
-            get => (T)Convert.ChangeType(base.value, typeof(T));
             set => base.value = value;
         }
     }

@@ -13,13 +13,13 @@ namespace SoundCard
         private Thread _thread;
         private volatile bool _stopping;
 
-        public string DeviceName { get; }
+        private readonly string _deviceName;
 
         public event EventHandler PlaybackStopped;
 
         public SoundCardOutput(string deviceName)
         {
-            DeviceName = deviceName;
+            _deviceName = deviceName;
         }
 
         public void Init(IWaveProvider source)
@@ -30,7 +30,7 @@ namespace SoundCard
         public void Play()
         {
             _stopping = false;
-            _thread = new Thread(PlayBlocks) { IsBackground = true, Name = "SoundCard " + DeviceName };
+            _thread = new Thread(PlayBlocks) { IsBackground = true, Name = "SoundCard " + _deviceName };
             _thread.Start();
         }
 

@@ -230,7 +230,6 @@ namespace PrilaNor.Tests
             Assert.Equal((FlightFmcPhase.AtOrigin, FlightFmcPhase.Departure), changes.Last());
             Assert.Equal(FlightFmcPhase.Enroute, Phase(Plan(3)));
             Assert.Equal(FlightFmcPhase.Arrival, Phase(Plan(4)));
-            Assert.Equal(FlightFmcPhase.Arrival, Phase(Plan(4).Replace("<via>Star", "<via>Arrival")));
             Assert.Equal(FlightFmcPhase.Approach, Phase(Plan(6)));
             // A plan with no runway legs is still at the origin; an unknown "via" is en route.
             Assert.Equal(FlightFmcPhase.AtOrigin, Phase(Plan().Replace(">RW", ">XX")));

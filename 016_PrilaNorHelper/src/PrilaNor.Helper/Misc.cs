@@ -33,12 +33,10 @@ namespace PrilaNor.Helper
     public class SimulatorConnectionEvent
     {
         public bool Connected { get; }
-        public bool HasEverConnected { get; }
 
         public SimulatorConnectionEvent(bool connected, bool hasEverConnected)
         {
             Connected = connected;
-            HasEverConnected = hasEverConnected;
         }
 
         public override string ToString() => $"Connected={Connected}";
