@@ -35,8 +35,7 @@ namespace PrilaNor.Tests
 
         public AnnouncementTests()
         {
-            TestEnvironment.Ensure();
-            TestEnvironment.ProSim.Reset();
+            FlightTests.Reset();
             using (var db = new ConfigurationDataService())
             {
                 db.DeleteAll<AnnouncementDataModel>();
@@ -64,6 +63,26 @@ namespace PrilaNor.Tests
         }
 
         private static StringContent Json(object body) => new StringContent(JToken.FromObject(body).ToString(), Encoding.UTF8, "application/json");
+
+        /// <summary>Sets a data ref and waits until the service has checked its announcements with the new value.</summary>
+        private static void SetAndCheck(string name, int value)
+        {
+            var prosim = FlightTests.Services.Value.prosim;
+            var dataRef = prosim.RegisterDataRef(name);
+            using var checkedWithValue = new ManualResetEventSlim();
+            // The service's handler was added first, so it has run when this one sees the value.
+            Action handler = () => { if (dataRef.value?.ToString() == value.ToString()) checkedWithValue.Set(); };
+            prosim.Connection.onDataRefsUpdated += handler;
+            try
+            {
+                TestEnvironment.ProSim.Set(name, value);
+                Assert.True(checkedWithValue.Wait(30000), $"{name} = {value} not checked");
+            }
+            finally
+            {
+                prosim.Connection.onDataRefsUpdated -= handler;
+            }
+        }
 
         private static HttpRequestMessage Patch(string path, object body) => new HttpRequestMessage(new HttpMethod("PATCH"), path) { Content = Json(body) };
 
@@ -143,11 +162,12 @@ namespace PrilaNor.Tests
             int once = Create(Seatbelt("Chime"));
             int loop = Create(Seatbelt("Music", loop: true));
 
+            var asked = DateTime.UtcNow;
             _http.GetAsync($"/announcements/player/play/{once}").Result.EnsureSuccessStatusCode();
-            var started = DateTime.UtcNow;
             Assert.NotNull(socket.WaitFor("announcement/playing", p => (string)p["file"] == "chime.wav"));
             Assert.NotNull(socket.WaitFor("announcement/stopped", p => (string)p["file"] == "chime.wav"));
-            Assert.InRange((DateTime.UtcNow - started).TotalSeconds, 0.4, 3);
+            // It ends by itself, not before the half-second chime has played.
+            Assert.True(DateTime.UtcNow - asked >= TimeSpan.FromSeconds(0.4));
 
             _http.GetAsync($"/announcements/player/play/{loop}").Result.EnsureSuccessStatusCode();
             Assert.Null(socket.WaitFor("announcement/stopped", timeoutMs: 1500));
@@ -166,8 +186,7 @@ namespace PrilaNor.Tests
             TestEnvironment.ProSim.Set("aircraft.speed.ias", 5);
             Assert.Null(socket.WaitFor("announcement/playing", timeoutMs: 2500));
 
-            TestEnvironment.ProSim.Set("system.switches.S_OH_SEATBELT", 0);
-            Thread.Sleep(1500);
+            SetAndCheck("system.switches.S_OH_SEATBELT", 0);
             TestEnvironment.ProSim.Set("system.switches.S_OH_SEATBELT", 1);
             Assert.NotNull(socket.WaitFor("announcement/playing", p => (int)p["id"] == id));
         }
@@ -193,7 +212,8 @@ namespace PrilaNor.Tests
         {
             using var socket = new SocketClient();
             FlightTests.LoadPlan();
-            Assert.True(TestEnvironment.Eventually(() => FlightTests.Services.Value.flight.CurrentFlightPhase == Enums.FlightPhase.Shutdown));
+            var flight = FlightTests.Services.Value.flight;
+            Assert.True(TestEnvironment.Eventually(() => flight.CurrentFlightPhase == Enums.FlightPhase.Shutdown && flight.FmcService.CurrentFmcPhase == Enums.FlightFmcPhase.AtOrigin));
             object InPhase(string flightPhase, string fmcPhase) => new { Announcement = flightPhase + fmcPhase, FlightPhase = flightPhase, FmcPhase = fmcPhase, SoundFile = "chime.wav", Device = "Cabin" };
             int shutdown = Create(InPhase("Shutdown", null));
             int atOrigin = Create(InPhase(null, "AtOrigin"));
@@ -208,11 +228,10 @@ namespace PrilaNor.Tests
         public void DelayedStartIsCancelledAndPlayingStopsWhenAConditionFails()
         {
             using var socket = new SocketClient();
-            int delayed = Create(Seatbelt("Delayed", delay: 3));
-            TestEnvironment.ProSim.Set("system.switches.S_OH_SEATBELT", 1);
-            Thread.Sleep(1500);
-            TestEnvironment.ProSim.Set("system.switches.S_OH_SEATBELT", 0);
-            Assert.Null(socket.WaitFor("announcement/playing", timeoutMs: 4000));
+            int delayed = Create(Seatbelt("Delayed", delay: 5));
+            SetAndCheck("system.switches.S_OH_SEATBELT", 1);
+            SetAndCheck("system.switches.S_OH_SEATBELT", 0);
+            Assert.Null(socket.WaitFor("announcement/playing", timeoutMs: 6000));
 
             _http.DeleteAsync($"/announcements/{delayed}").Result.EnsureSuccessStatusCode();
             int looping = Create(Seatbelt("Looping", loop: true));

@@ -1,20 +1,14 @@
 using System;
 using System.IO;
 using System.Linq;
-using LinqToDB.Mapping;
+using LinqToDB.Data;
 using PrilaNor.Configuration;
+using PrilaNor.Prosim.Model;
 using PrilaNor.Tests.Support;
 using Xunit;
 
 namespace PrilaNor.Tests
 {
-    [Table("TestMigrationRows")]
-    public class TestMigrationRow
-    {
-        [PrimaryKey, Identity] public int Id { get; set; }
-        [Column] public string Name { get; set; }
-    }
-
     public class ConfigurationTests
     {
         public ConfigurationTests() => TestEnvironment.Ensure();
@@ -25,7 +19,7 @@ namespace PrilaNor.Tests
             var service = ConfigurationService.Instance;
             var file = Path.Combine(TestEnvironment.ProgramData, "PrilaNor", "config.yml");
             string original = service.GetConfigValue("GeneralConfig", "SimulatorType");
-            Assert.NotNull(service.GetConfigValue("GeneralConfig", "ProSimIP"));
+            Assert.Contains($"ProSimIP: {service.GetConfigValue("GeneralConfig", "ProSimIP")}", File.ReadAllText(file));
             Assert.Throws<System.Collections.Generic.KeyNotFoundException>(() => service.GetConfigValue("GeneralConfig", "NoSuchKey"));
             try
             {
@@ -48,29 +42,31 @@ namespace PrilaNor.Tests
         [Fact]
         public void DataServiceAppliesMigrationsAndSavesCountsListsDeletes()
         {
-            var migrations = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Migrations");
-            Directory.CreateDirectory(migrations);
-            var migration = Path.Combine(migrations, "TestMigrationRows.sql");
-            File.WriteAllText(migration, "CREATE TABLE IF NOT EXISTS TestMigrationRows (Id INTEGER PRIMARY KEY AUTOINCREMENT, Name TEXT);");
+            // Part 011's migration, back in the program's Migrations folder with its table gone.
+            using (var db = new ConfigurationDataService().CreateConnection())
+            {
+                db.Execute("DROP TABLE IF EXISTS RepositionPoints");
+            }
+            var migration = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Migrations", "RepositionPoints.sql");
+            File.Copy(TestEnvironment.Data("RepositionPoints.sql"), migration, true);
 
             using var service = new ConfigurationDataService();
             Assert.False(File.Exists(migration));
-            service.DeleteAll<TestMigrationRow>();
 
-            var row = new TestMigrationRow { Name = "first" };
+            var row = new RepositionPointModel { PositionName = "first" };
             service.Save(row);
-            service.Save(new TestMigrationRow { Name = "second" });
-            row.Name = "renamed";
+            service.Save(new RepositionPointModel { PositionName = "second" });
+            row.PositionName = "renamed";
             service.Save(row);
-            service.SaveMany(new[] { new TestMigrationRow { Id = row.Id, Name = "again" }, new TestMigrationRow { Id = 999, Name = "third" } }, r => r.Id);
+            service.SaveMany(new[] { new RepositionPointModel { Id = row.Id, PositionName = "again" }, new RepositionPointModel { Id = 999, PositionName = "third" } }, r => r.Id);
 
-            Assert.Equal(3, service.Count<TestMigrationRow>());
-            Assert.Equal(new[] { "again", "second", "third" }, service.GetAll<TestMigrationRow>().Select(r => r.Name).OrderBy(n => n));
+            Assert.Equal(3, service.Count<RepositionPointModel>());
+            Assert.Equal(new[] { "again", "second", "third" }, service.GetAll<RepositionPointModel>().Select(r => r.PositionName).OrderBy(n => n));
 
-            service.DeleteById<TestMigrationRow>(row.Id);
-            Assert.Equal(2, service.Count<TestMigrationRow>());
-            service.DeleteAll<TestMigrationRow>();
-            Assert.False(service.HasData<TestMigrationRow>());
+            service.DeleteById<RepositionPointModel>(row.Id);
+            Assert.Equal(2, service.Count<RepositionPointModel>());
+            service.DeleteAll<RepositionPointModel>();
+            Assert.False(service.HasData<RepositionPointModel>());
         }
     }
 }

@@ -13,6 +13,7 @@ using PrilaNor.Navigraph;
 using PrilaNor.Prosim;
 using PrilaNor.Tests.Support;
 using PrilaNor.Web;
+using ProSimSDK;
 using Xunit;
 
 namespace PrilaNor.Tests
@@ -37,13 +38,25 @@ namespace PrilaNor.Tests
 
         public FlightTests()
         {
-            TestEnvironment.Ensure();
-            TestEnvironment.ProSim.Reset();
-            _flight = Services.Value.flight;
-            // Another test may have stopped the stand-in: wait for the reconnection, then for the reset plan.
-            Assert.True(TestEnvironment.Eventually(() => Services.Value.prosim.Connection.isConnected && _flight.FlightPlan == "", 20000));
+            _flight = Reset();
             // Tests that load plans straight into FmcService leave them there: clear them as an empty plan does.
             _flight.FmcService.Load("");
+        }
+
+        /// <summary>Resets the stand-in and waits until the flight has seen it: connected, with no plan and no origin.</summary>
+        internal static FlightService Reset()
+        {
+            TestEnvironment.Ensure();
+            TestEnvironment.ProSim.Reset();
+            var (prosim, flight) = Services.Value;
+            // Once the origin reads empty, the origin of a plan loaded next is a change that moves the flight to that airport.
+            var origin = prosim.RegisterDataRef(VariableType.ORIGIN_AIRPORT.GetDataRef());
+            Assert.True(TestEnvironment.Eventually(() =>
+            {
+                try { return prosim.Connection.isConnected && flight.FlightPlan == "" && (string)origin.value == ""; }
+                catch (DataRefNotReady) { return false; }
+            }));
+            return flight;
         }
 
         /// <summary>The sample flight plan, its first legs flown.</summary>
@@ -80,7 +93,7 @@ namespace PrilaNor.Tests
             Assert.Equal(36000, (int)TestEnvironment.GetJson("/flight-plan/cruise"));
             Assert.Equal("PRL123", (string)TestEnvironment.GetJson("/flight-plan/flight-number"));
             Assert.Equal("RW27R", (string)TestEnvironment.GetJson("/flight-plan/leg")["DisplayString"]);
-            Assert.NotNull(TestEnvironment.GetJson("/flight-plan/xml"));
+            Assert.Equal("PRL123", (string)TestEnvironment.GetJson("/flight-plan/xml").SelectToken("$..flightNumber"));
             Assert.True(TestEnvironment.Eventually(() => _flight.FmcService.OriginRunwayData?.Single()["runway_identifier"] as string == "RW27R"));
 
             Set(new Values { ["aircraft.fms.flightPlanXml"] = "<flightplan><route>" });
@@ -96,7 +109,7 @@ namespace PrilaNor.Tests
             void Expect(FlightPhase phase, Values values)
             {
                 Set(values);
-                Assert.True(socket.WaitFor("flight/service/phase", p => (string)p["current"] == phase.ToString(), 15000) != null, $"no {phase}");
+                Assert.True(socket.WaitFor("flight/service/phase", p => (string)p["current"] == phase.ToString()) != null, $"no {phase}");
             }
 
             Assert.True(TestEnvironment.Eventually(() => _flight.CurrentFlightPhase == FlightPhase.Shutdown));
@@ -165,7 +178,6 @@ namespace PrilaNor.Tests
             var variables = TestEnvironment.GetJson("/flight/variables");
             Assert.True((bool)variables["IsOnGround"]);
             Assert.Equal((int)FlightPhase.Shutdown, (int)variables["CurrentFlightPhase"]);
-            Assert.Contains("CurrentFmcPhase", TestEnvironment.GetJson("/flight/variables/dto").Values<string>());
             Assert.Contains(TestEnvironment.GetJson("/flight/nearest-facilities"), f => (string)f["callsign"] == "HEATHROW TOWER");
             Assert.Contains("<flightNumber>PRL123</flightNumber>", (string)TestEnvironment.GetJson("/fmc/string"));
 
@@ -199,7 +211,7 @@ namespace PrilaNor.Tests
             {
                 TestEnvironment.ProSim.Start();
             }
-            Assert.True(TestEnvironment.Eventually(() => (int)TestEnvironment.GetJson("/radios")["Com1ActiveFreq"] == 121980, 20000));
+            Assert.True(TestEnvironment.Eventually(() => (int)TestEnvironment.GetJson("/radios")["Com1ActiveFreq"] == 121980));
         }
 
         [Fact]

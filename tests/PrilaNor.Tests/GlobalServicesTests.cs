@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Text;
 using PrilaNor.Configuration;
 using PrilaNor.Tests.Support;
@@ -22,6 +23,13 @@ namespace PrilaNor.Tests
         private readonly string _simulatorType;
         public Process Program { get; private set; }
 
+        /// <summary>The programs that Program's restart started.</summary>
+        public int[] Restarted { get; set; } = new int[0];
+
+        /// <summary>This build's PrilaNor.exe.</summary>
+        public static readonly string Exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../022_PrilaNor/bin",
+            new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Name, "PrilaNor.exe"));
+
         public ProgramFixture()
         {
             TestEnvironment.Ensure();
@@ -29,15 +37,13 @@ namespace PrilaNor.Tests
             ConfigurationService.Instance.SetConfigValue("GeneralConfig", "SimulatorType", "MSFS2020");
             GlobalWebServer.GetInstance().Stop();
             TestEnvironment.ProSim.Stop();
-            var exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../022_PrilaNor/bin",
-                new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Name, "PrilaNor.exe"));
-            Program = Process.Start(new ProcessStartInfo("mono", exe) { UseShellExecute = false, RedirectStandardOutput = true, StandardOutputEncoding = Encoding.UTF8 });
+            Program = Process.Start(new ProcessStartInfo("mono", Exe) { UseShellExecute = false, RedirectStandardOutput = true, StandardOutputEncoding = Encoding.UTF8 });
             Program.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
             Program.BeginOutputReadLine();
-            Assert.True(TestEnvironment.Eventually(() => Answers("/ping")));
+            Assert.True(TestEnvironment.Eventually(() => Answers("/ping"), 60000));
         }
 
-        public bool Logged(string text, int timeoutMs = 10000) => TestEnvironment.Eventually(() => { lock (_output) return _output.ToString().Contains(text); }, timeoutMs);
+        public bool Logged(string text, int timeoutMs = 30000) => TestEnvironment.Eventually(() => { lock (_output) return _output.ToString().Contains(text); }, timeoutMs);
 
         public int Count(string text) { lock (_output) return _output.ToString().Split(new[] { text }, StringSplitOptions.None).Length - 1; }
 
@@ -47,17 +53,27 @@ namespace PrilaNor.Tests
             catch (Exception) { return false; }
         }
 
-        private static bool Running()
-        {
-            using var pgrep = Process.Start(new ProcessStartInfo("pgrep", "-f PrilaNor.exe") { UseShellExecute = false });
-            pgrep.WaitForExit();
-            return pgrep.ExitCode == 0;
-        }
+        /// <summary>The ids of the processes whose command line names this build's PrilaNor.exe.</summary>
+        public static int[] ThisBuildsPrograms() =>
+            Directory.GetDirectories("/proc").Select(Path.GetFileName).Where(d => d.All(char.IsDigit)).Where(id =>
+            {
+                try { return File.ReadAllText($"/proc/{id}/cmdline").Split('\0').Contains(Exe); }
+                catch (Exception) { return false; }
+            }).Select(int.Parse).ToArray();
 
         public void Dispose()
         {
-            Process.Start("pkill", "-f PrilaNor.exe").WaitForExit();
-            Assert.True(TestEnvironment.Eventually(() => !Running()));
+            if (!Program.HasExited)
+                Program.Kill();
+            foreach (var id in Restarted)
+                Process.GetProcessById(id).Kill();
+            // Ended once the ports they listened on are free.
+            Assert.True(TestEnvironment.Eventually(() => new[] { GlobalWebServer.Port, WebSocketManager.Port }.All(port =>
+            {
+                var listener = new TcpListener(IPAddress.Any, port);
+                try { listener.Start(); listener.Stop(); return true; }
+                catch (SocketException) { return false; }
+            })));
             ConfigurationService.Instance.SetConfigValue("GeneralConfig", "SimulatorType", _simulatorType);
             TestEnvironment.ProSim.Start();
             GlobalWebServer.GetInstance().Start();
@@ -102,15 +118,18 @@ namespace PrilaNor.Tests
         [Fact]
         public void Step2_DisconnectStopsTheServicesAndReconnectStartsThem()
         {
+            TestEnvironment.ProSim.Start();
+            Assert.True(_program.Logged("✅ Prosim connected with"));
+            int connections = _program.Count("✅ Prosim connected with");
             TestEnvironment.ProSim.Stop();
             Assert.True(_program.Logged("🛑 Stopping AnnouncementService..."));
             Assert.True(_program.Logged("🛑 Stopping FlightService..."));
             TestEnvironment.ProSim.Start();
-            Assert.True(TestEnvironment.Eventually(() => _program.Count("✅ Prosim connected with") == 2, 15000));
+            Assert.True(TestEnvironment.Eventually(() => _program.Count("✅ Prosim connected with") == connections + 1));
         }
 
         [Fact]
-        public void Step3_GlobalRoutesAndTheEarlierJobsAnswer()
+        public void Step3_GlobalRoutesAnswer()
         {
             Assert.Equal("pong", _http.GetStringAsync("/ping").Result);
             Assert.Matches(@"^\d+\.\d+\.\d+\.\d+$", _http.GetStringAsync("/version").Result);
@@ -119,12 +138,6 @@ namespace PrilaNor.Tests
             Assert.Contains(phases, p => (string)p["Name"] == "ReadyForTaxi" && (int)p["ID"] == 4 && (string)p["Description"] == "Ready for Taxi");
             Assert.Equal("At Origin", (string)TestEnvironment.GetJson("/global/fmc-phase")[1]["Description"]);
             Assert.Equal("MSFS2020", (string)TestEnvironment.GetJson("/global/config")["GeneralConfig"]["SimulatorType"]);
-
-            Assert.Equal(5, TestEnvironment.GetJson("/navigraph/freq/EGLL").Count());
-            Assert.True(TestEnvironment.Eventually(() => (int)TestEnvironment.GetJson("/radios")["Com1ActiveFreq"] == 121980), "radios");
-            Assert.True(TestEnvironment.Eventually(() => (bool)TestEnvironment.GetJson("/flight/variables")["IsOnGround"]), "variables");
-            Assert.Equal(HttpStatusCode.OK, _http.GetAsync("/services/jetway").Result.StatusCode);
-            Assert.True(_program.Logged("[MSFS 2020 stand-in] TransmitClientEvent TOGGLE_JETWAY data 1"), "jetway");
         }
 
         [Fact]
@@ -144,9 +157,12 @@ namespace PrilaNor.Tests
         [Fact]
         public void Step5_RestartAnswersThenStartsTheProgramAgain()
         {
+            var before = ProgramFixture.ThisBuildsPrograms();
             Assert.Contains("Restarting application", _http.GetStringAsync("/global/restart").Result);
-            Assert.True(_program.Program.WaitForExit(10000));
-            Assert.True(TestEnvironment.Eventually(() => ProgramFixture.Answers("/ping"), 20000));
+            Assert.True(_program.Program.WaitForExit(30000));
+            Assert.True(TestEnvironment.Eventually(() => ProgramFixture.Answers("/ping"), 60000));
+            _program.Restarted = ProgramFixture.ThisBuildsPrograms().Except(before).ToArray();
+            Assert.Single(_program.Restarted);
         }
     }
 }

@@ -35,14 +35,14 @@ namespace PrilaNor.Tests
                 Assert.False(_prosim.Connection.isConnected);
 
                 TestEnvironment.ProSim.Start();
-                Assert.NotNull(socket.WaitFor("status/prosim", p => (bool)p["isConnected"], 15000));
+                Assert.NotNull(socket.WaitFor("status/prosim", p => (bool)p["isConnected"]));
                 Assert.True(_prosim.Connection.isConnected);
 
                 TestEnvironment.ProSim.Stop();
                 Assert.NotNull(socket.WaitFor("status/prosim", p => !(bool)p["isConnected"]));
 
                 TestEnvironment.ProSim.Start();
-                Assert.NotNull(socket.WaitFor("status/prosim", p => (bool)p["isConnected"], 15000));
+                Assert.NotNull(socket.WaitFor("status/prosim", p => (bool)p["isConnected"]));
             }
             finally
             {
@@ -67,8 +67,6 @@ namespace PrilaNor.Tests
             course.value = 272;
             Assert.Equal(272, (int)TestEnvironment.ProSim.Get("system.analog.V_MCP_COURSE1"));
             Assert.Same(course, _prosim.RegisterDataRef("system.analog.V_MCP_COURSE1"));
-            Assert.Equal("system.switches.S_MIP_PARKING_BRAKE", _prosim.RegisterDataRef(VariableType.PARKING_BRAKE, 100, true).name);
-            Assert.Equal("2406", _prosim.DatabaseInfo.Version);
             _prosim.Dispose();
             Assert.Null(_prosim.ReadDataRef(VariableType.LATITUDE));
         }

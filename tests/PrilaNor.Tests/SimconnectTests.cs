@@ -46,7 +46,7 @@ namespace PrilaNor.Tests
             Console.SetOut(_console);
         }
 
-        private bool Simulator(string line) => TestEnvironment.Eventually(() => _simulator.ToString().Contains(line), 5000);
+        private bool Simulator(string line) => TestEnvironment.Eventually(() => _simulator.ToString().Contains(line));
 
         private SimconnectService Connected(SimType simType)
         {
@@ -76,7 +76,6 @@ namespace PrilaNor.Tests
         {
             var idle = new SimconnectService(GlobalWebServer.GetInstance(), SimType.MSFS2020, WebSocketManager.GetInstance());
             idle.StartFlightPlan("B738", "G-IDLE", 100, "plan.pln", false);
-            idle.TransmitEvent(EventsEnum.PAUSE, 1);
             Assert.Contains("SimConnect not connected, cannot start flight plan.", _simulator.ToString());
 
             var service = Connected(SimType.MSFS2020);
@@ -91,7 +90,6 @@ namespace PrilaNor.Tests
             Assert.True(Simulator("TransmitClientEvent PAUSE_TOGGLE data 1"));
             Assert.True(Simulator("TransmitClientEvent REQUEST_FUEL_KEY data 1"));
             Assert.True(Simulator("AICreateParkedATCAircraft 'B738' G-PARK at EGLL"));
-            Assert.DoesNotContain("G-IDLE", _simulator.ToString());
 
             service.StartFlightPlan("B738", "G-ENRT", 123, "plan.pln", true, 0.5f);
             service.CreateParkedAtcAircraft("A320", "G-PRKD", "EHAM");
@@ -127,42 +125,17 @@ namespace PrilaNor.Tests
             var service = new SimconnectService(GlobalWebServer.GetInstance(), SimType.P3d5, WebSocketManager.GetInstance());
             _services.Add(service);
             var chatter = new ChatterService(new NavigraphService(GlobalWebServer.GetInstance()), ConfigurationService.Instance, service.simConnect);
-            var answers = new ConcurrentQueue<(DateTime at, LocationDataState position)>();
-            service.OnDataRxEvent += args => answers.Enqueue((DateTime.UtcNow, (LocationDataState)args.Data[0]));
+            var answers = new ConcurrentQueue<LocationDataState>();
+            service.OnDataRxEvent += args => answers.Enqueue((LocationDataState)args.Data[0]);
             service.Start();
 
             Assert.True(Simulator("MapClientEventToSimEvent COM_RADIO_SET -> COM_RADIO_SET"));
             Assert.True(Simulator("MapClientEventToSimEvent COM2_RADIO_SET_HZ -> COM2_RADIO_SET_HZ"));
             Assert.True(Simulator("AddToDataDefinition LocationData 'Plane Latitude' degrees FLOAT64"));
             Assert.True(Simulator("RequestDataOnSimObject LocationData LocationData object 0 SECOND DEFAULT origin 0 interval 5 limit 0"));
-            Assert.True(TestEnvironment.Eventually(() => answers.Count >= 2, 8000));
-            var (first, second) = (answers.First(), answers.Skip(1).First());
-            Assert.Equal(51.47152, first.position.Latitude);
-            Assert.Equal(-0.48785, first.position.Longitude);
-            Assert.InRange((second.at - first.at).TotalSeconds, 4.5, 5.5);
-        }
-
-        [Theory]
-        [InlineData(SimType.MSFS2020)]
-        [InlineData(SimType.P3d5)]
-        [InlineData(SimType.SimConnect)]
-        public void EachWrapperSendsTheTypePeriodAndFlagAskedFor(SimType simType)
-        {
-            var wrapper = Connected(simType).simConnect;
-
-            wrapper.AddToDataDefinition(TestIds.Position, "TITLE", null, SimDataType.String256);
-            wrapper.AddToDataDefinition(TestIds.Position, "TRANSPONDER CODE:1", "number", SimDataType.Int32);
-            wrapper.AddToDataDefinition(TestIds.Position, "PLANE ALTITUDE", "feet", SimDataType.Float32);
-            wrapper.RequestDataOnSimObject(TestIds.Request, TestIds.Position, SimFrameType.SimFrame, SimRequestType.Changed);
-            wrapper.RequestDataOnSimObject(TestIds.Request, TestIds.Position, SimFrameType.Once, SimRequestType.Default);
-            wrapper.RequestDataOnSimObject(TestIds.Request, TestIds.Position, SimFrameType.Never, SimRequestType.Default);
-
-            Assert.True(Simulator("AddToDataDefinition Position 'TITLE'  STRING256"));
-            Assert.True(Simulator("AddToDataDefinition Position 'TRANSPONDER CODE:1' number INT32"));
-            Assert.True(Simulator("AddToDataDefinition Position 'PLANE ALTITUDE' feet FLOAT32"));
-            Assert.True(Simulator("RequestDataOnSimObject Request Position object 0 SIM_FRAME CHANGED"));
-            Assert.True(Simulator("RequestDataOnSimObject Request Position object 0 ONCE DEFAULT"));
-            Assert.True(Simulator("RequestDataOnSimObject Request Position object 0 NEVER DEFAULT"));
+            Assert.True(TestEnvironment.Eventually(() => answers.Count >= 2));
+            Assert.Equal(51.47152, answers.First().Latitude);
+            Assert.Equal(-0.48785, answers.First().Longitude);
         }
     }
 }

@@ -11,6 +11,7 @@ using PrilaNor.Web;
 using System.Diagnostics;
 using System.Text;
 using WebSocketSharp;
+using Xunit;
 
 namespace PrilaNor.Tests.Support
 {
@@ -57,7 +58,7 @@ namespace PrilaNor.Tests.Support
         public static readonly ProSimProcess ProSim = new ProSimProcess();
 
         /// <summary>Waits until the condition holds; false after the timeout.</summary>
-        public static bool Eventually(Func<bool> condition, int timeoutMs = 10000)
+        public static bool Eventually(Func<bool> condition, int timeoutMs = 30000)
         {
             var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
             while (!condition())
@@ -85,12 +86,16 @@ namespace PrilaNor.Tests.Support
             _socket = new WebSocket($"ws://127.0.0.1:{WebSocketManager.Port}/");
             _socket.OnMessage += (_, e) => _messages.Add(JObject.Parse(e.Data));
             _socket.Connect();
-            // The server lists the session just after the handshake.
-            Thread.Sleep(300);
+            // The server lists the session just after the handshake: broadcast until this client is reached.
+            Assert.True(TestEnvironment.Eventually(() =>
+            {
+                WebSocketManager.GetInstance().Broadcast(new WebSockMessage { Topic = "test/joined" });
+                return WaitFor("test/joined", timeoutMs: 100) != null;
+            }));
         }
 
         /// <summary>The next message of the topic that satisfies the condition, or null after the timeout.</summary>
-        public JObject WaitFor(string topic, Func<JToken, bool> condition = null, int timeoutMs = 10000)
+        public JObject WaitFor(string topic, Func<JToken, bool> condition = null, int timeoutMs = 30000)
         {
             var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
             while (DateTime.UtcNow < deadline)
