@@ -1,11 +1,11 @@
 // Stand-in for the licensing component that PrilaNor uses (namespaces Licensing and WinForms.OfflineLicensing) and
-// for its licence server, which can't be had here. The server stand-in refuses every licence: no key, setting or
-// file makes a licence valid.
+// for its license server, which can't be had here. The server stand-in refuses every license: no key, setting or
+// file makes a license valid.
 using System.IO;
 
 namespace Licensing
 {
-    /// <summary>A licence as the program holds it: the key read from its licence file, if any.</summary>
+    /// <summary>A license as the program holds it: the key read from its license file, if any.</summary>
     public class License
     {
         public string Key { get; }
@@ -15,11 +15,11 @@ namespace Licensing
             Key = key;
         }
 
-        /// <summary>Asks the licence server whether the licence is valid.</summary>
+        /// <summary>Asks the license server whether the license is valid.</summary>
         public bool Validate() => LicenseServer.Validate(Key);
     }
 
-    /// <summary>The licence server stand-in: it refuses every licence.</summary>
+    /// <summary>The license server stand-in: it refuses every license.</summary>
     internal static class LicenseServer
     {
         public static bool Validate(string key) => false;
@@ -28,7 +28,7 @@ namespace Licensing
 
 namespace WinForms.OfflineLicensing
 {
-    /// <summary>The licence file kept on this computer.</summary>
+    /// <summary>The license file kept on this computer.</summary>
     public static class OfflineLicenseStore
     {
         public static Licensing.License Load(string path) =>

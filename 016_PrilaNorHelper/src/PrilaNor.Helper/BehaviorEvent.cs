@@ -7,7 +7,7 @@ using Newtonsoft.Json;
 namespace PrilaNor.Helper
 {
     /// <summary>
-    /// An event that keeps its latest value: a subscriber that comes after an Emit gets that value at once.
+    /// An event that gives its latest value to each new subscriber.
     /// </summary>
     [JsonObject(MemberSerialization.OptIn)]
     public class BehaviorEvent<T> : IEnumerable<EventHandler<T>>
@@ -27,7 +27,9 @@ namespace PrilaNor.Helper
                 handlers = _handlers.ToArray();
             }
             foreach (var handler in handlers)
+            {
                 Invoke(handler, value);
+            }
         }
 
         public void Subscribe(EventHandler<T> handler)
@@ -47,7 +49,9 @@ namespace PrilaNor.Helper
         public void Unsubscribe(EventHandler<T> handler)
         {
             lock (_lock)
+            {
                 _handlers.Remove(handler);
+            }
         }
 
         private void Invoke(EventHandler<T> handler, T value)
@@ -65,7 +69,9 @@ namespace PrilaNor.Helper
         public IEnumerator<EventHandler<T>> GetEnumerator()
         {
             lock (_lock)
+            {
                 return _handlers.ToList().GetEnumerator();
+            }
         }
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

@@ -3,7 +3,7 @@ using System;
 namespace PrilaNor.Helper
 {
     /// <summary>
-    /// Great-circle distances and the runway test. Runway lengths, widths and offsets are in feet, as navdata holds them.
+    /// Great-circle distances and the runway test (runway sizes in feet).
     /// </summary>
     public static class GeoHelper
     {
@@ -11,7 +11,7 @@ namespace PrilaNor.Helper
         private const double MetersPerNauticalMile = 1852.0;
         private const double MetersPerFoot = 0.3048;
 
-        /// <summary>Distance in metres between two positions (haversine).</summary>
+        /// <summary>Distance in meters between two positions (haversine).</summary>
         public static double CalculateDistance(double lat1, double lon1, double lat2, double lon2)
         {
             double dLat = ToRadians(lat2 - lat1);
@@ -29,10 +29,7 @@ namespace PrilaNor.Helper
             HaversineDistanceNM(lat1, lon1, lat2, lon2) <= distanceNM;
 
         /// <summary>
-        /// Whether a position lies on a runway given by its threshold, true bearing, length and width (feet).
-        /// The paved runway starts <paramref name="displacedThreshold"/> feet before the threshold.
-        /// <paramref name="alongTrack"/> is the distance in feet past the threshold along the runway,
-        /// <paramref name="crossTrack"/> the distance in feet right (+) or left (-) of the centreline.
+        /// Whether a position lies on the runway; gives its distances past the threshold and right of the centerline.
         /// </summary>
         public static bool IsOnRunway(double latitude, double longitude, double thresholdLatitude, double thresholdLongitude,
             double runwayTrueBearing, double runwayLength, double runwayWidth,

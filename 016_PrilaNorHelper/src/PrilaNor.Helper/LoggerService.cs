@@ -6,8 +6,7 @@ using Newtonsoft.Json;
 namespace PrilaNor.Helper
 {
     /// <summary>
-    /// Writes a named service's log lines to the console. A line repeated within <c>repeatIntervalMs</c> is written
-    /// once; lines are remembered for <c>memoryMs</c> (at least the repeat interval) to tell repeats.
+    /// Writes a service's log lines to the console; a repeated line at most once per repeat interval.
     /// </summary>
     public class LoggerService : IDisposable
     {
@@ -35,8 +34,14 @@ namespace PrilaNor.Helper
 
         private static string Serialize(object data)
         {
-            try { return JsonConvert.SerializeObject(data, new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore }); }
-            catch (Exception) { return data.ToString(); }
+            try
+            {
+                return JsonConvert.SerializeObject(data, new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore });
+            }
+            catch (Exception)
+            {
+                return data.ToString();
+            }
         }
 
         private void Write(string level, string message)
@@ -49,7 +54,9 @@ namespace PrilaNor.Helper
                     if (_lastWritten.TryGetValue(message, out var last) && now - last < _repeatInterval)
                         return;
                     foreach (var old in _lastWritten.Where(kv => now - kv.Value > _memory).Select(kv => kv.Key).ToList())
+                    {
                         _lastWritten.Remove(old);
+                    }
                     _lastWritten[message] = now;
                 }
                 Console.WriteLine($"{DateTime.Now:HH:mm:ss.fff} [{level}] [{_name}] {message}");
@@ -59,12 +66,14 @@ namespace PrilaNor.Helper
         public void Dispose()
         {
             lock (_lastWritten)
+            {
                 _lastWritten.Clear();
+            }
         }
     }
 
     /// <summary>
-    /// The program-wide log, for code that keeps no LoggerService of its own.
+    /// The program-wide log.
     /// </summary>
     public static class Logger
     {

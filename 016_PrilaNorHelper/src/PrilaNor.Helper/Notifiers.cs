@@ -4,8 +4,7 @@ using System.Threading;
 namespace PrilaNor.Helper
 {
     /// <summary>
-    /// Runs an action at most once per interval however often it is triggered; a trigger inside the interval
-    /// runs it once when the interval ends.
+    /// Runs an action at most once per interval, however often it is triggered.
     /// </summary>
     public class ThrottledNotifier : IDisposable
     {
@@ -41,8 +40,14 @@ namespace PrilaNor.Helper
                 _scheduled = false;
                 _lastRun = DateTime.UtcNow;
             }
-            try { _action(); }
-            catch (Exception ex) { Logger.LogError("Throttled notification failed", ex); }
+            try
+            {
+                _action();
+            }
+            catch (Exception ex)
+            {
+                Logger.LogError("Throttled notification failed", ex);
+            }
         }
 
         public void Dispose() => _timer.Dispose();
@@ -69,8 +74,14 @@ namespace PrilaNor.Helper
             _timer?.Dispose();
             _timer = new Timer(_ =>
             {
-                try { _callback?.Invoke(); }
-                catch (Exception ex) { Logger.LogError("Recurring notification failed", ex); }
+                try
+                {
+                    _callback?.Invoke();
+                }
+                catch (Exception ex)
+                {
+                    Logger.LogError("Recurring notification failed", ex);
+                }
             }, null, _intervalMs, _intervalMs);
         }
 

@@ -22,7 +22,7 @@ namespace PrilaNor.Web
     }
 
     /// <summary>
-    /// The program's HTTP server (port 5080, all interfaces): routes by verb and path, with ":name" path parameters.
+    /// The program's HTTP server on port 5080; a route's path may hold ":name" parameters.
     /// </summary>
     public class GlobalWebServer
     {
@@ -47,7 +47,9 @@ namespace PrilaNor.Web
         public static GlobalWebServer GetInstance()
         {
             lock (_instanceLock)
+            {
                 return _instance ??= new GlobalWebServer();
+            }
         }
 
         public void Start()
@@ -59,7 +61,7 @@ namespace PrilaNor.Web
             _listener.Start();
             WebSocketManager.GetInstance().Start();
             _ = Task.Run(() => AcceptLoop(_listener));
-            Logger.Log($"Listening on port {Port}");
+            Logger.Log($"GlobalWebServer initialized on port {Port}.");
             Connected.Emit(new WebServerConnectionEvent(true));
         }
 
@@ -147,15 +149,15 @@ namespace PrilaNor.Web
             catch (Exception ex)
             {
                 Logger.LogError($"Error handling {context.Request.HttpMethod} {context.Request.Url.AbsolutePath}", ex);
-                try { response.StatusCode = 500; } catch (Exception) { }
+                try { response.StatusCode = 500; } catch { }
             }
             finally
             {
-                try { response.Close(); } catch (Exception) { }
+                try { response.Close(); } catch { }
             }
         }
 
-        /// <summary>The route for a request; a literal segment wins over a parameter one at the same place.</summary>
+        /// <summary>The route for a request; literal segments win over parameters.</summary>
         private Route Match(HttpVerbs verb, string path, out Dictionary<string, string> parameters)
         {
             var segments = Route.Split(path);

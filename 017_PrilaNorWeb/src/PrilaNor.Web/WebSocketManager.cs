@@ -12,7 +12,7 @@ namespace PrilaNor.Web
     }
 
     /// <summary>
-    /// Pushes messages to the front-end: a WebSocket server on port 5081 (all interfaces, path "/"), running while the web server runs.
+    /// The WebSocket server on port 5081 that pushes messages to the front-end.
     /// </summary>
     public class WebSocketManager
     {
@@ -20,6 +20,7 @@ namespace PrilaNor.Web
 
         private static readonly object _instanceLock = new object();
         private static WebSocketManager _instance;
+        private readonly object _serverLock = new object();
 
         private static readonly JsonSerializerSettings JsonSettings = new JsonSerializerSettings
         {
@@ -34,12 +35,14 @@ namespace PrilaNor.Web
         public static WebSocketManager GetInstance()
         {
             lock (_instanceLock)
+            {
                 return _instance ??= new WebSocketManager();
+            }
         }
 
         internal void Start()
         {
-            lock (this)
+            lock (_serverLock)
             {
                 if (_server != null) return;
                 _server = new WebSocketServer(System.Net.IPAddress.Any, Port);
@@ -50,7 +53,7 @@ namespace PrilaNor.Web
 
         internal void Stop()
         {
-            lock (this)
+            lock (_serverLock)
             {
                 _server?.Stop();
                 _server = null;

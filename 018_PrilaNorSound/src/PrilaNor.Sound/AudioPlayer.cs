@@ -17,7 +17,7 @@ namespace PrilaNor.Sound
     }
 
     /// <summary>
-    /// Plays WAV sound files at a volume (0 to 1) on the output device that its name gives, once or in a loop.
+    /// Plays a WAV file once or in a loop on the named output device.
     /// </summary>
     public class AudioPlayer : IDisposable
     {

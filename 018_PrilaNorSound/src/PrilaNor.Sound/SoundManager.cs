@@ -2,7 +2,7 @@ using PrilaNor.Web;
 
 namespace PrilaNor.Sound
 {
-    /// <summary>The program's sound services on the web server; GlobalServices makes it, nothing calls it yet.</summary>
+    /// <summary>The program's sound services on the web server.</summary>
     public class SoundManager
     {
         private readonly GlobalWebServer _webServer;
@@ -13,7 +13,7 @@ namespace PrilaNor.Sound
         }
     }
 
-    /// <summary>Spoken announcements; GlobalServices holds a place for it, nothing makes or calls it yet.</summary>
+    /// <summary>Spoken announcements.</summary>
     public class TextToSpeechService
     {
     }

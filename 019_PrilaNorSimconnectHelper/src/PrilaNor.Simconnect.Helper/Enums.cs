@@ -36,7 +36,7 @@ namespace PrilaNor.Simconnect.Helper.Enum
         GROUP0,
     }
 
-    /// <summary>The client events the program transmits (mapped to simulator events on connection).</summary>
+    /// <summary>The client events the program transmits.</summary>
     public enum EventsEnum
     {
         PAUSE,
@@ -55,7 +55,7 @@ namespace PrilaNor.Simconnect.Helper.Enum
     {
     }
 
-    /// <summary>Request ids handed out at run time (SimconnectService's, from 900).</summary>
+    /// <summary>Request ids handed out at run time.</summary>
     public enum DynamicSimRequestId : uint
     {
     }

@@ -8,8 +8,7 @@ using PrilaNor.Simconnect.Helper.Model;
 namespace PrilaNor.Simconnect.Helper.Interface
 {
     /// <summary>
-    /// A simulator's SimConnect, as a wrapper assembly loaded at run time gives it (P3Dv5, MSFS 2020 or generic).
-    /// Ids are the caller's own enum values.
+    /// A simulator's SimConnect, from a wrapper assembly loaded at run time.
     /// </summary>
     public interface ISimConnectWrapper : IDisposable
     {
@@ -50,7 +49,7 @@ namespace PrilaNor.Simconnect.Helper.Delegates
 
 namespace PrilaNor.Simconnect.Helper
 {
-    /// <summary>Pushback tugs; SimconnectService holds a place for it, nothing makes or calls it yet.</summary>
+    /// <summary>Pushback tugs.</summary>
     public class TugManager
     {
     }

@@ -38,7 +38,7 @@ namespace PrilaNor.Simconnect.Helper.Model
         public uint Airspeed;
     }
 
-    /// <summary>An AI aircraft SimconnectService asked the simulator for, and the object id the simulator gave it.</summary>
+    /// <summary>An AI aircraft asked of the simulator, with the object id it was given.</summary>
     public class TrackedAircraft
     {
         public uint RequestId { get; set; }

@@ -8,7 +8,7 @@ namespace PrilaNor.License
 {
     public class LicenseLoadedEvent
     {
-        /// <summary>Whether a valid licence was loaded.</summary>
+        /// <summary>Whether a valid license was loaded.</summary>
         public bool success { get; }
 
         public LicenseLoadedEvent(bool success)
@@ -17,7 +17,7 @@ namespace PrilaNor.License
         }
     }
 
-    /// <summary>Loads the program's licence (ProgramData/PrilaNor/license.lic) and has it validated.</summary>
+    /// <summary>Loads the program's license file and has it validated.</summary>
     public class LicenseService
     {
         private readonly GlobalWebServer _webServer;
@@ -37,7 +37,7 @@ namespace PrilaNor.License
             var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "PrilaNor", "license.lic");
             License = OfflineLicenseStore.Load(path);
             bool valid = License.Validate();
-            Logger.Log(valid ? "Licence is valid." : "Licence was refused.");
+            Logger.Log(valid ? "License is valid." : "License was refused.");
             OnLicenseLoaded.Emit(new LicenseLoadedEvent(valid));
         }
     }

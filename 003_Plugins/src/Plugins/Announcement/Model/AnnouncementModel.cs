@@ -5,8 +5,7 @@ using PrilaNor.Sound;
 namespace PrilaNor.Announcement.Model
 {
     /// <summary>
-    /// A cabin or crew announcement: its sound, where it plays, and when (flight phase, FMC phase or "Common",
-    /// data-ref and flight conditions).
+    /// A cabin or crew announcement: its sound, where it plays, and when.
     /// </summary>
     [Table("Announcements")]
     public class AnnouncementModel
@@ -53,7 +52,7 @@ namespace PrilaNor.Announcement.Model
         public AudioPlayer AudioPlayer { get; set; }
     }
 
-    /// <summary>A data-ref condition: the data ref's value compared (&gt;, &lt;, ==, !=) with Value.</summary>
+    /// <summary>A data ref's value compared with Value.</summary>
     [Table("AnnouncementDataRefs")]
     public class AnnouncementDataModel
     {
@@ -70,7 +69,7 @@ namespace PrilaNor.Announcement.Model
         public string Value { get; set; }
     }
 
-    /// <summary>A flight condition (FlightService.GetFlightCondition) compared with Value.</summary>
+    /// <summary>A flight condition compared with Value.</summary>
     [Table("AnnouncementConditions")]
     public class AnnuncementConditionModel
     {
