@@ -64,8 +64,8 @@ namespace PrilaNor.Tests
 
         private static StringContent Json(object body) => new StringContent(JToken.FromObject(body).ToString(), Encoding.UTF8, "application/json");
 
-        /// <summary>Sets a data ref and waits until the service has checked its announcements with the new value.</summary>
-        private static void SetAndCheck(string name, int value)
+        /// <summary>Sets a data ref and waits until the services have checked it (announcements, flight phase) with the new value.</summary>
+        internal static void SetAndCheck(string name, int value)
         {
             var prosim = FlightTests.Services.Value.prosim;
             var dataRef = prosim.RegisterDataRef(name);
@@ -119,6 +119,13 @@ namespace PrilaNor.Tests
             var changed = TestEnvironment.GetJson($"/announcements/{id}");
             Assert.Equal("Seatbelts fastened", (string)changed["Announcement"]);
             Assert.Empty(changed["Conditions"]);
+            // A body with only some fields changes those and keeps the others, data refs included.
+            _http.SendAsync(Patch($"/announcements/{id}", new { Id = id, Volume = 30 })).Result.EnsureSuccessStatusCode();
+            changed = TestEnvironment.GetJson($"/announcements/{id}");
+            Assert.Equal(30, (int)changed["Volume"]);
+            Assert.Equal("Seatbelts fastened", (string)changed["Announcement"]);
+            Assert.Equal("chime.wav", (string)changed["SoundFile"]);
+            Assert.Single(changed["DataRefs"]);
             // The running service has it.
             Assert.Equal(HttpStatusCode.OK, _http.GetAsync($"/announcements/player/play/{id}").Result.StatusCode);
 
@@ -159,8 +166,10 @@ namespace PrilaNor.Tests
         public void PlayRoutePlaysToTheEndAndStopRouteEndsALoop()
         {
             using var socket = new SocketClient();
-            int once = Create(Seatbelt("Chime"));
-            int loop = Create(Seatbelt("Music", loop: true));
+            // Announcements of a later phase, which the cockpit's changes leave to the routes.
+            object Cruising(string name, bool loop) => new { Announcement = name, FlightPhase = "Cruising", SoundFile = "chime.wav", Device = "Cabin", Volume = 80, Loop = loop };
+            int once = Create(Cruising("Chime", false));
+            int loop = Create(Cruising("Music", true));
 
             var asked = DateTime.UtcNow;
             _http.GetAsync($"/announcements/player/play/{once}").Result.EnsureSuccessStatusCode();
@@ -170,6 +179,8 @@ namespace PrilaNor.Tests
             Assert.True(DateTime.UtcNow - asked >= TimeSpan.FromSeconds(0.4));
 
             _http.GetAsync($"/announcements/player/play/{loop}").Result.EnsureSuccessStatusCode();
+            // Stopping another announcement leaves it playing.
+            _http.GetAsync($"/announcements/player/stop/{once}").Result.EnsureSuccessStatusCode();
             Assert.Null(socket.WaitFor("announcement/stopped", timeoutMs: 1500));
             _http.GetAsync($"/announcements/player/stop/{loop}").Result.EnsureSuccessStatusCode();
             Assert.NotNull(socket.WaitFor("announcement/stopped", p => (string)p["file"] == "chime.wav", 2000));

@@ -111,6 +111,13 @@ namespace PrilaNor.Tests
                 Set(values);
                 Assert.True(socket.WaitFor("flight/service/phase", p => (string)p["current"] == phase.ToString()) != null, $"no {phase}");
             }
+            // A phase whose conditions still hold stays when the flight is checked again.
+            int checks = 0;
+            void Holds(FlightPhase phase)
+            {
+                AnnouncementTests.SetAndCheck("aircraft.speed.ias", ++checks);
+                Assert.Equal(phase, _flight.CurrentFlightPhase);
+            }
 
             Assert.True(TestEnvironment.Eventually(() => _flight.CurrentFlightPhase == FlightPhase.Shutdown));
             Expect(FlightPhase.Startup, new Values { ["system.gates.B_STARTER_SOLENOID_1"] = true, ["aircraft.engine1.N2"] = 25 });
@@ -144,6 +151,7 @@ namespace PrilaNor.Tests
                 ["aircraft.verticalspeed"] = -100, ["system.switches.S_OH_LIGHT_MAIN_FIXED1"] = 1, ["system.switches.S_OH_LIGHT_MAIN_FIXED2"] = 1,
                 ["system.switches.S_OH_LIGHT_RWY1"] = 1, ["system.switches.S_OH_LIGHT_RWY2"] = 1
             });
+            Holds(FlightPhase.Landed);
             Expect(FlightPhase.TaxiIn, new Values
             {
                 ["aircraft.speed.ground"] = 15, ["system.switches.S_OH_LIGHT_TAXI"] = 1, ["system.switches.S_OH_LIGHT_MAIN_FIXED1"] = 0,
@@ -154,6 +162,7 @@ namespace PrilaNor.Tests
                 ["aircraft.latitude"] = 52.30939, ["aircraft.longitude"] = 4.76306, ["aircraft.speed.ground"] = 0,
                 ["system.switches.S_OH_LIGHT_TAXI"] = 0, ["system.switches.S_MIP_PARKING_BRAKE"] = true
             });
+            Holds(FlightPhase.ParkedAtDestination);
             Assert.Equal("Gate D7", _flight.GetFlightCondition("IsAtGate"));
             Assert.Equal(true, _flight.GetFlightCondition("IsEnginesRunning"));
             Assert.Equal(FlightPhase.ParkedAtDestination, _flight.GetFlightCondition("CurrentFlightStatus"));
@@ -162,6 +171,7 @@ namespace PrilaNor.Tests
             {
                 ["aircraft.engine1.running"] = false, ["aircraft.engine2.running"] = false, ["system.switches.S_OH_SEATBELT"] = 0
             });
+            Holds(FlightPhase.ShutdownAtDestination);
         }
 
         [Fact]
@@ -197,6 +207,11 @@ namespace PrilaNor.Tests
             Assert.Equal(118505, (int)TestEnvironment.ProSim.Get("system.analog.R_COM1_ACTIVE"));
             Assert.Equal(109500, (int)TestEnvironment.ProSim.Get("system.analog.R_NAV1_ACTIVE"));
             Assert.NotNull(socket.WaitFor("radios", p => (int)p["Com1ActiveFreq"] == 118505 && (int)p["Nav1ActiveFreq"] == 109500));
+            // Frequencies the body leaves out stay as they are.
+            TestEnvironment.Http.PostAsync("/radios", new StringContent("{\"Com1StandbyFreq\":122000}")).Result.EnsureSuccessStatusCode();
+            Assert.Equal(122000, (int)TestEnvironment.ProSim.Get("system.analog.R_COM1_STANDBY"));
+            Assert.Equal(118505, (int)TestEnvironment.ProSim.Get("system.analog.R_COM1_ACTIVE"));
+            Assert.Equal(109500, (int)TestEnvironment.ProSim.Get("system.analog.R_NAV1_ACTIVE"));
 
             LoadPlan();
             Assert.NotNull(socket.WaitFor("radios", p => p["OriginCommunications"].Count() == 5 && p["DestinationCommunications"].Count() == 5));
@@ -252,7 +267,11 @@ namespace PrilaNor.Tests
         public void PlanParsingToleratesMissingElements()
         {
             var fmc = _flight.FmcService;
-            fmc.Load(Plan());
+            // Read on a machine whose decimal separator is a comma.
+            TestEnvironment.InCulture("de-DE", () => fmc.Load(Plan()));
+            var leg = TestEnvironment.GetJson("/flight-plan/legs")[1];
+            Assert.Equal(51.486447, (double)leg["Latitude"]);
+            Assert.Equal(2.4, (double)leg["Distance"]);
 
             fmc.Load("<flightplan><route><origin>EHAM</origin><legs><leg><via>Sid</via></leg></legs></route></flightplan>");
 

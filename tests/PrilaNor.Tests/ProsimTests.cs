@@ -36,7 +36,8 @@ namespace PrilaNor.Tests
 
                 TestEnvironment.ProSim.Start();
                 Assert.NotNull(socket.WaitFor("status/prosim", p => (bool)p["isConnected"]));
-                Assert.True(_prosim.Connection.isConnected);
+                // The message may come from another ProsimService of the run: this one connects too.
+                Assert.True(TestEnvironment.Eventually(() => _prosim.Connection.isConnected));
 
                 TestEnvironment.ProSim.Stop();
                 Assert.NotNull(socket.WaitFor("status/prosim", p => !(bool)p["isConnected"]));
@@ -105,8 +106,8 @@ namespace PrilaNor.Tests
             int id = (int)created["Id"];
             Assert.True(id > 0);
 
-            created["PositionName"] = "Runway 18C threshold";
-            Assert.Equal(HttpStatusCode.OK, http.SendAsync(new HttpRequestMessage(new HttpMethod("PATCH"), $"/position/{id}") { Content = Body(created) }).Result.StatusCode);
+            // The route's point takes the fields of the body and keeps the others, which it is flown with below.
+            Assert.Equal(HttpStatusCode.OK, http.SendAsync(new HttpRequestMessage(new HttpMethod("PATCH"), $"/position/{id}") { Content = Body(new { PositionName = "Runway 18C threshold" }) }).Result.StatusCode);
             Assert.Contains(TestEnvironment.GetJson("/position"), p => (string)p["PositionName"] == "Runway 18C threshold");
 
             Assert.Equal("{\"success\":true}", http.GetStringAsync($"/position/reposition/{id}").Result);
@@ -132,7 +133,8 @@ namespace PrilaNor.Tests
         public void AirportsLoadAndAnswerLookUps()
         {
             var airports = new AirportLoaderService(GlobalWebServer.GetInstance());
-            airports.LoadAirports();
+            // Read on a machine whose decimal separator is a comma.
+            TestEnvironment.InCulture("de-DE", airports.LoadAirports);
 
             Assert.Equal(new[] { "EHAM", "EGLL" }, TestEnvironment.GetJson("/airports").Select(a => (string)a["Icao"]));
             Assert.Equal(6, TestEnvironment.GetJson("/airport/egll")["Positions"].Count());

@@ -111,15 +111,15 @@ namespace PrilaNor.Service
 
                 TryInit(() =>
                 {
-                    AircraftPositionService = new AircraftPositionService(ProsimService, ConfigurationDataService, WebServer, NavigraphService);
-                    Logger!.Log("✅ AircraftPositionService instance created.");
-                }, "AircraftPositionService");
-
-                TryInit(() =>
-                {
                     NavigraphService = new NavigraphService(WebServer);
                     Logger!.Log("✅ NavigraphService instance created.");
                 }, "NavigraphService");
+
+                TryInit(() =>
+                {
+                    AircraftPositionService = new AircraftPositionService(ProsimService, ConfigurationDataService, WebServer, NavigraphService);
+                    Logger!.Log("✅ AircraftPositionService instance created.");
+                }, "AircraftPositionService");
 
                 TryInit(() =>
                 {

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using EmbedIO;
 using LinqToDB;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using PrilaNor.Announcement.Model;
 using PrilaNor.Configuration;
 using PrilaNor.Helper;
@@ -92,8 +93,9 @@ namespace PrilaNor.Announcement
                 }
 
                 using var db = _configurationDataService.CreateConnection();
+                bool created = announcement.Id == 0;
 
-                if (announcement.Id == 0)
+                if (created)
                 {
                     announcement.Id = await db.InsertWithInt32IdentityAsync(announcement);
                 }
@@ -122,7 +124,7 @@ namespace PrilaNor.Announcement
                     }
                 }
 
-                OnAnnouncementCreated?.Emit(announcement);
+                (created ? OnAnnouncementCreated : OnAnnouncementChanged)?.Emit(announcement);
                 await GlobalWebServer.Json(ctx, announcement);
             }
             catch (Exception ex)
@@ -136,7 +138,8 @@ namespace PrilaNor.Announcement
         {
             try
             {
-                var patch = await GlobalWebServer.ReadJsonBodyAsync<AnnouncementModel>(ctx);
+                var body = await GlobalWebServer.ReadJsonBodyAsync<JObject>(ctx);
+                var patch = body?.ToObject<AnnouncementModel>();
                 if (patch == null || patch.Id == 0)
                 {
                     ctx.Response.StatusCode = 400;
@@ -153,12 +156,13 @@ namespace PrilaNor.Announcement
                     return;
                 }
 
+                JsonConvert.PopulateObject(body.ToString(), existing);
+                patch = existing;
                 await db.UpdateAsync(patch);
-                await db.GetTable<AnnouncementDataModel>().Where(x => x.AnnouncementId == patch.Id).DeleteAsync();
-                await db.GetTable<AnnuncementConditionModel>().Where(x => x.AnnouncementId == patch.Id).DeleteAsync();
 
                 if (patch.DataRefs != null)
                 {
+                    await db.GetTable<AnnouncementDataModel>().Where(x => x.AnnouncementId == patch.Id).DeleteAsync();
                     foreach (var d in patch.DataRefs)
                     {
                         d.AnnouncementId = patch.Id;
@@ -168,6 +172,7 @@ namespace PrilaNor.Announcement
 
                 if (patch.Conditions != null)
                 {
+                    await db.GetTable<AnnuncementConditionModel>().Where(x => x.AnnouncementId == patch.Id).DeleteAsync();
                     foreach (var c in patch.Conditions)
                     {
                         c.AnnouncementId = patch.Id;

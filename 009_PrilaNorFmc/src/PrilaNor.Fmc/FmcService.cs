@@ -6,6 +6,7 @@ using PrilaNor.Prosim;
 using PrilaNor.Web;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Threading;
@@ -146,6 +147,11 @@ namespace PrilaNor.Fmc
         {
             lock (_broadcastLock)
             {
+                List<FlightPlanLeg> legs;
+                lock (_lock)
+                {
+                    legs = Legs.ToList();
+                }
                 var summaryPayload = new
                 {
                     origin = Origin,
@@ -158,7 +164,7 @@ namespace PrilaNor.Fmc
                     etaOrigin= _lockedOriginLeg?.ETA,
                     etaDestination = _lockedDestLeg?.ETA,
                     rawRouteString = RawRouteString,
-                    legs = Legs.Where(l => l != null).Select(l => new {
+                    legs = legs.Where(l => l != null).Select(l => new {
                         displayString = l.DisplayString, via = l.Via, distance = l.Distance, bearing = l.Bearing, altitude = l.Altitude, latitude = l.Latitude, longitude = l.Longitude, ETA = l.ETA
                     }).ToList()
                 };
@@ -250,7 +256,10 @@ namespace PrilaNor.Fmc
                 Logger.LogError("Error loading flight plan XML: ", ex);
                 Logger.LogDebug("Errorloading flight plan XML", xml.ToString());
                 _plan = null;
-                Legs.Clear();
+                lock (_lock)
+                {
+                    Legs.Clear();
+                }
                 Origin = null;
                 OriginRunway = null;
                 Destination = null;
@@ -315,11 +324,11 @@ namespace PrilaNor.Fmc
                     {
                         DisplayString = legElement.Element("displayString")?.Value,
                         Via = legElement.Element("via")?.Value,
-                        Distance = double.TryParse(legElement.Element("distance")?.Value, out var dist) ? dist : 0.0,
-                        Bearing = double.TryParse(legElement.Element("bearing")?.Value, out var bear) ? bear : 0.0,
+                        Distance = double.TryParse(legElement.Element("distance")?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var dist) ? dist : 0.0,
+                        Bearing = double.TryParse(legElement.Element("bearing")?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var bear) ? bear : 0.0,
                         Altitude = int.TryParse(legElement.Element("altitude")?.Value, out var alt) ? alt : 0,
-                        Latitude = double.TryParse(legElement.Element("latitude")?.Value, out var lat) ? lat : 0.0,
-                        Longitude = double.TryParse(legElement.Element("longitude")?.Value, out var lng) ? lng : 0.0,
+                        Latitude = double.TryParse(legElement.Element("latitude")?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var lat) ? lat : 0.0,
+                        Longitude = double.TryParse(legElement.Element("longitude")?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var lng) ? lng : 0.0,
                         ETA = legElement.Element("ETA")?.Value,
                     };
                     Legs.Add(leg);

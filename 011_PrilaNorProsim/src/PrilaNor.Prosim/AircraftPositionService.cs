@@ -1,5 +1,7 @@
 using EmbedIO;
 using LinqToDB;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using ProSimSDK;
 using PrilaNor.Configuration;
 using PrilaNor.Helper;
@@ -209,7 +211,7 @@ namespace PrilaNor.Prosim
         {
             try
             {
-                var patch = await GlobalWebServer.ReadJsonBodyAsync<RepositionPointModel>(ctx);
+                var patch = await GlobalWebServer.ReadJsonBodyAsync<JObject>(ctx);
                 if (!parameters.TryGetValue("id", out var idStr))
                 {
                     ctx.Response.StatusCode = 400;
@@ -234,8 +236,10 @@ namespace PrilaNor.Prosim
                         return;
                     }
 
-                    await db.UpdateAsync(patch);
-                    await GlobalWebServer.Json(ctx, patch, HttpStatusCode.OK);
+                    JsonConvert.PopulateObject(patch.ToString(), existing);
+                    existing.Id = id;
+                    await db.UpdateAsync(existing);
+                    await GlobalWebServer.Json(ctx, existing, HttpStatusCode.OK);
                 }
 
             }

@@ -3,6 +3,7 @@ using PrilaNor.Helper;
 using PrilaNor.Web;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -116,9 +117,9 @@ namespace PrilaNor.Prosim
                     {
                         ICAO = airportElement.Attribute("icao")?.Value,
                         Name = airportElement.Element("name")?.Value,
-                        Latitude = Convert.ToDouble(airportElement.Element("lat")?.Value),
-                        Longitude = Convert.ToDouble(airportElement.Element("lon")?.Value),
-                        LongestRunway = Convert.ToDouble(airportElement.Element("longestRunway")?.Value)
+                        Latitude = Convert.ToDouble(airportElement.Element("lat")?.Value, CultureInfo.InvariantCulture),
+                        Longitude = Convert.ToDouble(airportElement.Element("lon")?.Value, CultureInfo.InvariantCulture),
+                        LongestRunway = Convert.ToDouble(airportElement.Element("longestRunway")?.Value, CultureInfo.InvariantCulture)
                     };
 
                     foreach (var pos in airportElement.Elements("position"))
@@ -126,10 +127,10 @@ namespace PrilaNor.Prosim
                         AirportPosition position = new AirportPosition
                         {
                             Name = pos.Attribute("name")?.Value,
-                            Latitude = Convert.ToDouble(pos.Element("lat")?.Value),
-                            Longitude = Convert.ToDouble(pos.Element("lon")?.Value),
-                            Heading = Convert.ToDouble(pos.Element("heading")?.Value),
-                            Elevation = Convert.ToDouble(pos.Element("elevation")?.Value),
+                            Latitude = Convert.ToDouble(pos.Element("lat")?.Value, CultureInfo.InvariantCulture),
+                            Longitude = Convert.ToDouble(pos.Element("lon")?.Value, CultureInfo.InvariantCulture),
+                            Heading = Convert.ToDouble(pos.Element("heading")?.Value, CultureInfo.InvariantCulture),
+                            Elevation = Convert.ToDouble(pos.Element("elevation")?.Value, CultureInfo.InvariantCulture),
                             Key = pos.Element("key")?.Value,
                         };
 

@@ -296,7 +296,7 @@ namespace PrilaNor.Radio
         {
             if (_dataRefs.TryGetValue(type, out var dataRef))
             {
-                if (isValid == null || isValid(value))
+                if (value != null && (isValid == null || isValid(value)))
                 {
                     if (dataRef is DataRef<T> typedDataRef)
                         typedDataRef.value = value;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Data.SQLite;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -67,6 +68,21 @@ namespace PrilaNor.Tests.Support
                 Thread.Sleep(50);
             }
             return true;
+        }
+
+        /// <summary>Runs the action with the current culture set to the named one.</summary>
+        public static void InCulture(string name, Action action)
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo(name);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         public static string Data(string name) =>

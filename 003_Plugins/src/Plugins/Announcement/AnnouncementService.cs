@@ -255,10 +255,11 @@ namespace PrilaNor.Announcement
 
         private async Task AnnouncementStopHandler(IHttpContext context, Dictionary<string, string> parameters)
         {
-            if (_announcement != null)
+            if (_announcement != null && parameters.TryGetValue("id", out var idStr) && int.TryParse(idStr, out int id) && id == _announcement.Id)
             {
                 _announcement.AudioPlayer.Stop();
                 _announcement.AudioPlayer.Dispose();
+                _announcement.AudioPlayer = new AudioPlayer(_announcement.Device, AudioLogger);
             }
             await GlobalWebServer.Json(context, new { }, HttpStatusCode.OK);
         }

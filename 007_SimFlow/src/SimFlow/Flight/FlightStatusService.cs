@@ -264,8 +264,7 @@ namespace PrilaNor.Flight
         private FlightPhase DestinationLogic()
         {
             // Touchdown
-            if (_currentFlightPhase != FlightPhase.Landed
-                && _flightService._SpeedGround < 80 && _flightService._FlapPosition == _flightService._LandingFlaps
+            if (_flightService._SpeedGround < 80 && _flightService._FlapPosition == _flightService._LandingFlaps
                 && _flightService._LightMainFixed1 == 1 && _flightService._LightMainFixed2 == 1
                 && _flightService._LightRwy1 == 1 && _flightService._LightRwy2 == 1
                 && _flightService.LightTaxi == 0
@@ -276,8 +275,7 @@ namespace PrilaNor.Flight
             }
 
             // Arrival
-            if (_currentFlightPhase != FlightPhase.ShutdownAtDestination
-                && !_flightService._IsEngine1_Running && !_flightService._IsEngine2_Running
+            if (!_flightService._IsEngine1_Running && !_flightService._IsEngine2_Running
                 && _flightService._ParkingBrake == true
                 && _flightService.Seatbelt == 0)
             {
@@ -286,8 +284,7 @@ namespace PrilaNor.Flight
             }
 
             // Arrival
-            if (_currentFlightPhase != FlightPhase.ParkedAtDestination
-                && _flightService._SpeedGround < 1
+            if (_flightService._SpeedGround < 1
                 && (_flightService._IsEngine1_Running || _flightService._IsEngine2_Running)
                 && (_flightService._ParkingBrake == true && _flightService.LightTaxi == 0)
                 && _flightService.Seatbelt == 1)

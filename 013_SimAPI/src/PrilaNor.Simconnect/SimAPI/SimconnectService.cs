@@ -86,7 +86,7 @@ namespace PrilaNor.Simconnect
             catch (Exception ex)
             {
                 Logger.LogError($"Error loading SimConnect wrapper DLL", ex);
-                return;
+                throw;
             }
             
             if (simConnect == null)
