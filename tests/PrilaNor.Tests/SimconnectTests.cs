@@ -31,13 +31,16 @@ namespace PrilaNor.Tests
 
         /// <summary>What the simulator stand-in writes to the console.</summary>
         private readonly StringWriter _simulator = new StringWriter();
+        /// <summary>The console's writer, which writes to _simulator under a lock on itself.</summary>
+        private readonly TextWriter _synchronized;
         private readonly TextWriter _console = Console.Out;
         private readonly List<SimconnectService> _services = new List<SimconnectService>();
 
         public SimconnectTests()
         {
             TestEnvironment.Ensure();
-            Console.SetOut(TextWriter.Synchronized(_simulator));
+            _synchronized = TextWriter.Synchronized(_simulator);
+            Console.SetOut(_synchronized);
         }
 
         public void Dispose()
@@ -46,7 +49,15 @@ namespace PrilaNor.Tests
             Console.SetOut(_console);
         }
 
-        private bool Simulator(string line) => TestEnvironment.Eventually(() => _simulator.ToString().Contains(line));
+        private string Written()
+        {
+            lock (_synchronized)
+            {
+                return _simulator.ToString();
+            }
+        }
+
+        private bool Simulator(string line) => TestEnvironment.Eventually(() => Written().Contains(line));
 
         private SimconnectService Connected(SimType simType)
         {
@@ -76,7 +87,7 @@ namespace PrilaNor.Tests
         {
             var idle = new SimconnectService(GlobalWebServer.GetInstance(), SimType.MSFS2020, WebSocketManager.GetInstance());
             idle.StartFlightPlan("B738", "G-IDLE", 100, "plan.pln", false);
-            Assert.Contains("SimConnect not connected, cannot start flight plan.", _simulator.ToString());
+            Assert.Contains("SimConnect not connected, cannot start flight plan.", Written());
 
             var service = Connected(SimType.MSFS2020);
             var assigned = new ConcurrentQueue<AssignedObjectIdEventArgs>();
