@@ -119,8 +119,10 @@ namespace PrilaNor.Tests
             var changed = TestEnvironment.GetJson($"/announcements/{id}");
             Assert.Equal("Seatbelts fastened", (string)changed["Announcement"]);
             Assert.Empty(changed["Conditions"]);
-            // A body with only some fields changes those and keeps the others, data refs included.
-            _http.SendAsync(Patch($"/announcements/{id}", new { Id = id, Volume = 30 })).Result.EnsureSuccessStatusCode();
+            // A body with only some fields changes those and keeps the others, data refs included; the route names the announcement, not the body's id.
+            int other = Create(Seatbelt("Seatbelts off"));
+            _http.SendAsync(Patch($"/announcements/{id}", new { Id = other, Volume = 30 })).Result.EnsureSuccessStatusCode();
+            Assert.Equal(80, (int)TestEnvironment.GetJson($"/announcements/{other}")["Volume"]);
             changed = TestEnvironment.GetJson($"/announcements/{id}");
             Assert.Equal(30, (int)changed["Volume"]);
             Assert.Equal("Seatbelts fastened", (string)changed["Announcement"]);
@@ -206,16 +208,27 @@ namespace PrilaNor.Tests
         public void ConditionOperatorsCompareTheDataRefValue()
         {
             using var socket = new SocketClient();
-            object OnQnh(string op, string value) => new
+            object On(string dataRef, string op, string value) => new
             {
-                Announcement = "QNH " + op + " " + value, FlightPhase = "Common", SoundFile = "chime.wav", Device = "Cabin", Volume = 50,
-                DataRefs = new[] { new { DataRef = "environment.qnh", Operator = op, Value = value } }
+                Announcement = dataRef + " " + op + " " + value, FlightPhase = "Common", SoundFile = "chime.wav", Device = "Cabin", Volume = 50,
+                DataRefs = new[] { new { DataRef = dataRef, Operator = op, Value = value } }
             };
+            object OnQnh(string op, string value) => On("environment.qnh", op, value);
             var plays = new[] { Create(OnQnh(">", "1000")), Create(OnQnh("<", "1020")), Create(OnQnh("==", "1013")), Create(OnQnh("!=", "1012")) };
             var silent = new[] { Create(OnQnh(">", "1013")), Create(OnQnh("<", "1013")), Create(OnQnh("==", "1012")), Create(OnQnh("!=", "1013")) };
 
             TestEnvironment.ProSim.Set("aircraft.speed.ias", 1);
             Assert.Equal(plays.OrderBy(i => i), PlayedIds(socket));
+
+            // Decimal values compare the same where the culture writes a decimal comma.
+            TestEnvironment.ProSim.Set("aircraft.latitude", 52.5);
+            TestEnvironment.InCulture("de-DE", () =>
+            {
+                var decimals = new[] { Create(On("aircraft.latitude", "==", "52.5")), Create(On("aircraft.latitude", ">", "52.25")) };
+                Create(On("aircraft.latitude", "<", "52.25"));
+                TestEnvironment.ProSim.Set("aircraft.speed.ias", 2);
+                Assert.Equal(decimals.OrderBy(i => i), PlayedIds(socket));
+            });
         }
 
         [Fact]

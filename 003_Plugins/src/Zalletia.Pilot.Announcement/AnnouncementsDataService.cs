@@ -134,13 +134,13 @@ namespace PrilaNor.Announcement
             }
         }
 
-        public async Task PatchHandler(IHttpContext ctx, Dictionary<string, string> _)
+        public async Task PatchHandler(IHttpContext ctx, Dictionary<string, string> parameters)
         {
             try
             {
                 var body = await GlobalWebServer.ReadJsonBodyAsync<JObject>(ctx);
                 var patch = body?.ToObject<AnnouncementModel>();
-                if (patch == null || patch.Id == 0)
+                if (patch == null || patch.Id == 0 || !int.TryParse(parameters["id"], out var id))
                 {
                     ctx.Response.StatusCode = 400;
                     await ctx.SendStringAsync("Missing or invalid Id for update", "text/plain", Encoding.UTF8);
@@ -148,7 +148,7 @@ namespace PrilaNor.Announcement
                 }
 
                 using var db = _configurationDataService.CreateConnection();
-                var existing = db.GetTable<AnnouncementModel>().FirstOrDefault(x => x.Id == patch.Id);
+                var existing = db.GetTable<AnnouncementModel>().FirstOrDefault(x => x.Id == id);
                 if (existing == null)
                 {
                     ctx.Response.StatusCode = 404;
@@ -157,6 +157,7 @@ namespace PrilaNor.Announcement
                 }
 
                 JsonConvert.PopulateObject(body.ToString(), existing);
+                existing.Id = id;
                 patch = existing;
                 await db.UpdateAsync(patch);
 

@@ -29,9 +29,9 @@ namespace PrilaNor.Fmc
         internal string Destination { get; private set; }
         internal string DestinationRunway { get; private set; }
         internal string RawRouteString { get; private set; }
-        internal List<FlightPlanLeg> SIDLegs => Legs.Where(l => l.Via == "Sid").ToList();
-        internal List<FlightPlanLeg> STARLegs => Legs.Where(l => l.Via == "Star").ToList();
-        internal List<FlightPlanLeg> ApproachLegs => Legs.Where(l => l.Via == "Approach").ToList();
+        internal List<FlightPlanLeg> SIDLegs { get { lock (_lock) return Legs.Where(l => l.Via == "Sid").ToList(); } }
+        internal List<FlightPlanLeg> STARLegs { get { lock (_lock) return Legs.Where(l => l.Via == "Star").ToList(); } }
+        internal List<FlightPlanLeg> ApproachLegs { get { lock (_lock) return Legs.Where(l => l.Via == "Approach").ToList(); } }
         internal VSpeeds VSpeeds { get; private set; } = new VSpeeds();
         private readonly BehaviorEvent<FmcPhaseChangedEventArgs> _OnFmcPhaseChanged = new BehaviorEvent<FmcPhaseChangedEventArgs>();
         public BehaviorEvent<FmcPhaseChangedEventArgs> OnFmcPhaseChanged => _OnFmcPhaseChanged;
@@ -178,7 +178,7 @@ namespace PrilaNor.Fmc
 
         private async Task RegisterRoutes()
         {
-            _webServer.RegisterRoute("/flight-plan/legs", async (ctx, _) => await GlobalWebServer.Json(ctx, Legs), HttpVerbs.Get);
+            _webServer.RegisterRoute("/flight-plan/legs", async (ctx, _) => { List<FlightPlanLeg> legs; lock (_lock) legs = Legs.ToList(); await GlobalWebServer.Json(ctx, legs); }, HttpVerbs.Get);
             _webServer.RegisterRoute("/flight-plan/xml", async (ctx, _) => await GlobalWebServer.Json(ctx, _plan), HttpVerbs.Get);
             _webServer.RegisterRoute("/flight-plan/origin/runway", async (ctx, _) => await GlobalWebServer.Json(ctx, OriginRunway), HttpVerbs.Get);
             _webServer.RegisterRoute("/flight-plan/origin", async (ctx, _) => await GlobalWebServer.Json(ctx, Origin), HttpVerbs.Get);

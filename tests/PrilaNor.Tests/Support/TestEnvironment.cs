@@ -70,11 +70,11 @@ namespace PrilaNor.Tests.Support
             return true;
         }
 
-        /// <summary>Runs the action with the current culture set to the named one.</summary>
+        /// <summary>Runs the action with the current culture, and that of the threads that set none, set to the named one.</summary>
         public static void InCulture(string name, Action action)
         {
             var culture = CultureInfo.CurrentCulture;
-            CultureInfo.CurrentCulture = new CultureInfo(name);
+            CultureInfo.CurrentCulture = CultureInfo.DefaultThreadCurrentCulture = new CultureInfo(name);
             try
             {
                 action();
@@ -82,6 +82,7 @@ namespace PrilaNor.Tests.Support
             finally
             {
                 CultureInfo.CurrentCulture = culture;
+                CultureInfo.DefaultThreadCurrentCulture = null;
             }
         }
 

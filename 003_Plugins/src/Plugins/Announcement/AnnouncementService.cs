@@ -15,6 +15,7 @@ using PrilaNor.Web;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -617,9 +618,9 @@ namespace PrilaNor.Announcement
             switch (condition)
             {
                 case ">":
-                    return double.TryParse(dataRefValue, out double val1) && double.TryParse((string)conditionValue.ToString(), out double val2) && val1 > val2;
+                    return double.TryParse(dataRefValue, NumberStyles.Float, CultureInfo.InvariantCulture, out double val1) && double.TryParse((string)conditionValue.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out double val2) && val1 > val2;
                 case "<":
-                    return double.TryParse(dataRefValue, out double val3) && double.TryParse((string)conditionValue.ToString(), out double val4) && val3 < val4;
+                    return double.TryParse(dataRefValue, NumberStyles.Float, CultureInfo.InvariantCulture, out double val3) && double.TryParse((string)conditionValue.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out double val4) && val3 < val4;
                 case "==":
                     return dataRefValue == conditionValue.ToString();
                 case "!=":
@@ -669,7 +670,7 @@ namespace PrilaNor.Announcement
                         if (!_dataRefs.TryGetValue(dataRefConfig.DataRef, out DataRef dataRefValue))
                             return false;
 
-                        return dataRefValue.value != null && EvaluateCondition(dataRefValue.value.ToString(),
+                        return dataRefValue.value != null && EvaluateCondition(Convert.ToString(dataRefValue.value, CultureInfo.InvariantCulture),
                                 dataRefConfig.Operator, dataRefConfig.Value);
                     });
 
