@@ -117,10 +117,9 @@ namespace PrilaNor.Flight
 
         public FlightPhase GetFlightStatus()
         {
-            FlightPhase newStatus = DetermineFlightStatus();
-
             lock (_flightPhaseLock)
             {
+                FlightPhase newStatus = DetermineFlightStatus();
                 if (newStatus != _currentFlightPhase)
                 {
                     _OnFlightPhaseUpdated?.Emit(new FlightStatusChangedEventArgs(_currentFlightPhase, newStatus));
