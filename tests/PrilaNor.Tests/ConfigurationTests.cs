@@ -42,7 +42,7 @@ namespace PrilaNor.Tests
         [Fact]
         public void DataServiceAppliesMigrationsAndSavesCountsListsDeletes()
         {
-            // Part 011's migration, back in the program's Migrations folder with its table gone.
+            // PrilaNor.Prosim's migration, back in the program's Migrations folder with its table gone.
             using (var db = new ConfigurationDataService().CreateConnection())
             {
                 db.Execute("DROP TABLE IF EXISTS RepositionPoints");

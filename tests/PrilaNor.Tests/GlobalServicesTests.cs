@@ -16,7 +16,7 @@ using Xunit.Sdk;
 
 namespace PrilaNor.Tests
 {
-    /// <summary>The program itself (022_PrilaNor) as the README starts it, with SimulatorType MSFS2020, in place of the tests' own web server.</summary>
+    /// <summary>The program itself (src/PrilaNor) as the README starts it, with SimulatorType MSFS2020, in place of the tests' own web server.</summary>
     public class ProgramFixture : IDisposable
     {
         private readonly StringBuilder _output = new StringBuilder();
@@ -27,7 +27,7 @@ namespace PrilaNor.Tests
         public int[] Restarted { get; set; } = new int[0];
 
         /// <summary>This build's PrilaNor.exe.</summary>
-        public static readonly string Exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../022_PrilaNor/bin",
+        public static readonly string Exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../src/PrilaNor/bin",
             new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Name, "PrilaNor.exe"));
 
         public ProgramFixture()
