@@ -300,8 +300,8 @@ public class FlightService : IDisposable
 
     private async Task RegisterRoutes()
     {
-        _webServer.RegisterRoute("/flight/variables/dto", FlightVariblesDtoHandler, HttpVerbs.Get);
-        _webServer.RegisterRoute("/flight/variables", FlightVariblesHandler, HttpVerbs.Get);
+        _webServer.RegisterRoute("/flight/variables/dto", FlightVariablesDtoHandler, HttpVerbs.Get);
+        _webServer.RegisterRoute("/flight/variables", FlightVariablesHandler, HttpVerbs.Get);
         _webServer.RegisterRoute("/flight/route", FlightRouteHandler, HttpVerbs.Post);
         _webServer.RegisterRoute("/flight/nearest-facilities", FlightNearestFacilitiesHandler, HttpVerbs.Get);
         _webServer.RegisterRoute("/fmc/string", FmcStringHandler, HttpVerbs.Get);
@@ -348,16 +348,14 @@ public class FlightService : IDisposable
         }
     }
     
-    private Task FlightVariblesHandler(IHttpContext context, Dictionary<string, string> parameters)
+    private Task FlightVariablesHandler(IHttpContext context, Dictionary<string, string> parameters)
     {
-        var data = GetAllProperties();
-        return context.SendDataAsync(data);
+        return context.SendDataAsync(GetAllProperties());
     }
     
-    private Task FlightVariblesDtoHandler(IHttpContext context, Dictionary<string, string> parameters)
+    private Task FlightVariablesDtoHandler(IHttpContext context, Dictionary<string, string> parameters)
     {
-        var propertyNames = GetPublicFlightPropertyNames();
-        return context.SendDataAsync(propertyNames);    
+        return context.SendDataAsync(GetPublicFlightPropertyNames());
     }
     
        
@@ -501,21 +499,21 @@ public class FlightService : IDisposable
                     setter: v => _LandingFlaps = v,
                     padlock: GetLock(VariableType.LANDING_FLAPS),
                     notifier: EnqueueFlightChange,
-                    transformer: v => Enum.TryParse(v.value.ToString(), out FlapPosition flaps) ? flaps : (FlapPosition)(-1)
+                    transformer: v => Enum.TryParse(v.value.ToString(), out FlapPosition flaps) ? flaps : FlapPosition.Unknown
                 ), 
                 FlightVariable.Create<FlapPosition>(VariableType.TAKE_OFF_FLAPS,
                     getter: () => _TakeOffFlaps,
                     setter: v => _TakeOffFlaps = v,
                     padlock: GetLock(VariableType.TAKE_OFF_FLAPS),
                     notifier: EnqueueFlightChange,
-                    transformer: v => Enum.TryParse(v.value.ToString(), out FlapPosition flaps) ? flaps : (FlapPosition)(-1)
+                    transformer: v => Enum.TryParse(v.value.ToString(), out FlapPosition flaps) ? flaps : FlapPosition.Unknown
                 ), 
                 FlightVariable.Create<FlapPosition>(VariableType.FLAP_POSITION,
                     getter: () => _FlapPosition,
                     setter: v => _FlapPosition = v,
                     padlock: GetLock(VariableType.FLAP_POSITION),
                     notifier: EnqueueFlightChange,
-                    transformer: v => Enum.TryParse(v.value.ToString(), out FlapPosition flaps) ? flaps : (FlapPosition)(-1)
+                    transformer: v => Enum.TryParse(v.value.ToString(), out FlapPosition flaps) ? flaps : FlapPosition.Unknown
                 ),
                 FlightVariable.Create<bool>(VariableType.SIMULATOR_READY,
                     getter: () => _SimulatorReady,
@@ -847,7 +845,7 @@ public class FlightService : IDisposable
     {
         var variable = variableType switch
         {
-            string stringVariable => _prosim.GetVariableName(stringVariable),
+            string stringVariable => _prosim.GetVariableType(stringVariable),
             VariableType enumVariable => enumVariable,
             _ => throw new ArgumentException("Invalid type for VariableType. Must be a string or VariableType."),
         };
@@ -866,9 +864,9 @@ public class FlightService : IDisposable
     {
     }
     
-    private void OnDataChange_Latitude(object? @ref)
+    private void OnDataChange_Latitude(object? value)
     {
-        var val = Convert.ToDouble(@ref);
+        var val = Convert.ToDouble(value);
         if (val != this._Latitude)
         {
             NotifyFlightChange(VariableType.LATITUDE, val, this._Latitude);
@@ -877,9 +875,9 @@ public class FlightService : IDisposable
         }
     }
     
-    private void OnDataChange_Altitude(object? @ref)
+    private void OnDataChange_Altitude(object? value)
     {
-        var val = Convert.ToDouble(@ref);
+        var val = Convert.ToDouble(value);
         if (val != this._Altitude)
         {
             NotifyFlightChange(VariableType.ALTITUDE, val, this._Altitude);
@@ -888,9 +886,9 @@ public class FlightService : IDisposable
         }
     }
 
-    private void OnDataChange_Longitude(object? @ref)
+    private void OnDataChange_Longitude(object? value)
     {
-        var val = Convert.ToDouble(@ref);
+        var val = Convert.ToDouble(value);
         if (val != this._Longitude)
         {
             NotifyFlightChange(VariableType.LONGITUDE, val, this._Longitude);
@@ -899,9 +897,9 @@ public class FlightService : IDisposable
         }
     }
 
-    private void OnDataChange_Heading(object? @ref)
+    private void OnDataChange_Heading(object? value)
     {
-        var val = Convert.ToDouble(@ref);
+        var val = Convert.ToDouble(value);
         if (val != this._Heading)
         {
             NotifyFlightChange(VariableType.MAGNETIC_HEADING, val, this._Heading);
@@ -910,9 +908,9 @@ public class FlightService : IDisposable
         }
     }
 
-    private void OnDataChange_SpeedIas(object? @ref)
+    private void OnDataChange_SpeedIas(object? value)
     {
-        var val = Convert.ToDouble(@ref);
+        var val = Convert.ToDouble(value);
         if (val != this._SpeedIas)
         {
             NotifyFlightChange(VariableType.SPEED_IAS, val, this._SpeedIas);
@@ -921,9 +919,9 @@ public class FlightService : IDisposable
         }
     }
     
-    private void OnDataChange_VerticalSpeed(object? @ref)
+    private void OnDataChange_VerticalSpeed(object? value)
     {
-        var val = Convert.ToDouble(@ref);
+        var val = Convert.ToDouble(value);
         if (val != this._VerticalSpeed)
         {
             NotifyFlightChange(VariableType.VERTICAL_SPEED, val, this._VerticalSpeed);
@@ -932,9 +930,9 @@ public class FlightService : IDisposable
         }
     }
     
-    private void OnDataChange_SpeedTas(object? @ref)
+    private void OnDataChange_SpeedTas(object? value)
     {
-        var val = Convert.ToDouble(@ref);
+        var val = Convert.ToDouble(value);
         if (val != this._SpeedTas)
         {
             NotifyFlightChange(VariableType.SPEED_TAS, val, this._SpeedTas);
@@ -943,9 +941,9 @@ public class FlightService : IDisposable
         }
     }
 
-    private void OnDataChange_SpeedGround(object? @ref)
+    private void OnDataChange_SpeedGround(object? value)
     {
-        var val = Convert.ToDouble(@ref);
+        var val = Convert.ToDouble(value);
         if (val != this._SpeedGround)
         {
             NotifyFlightChange(VariableType.SPEED_GROUND, val, this._SpeedGround);
@@ -954,9 +952,9 @@ public class FlightService : IDisposable
         }
     }
     
-    private void OnDataChange_FlightPlan(object? @ref)
+    private void OnDataChange_FlightPlan(object? value)
     {
-        var flightPlan = Convert.ToString(@ref);
+        var flightPlan = Convert.ToString(value);
         if (flightPlan != _FlightPlan)
         {
             _fmcService.Load(flightPlan);
@@ -1034,9 +1032,7 @@ public class FlightService : IDisposable
             var lat_ = _prosim.ReadDataRef(VariableType.LATITUDE);
 
             var airport = GetAirport(longitude: Convert.ToDouble(long_), latitude: Convert.ToDouble(lat_));
-            var position = airport == null ? null : _airportLoaderService.FindNearestPosition(airport.ICAO, Convert.ToDouble(lat_), Convert.ToDouble(long_), 5);
-            
-            return position;
+            return airport == null ? null : _airportLoaderService.FindNearestPosition(airport.ICAO, Convert.ToDouble(lat_), Convert.ToDouble(long_), 5);
         }
         catch (Exception e)
         {

@@ -92,11 +92,11 @@ namespace PrilaNor.Prosim
                 {
                    if (point.TuneCourse && point.HeadingMagnetic != 0)
                     {
-                        var mcapCourse1 = _prosimService.RegisterDataRef("system.analog.V_MCP_COURSE1", 500);
-                        mcapCourse1.value = point.HeadingMagnetic;
+                        var mcpCourse1 = _prosimService.RegisterDataRef("system.analog.V_MCP_COURSE1", 500);
+                        mcpCourse1.value = point.HeadingMagnetic;
 
-                        var mcapCourse2 = _prosimService.RegisterDataRef("system.analog.V_MCP_COURSE2", 500);
-                        mcapCourse2.value = point.HeadingMagnetic;
+                        var mcpCourse2 = _prosimService.RegisterDataRef("system.analog.V_MCP_COURSE2", 500);
+                        mcpCourse2.value = point.HeadingMagnetic;
                     }
                 }
 
@@ -134,8 +134,8 @@ namespace PrilaNor.Prosim
 
         public void Reposition(RepositionData position)
         {
-            var repositon = _prosimService.RegisterDataRef("aircraft.reposition", 100);
-            repositon.value = position;
+            var reposition = _prosimService.RegisterDataRef("aircraft.reposition", 100);
+            reposition.value = position;
         }
 
         public void Dispose()
@@ -186,8 +186,7 @@ namespace PrilaNor.Prosim
                     if (repositionPoint.Id == 0)
                     {
                         // Insert new reposition point
-                       int newId = await db.InsertWithInt32IdentityAsync(repositionPoint);
-                        repositionPoint.Id = newId;
+                       repositionPoint.Id = await db.InsertWithInt32IdentityAsync(repositionPoint);
                     }
                     else
                     {

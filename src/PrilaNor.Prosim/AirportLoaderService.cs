@@ -156,12 +156,10 @@ namespace PrilaNor.Prosim
 
         public Airport GetAirportByLatLong(double latitude, double longitude, double distanceNM = 0.5)
         {
-            var airport = _airports
+            return _airports
                 .Where(a => GeoHelper.IsWithinDistanceOf(latitude, longitude, a.Latitude, a.Longitude, distanceNM))
                 .OrderBy(a => GeoHelper.HaversineDistanceNM(latitude, longitude, a.Latitude, a.Longitude))
                 .FirstOrDefault();
-            
-            return airport;
         }
 
         /// <summary>

@@ -262,7 +262,7 @@ namespace PrilaNor.Prosim
             return variableType.GetDataRef() ?? throw new ArgumentException("Invalid variable type", nameof(variableType));
         }
 
-        public VariableType GetVariableName(string variableName)
+        public VariableType GetVariableType(string variableName)
         {
             return VariableTypeExtensions.FromDataRef(variableName) ?? throw new ArgumentException("Invalid variable name", nameof(variableName));
         }
@@ -278,7 +278,7 @@ namespace PrilaNor.Prosim
                 if (!connection.isConnected)
                     return null;
                     
-                return dataRef is not null ? connection.ReadDataRef(dataRef) : (object)null;
+                return dataRef is not null ? connection.ReadDataRef(dataRef) : null;
             }
             catch (Exception ex)
             {
@@ -298,7 +298,7 @@ namespace PrilaNor.Prosim
                 if (!connection.isConnected)
                     return null;
                     
-                return variable is not null ? connection.ReadDataRef(variable) : (object)null;
+                return variable is not null ? connection.ReadDataRef(variable) : null;
             }
             catch (Exception ex)
             {
@@ -324,8 +324,7 @@ namespace PrilaNor.Prosim
             {
                 try
                 {
-                    var dataRefObj = new DataRef(key, interval, connection, register);
-                    return dataRefObj;
+                    return new DataRef(key, interval, connection, register);
                 }
                 catch (Exception ex)
                 {
