@@ -16,22 +16,22 @@ public class ChatterService : IDisposable
 {
     private readonly NavigraphService _navigraphService;
     private readonly ConfigurationService _configService;
-    private readonly ISimConnectWrapper _simconnectService;
+    private readonly ISimConnectWrapper _simConnect;
     private BackgroundWorker _backgroundWorker;
     private bool _isRunning;
     private bool _isConnected;
     public BehaviorEvent<bool> OnConnected = new();
 
     public ChatterService(NavigraphService navigraphService, ConfigurationService configService,
-        ISimConnectWrapper simconnectService)
+        ISimConnectWrapper simConnect)
     {
         _navigraphService = navigraphService;
         _configService = configService;
-        _simconnectService = simconnectService;
+        _simConnect = simConnect;
         
         _isConnected = false;
-        _simconnectService.OnConnected.Subscribe(OnSimconnectConnected);
-        _simconnectService.DataRxEvent += DataRxEvent;
+        _simConnect.OnConnected.Subscribe(OnSimconnectConnected);
+        _simConnect.DataRxEvent += DataRxEvent;
 
         _backgroundWorker = new BackgroundWorker() { WorkerSupportsCancellation = true };
         _backgroundWorker.DoWork += DoWork;
@@ -114,26 +114,26 @@ public class ChatterService : IDisposable
 
     private void MapClientEvents()
     {
-        _simconnectService.MapClientEventToSimEvent(Events.COM_RADIO_SET, "COM_RADIO_SET");
-        _simconnectService.MapClientEventToSimEvent(Events.COM2_RADIO_SET, "COM2_RADIO_SET");
+        _simConnect.MapClientEventToSimEvent(Events.COM_RADIO_SET, "COM_RADIO_SET");
+        _simConnect.MapClientEventToSimEvent(Events.COM2_RADIO_SET, "COM2_RADIO_SET");
         
-        _simconnectService.MapClientEventToSimEvent(Events.COM1_RADIO_HZ_SET, "COM1_RADIO_HZ_SET");
-        _simconnectService.MapClientEventToSimEvent(Events.COM2_RADIO_HZ_SET, "COM2_RADIO_HZ_SET");
+        _simConnect.MapClientEventToSimEvent(Events.COM1_RADIO_HZ_SET, "COM1_RADIO_HZ_SET");
+        _simConnect.MapClientEventToSimEvent(Events.COM2_RADIO_HZ_SET, "COM2_RADIO_HZ_SET");
         
-        _simconnectService.MapClientEventToSimEvent(Events.COM_RADIO_SET_HZ, "COM_RADIO_SET_HZ");
-        _simconnectService.MapClientEventToSimEvent(Events.COM2_RADIO_SET_HZ, "COM2_RADIO_SET_HZ");
+        _simConnect.MapClientEventToSimEvent(Events.COM_RADIO_SET_HZ, "COM_RADIO_SET_HZ");
+        _simConnect.MapClientEventToSimEvent(Events.COM2_RADIO_SET_HZ, "COM2_RADIO_SET_HZ");
     }
 
     private void CreateDataRefs()
     {
         MapClientEvents();
-        _simconnectService.AddToDataDefinition(DataDefinitions.LocationData, "Plane Latitude",
+        _simConnect.AddToDataDefinition(DataDefinitions.LocationData, "Plane Latitude",
             "degrees", SimDataType.Float64, 0);
-        _simconnectService.AddToDataDefinition(DataDefinitions.LocationData, "Plane Longitude",
+        _simConnect.AddToDataDefinition(DataDefinitions.LocationData, "Plane Longitude",
             "degrees", SimDataType.Float64, 0);
-        _simconnectService.RegisterDataDefineStruct<LocationDataState>(DataDefinitions.LocationData);
+        _simConnect.RegisterDataDefineStruct<LocationDataState>(DataDefinitions.LocationData);
 
-        _simconnectService.RequestDataOnSimObject(DataRequests.LocationData,
+        _simConnect.RequestDataOnSimObject(DataRequests.LocationData,
             DataDefinitions.LocationData, SimFrameType.Second, SimRequestType.Default, 0,
             5, 0);
     }

@@ -183,7 +183,7 @@ namespace PrilaNor.Simconnect.Generic
 
                 var simType = MapSimDataType(dataType);
                 simConnect.AddToDataDefinition(
-                             (Enum)dwId,   // e.g. DataDefinitionEnum.LeptFeelerCenter
+                             dwId,
                              name,
                              unit,
                              simType,
@@ -194,7 +194,7 @@ namespace PrilaNor.Simconnect.Generic
 
             }
 
-            simConnect.RegisterDataDefineStruct<T>((Enum)dwId);
+            simConnect.RegisterDataDefineStruct<T>(dwId);
             Logger.Log($"✅ Registered definition {dwId} → {typeof(T).Name}");
         }
 
@@ -203,7 +203,7 @@ namespace PrilaNor.Simconnect.Generic
             if (!_isConnected) return;
             if (!dwId.GetType().IsEnum)
                 throw new ArgumentException("dwId must be an enum value", nameof(dwId));
-            simConnect.RegisterDataDefineStruct<T>((Enum)dwId);
+            simConnect.RegisterDataDefineStruct<T>(dwId);
             Logger.Log($"✅ Registered definition {dwId} → {typeof(T).Name}");
 
         }
@@ -215,7 +215,7 @@ namespace PrilaNor.Simconnect.Generic
             {
                 var simType = MapSimDataType(v.DataType);
                 simConnect.AddToDataDefinition(
-                    (Enum)definitionId,
+                    definitionId,
                     v.Name,
                     v.Unit,
                     simType,
@@ -232,8 +232,8 @@ namespace PrilaNor.Simconnect.Generic
                 throw new ArgumentException("eventId must be an enum", nameof(eventId));
 
             simConnect.TransmitClientEvent(
-                0u,
-                 (Enum)eventId,
+                SimConnect.SIMCONNECT_OBJECT_ID_USER,
+                 eventId,
                 data,
               NotificationGroupsEnum.GROUP0,
               SIMCONNECT_EVENT_FLAG.GROUPID_IS_PRIORITY
@@ -247,7 +247,7 @@ namespace PrilaNor.Simconnect.Generic
                 throw new ArgumentException("definition must be an enum", nameof(definition));
 
             simConnect.SetDataOnSimObject(
-                (Enum)definition,
+                definition,
                 ObjectId,
                 SIMCONNECT_DATA_SET_FLAG.DEFAULT,
                 data
@@ -261,7 +261,7 @@ namespace PrilaNor.Simconnect.Generic
                 throw new ArgumentException("definition must be an enum", nameof(definition));
 
             simConnect.SetDataOnSimObject(
-                (Enum)definition,
+                definition,
                 SimConnect.SIMCONNECT_OBJECT_ID_USER,
                 SIMCONNECT_DATA_SET_FLAG.DEFAULT,
                 data
@@ -274,7 +274,7 @@ namespace PrilaNor.Simconnect.Generic
             if (!eventId.GetType().IsEnum)
                 throw new ArgumentException("eventId must be an enum", nameof(eventId));
 
-            simConnect.MapClientEventToSimEvent((Enum)eventId, simEventName);
+            simConnect.MapClientEventToSimEvent(eventId, simEventName);
         }
 
         /// <summary>
@@ -306,7 +306,7 @@ namespace PrilaNor.Simconnect.Generic
              sPlan,
              dFlightPlanPosition,
              bTouchAndGo,
-             (Enum)requestId);
+             requestId);
 
 
         }
@@ -332,7 +332,7 @@ namespace PrilaNor.Simconnect.Generic
                 sTitle,
                 sTailNumber,
                 zAirportID,
-                (Enum)requestId);
+                requestId);
 
         }
 
@@ -350,7 +350,7 @@ namespace PrilaNor.Simconnect.Generic
             if (!requestId.GetType().IsEnum)
                 throw new ArgumentException("reuestId must be an enum", nameof(requestId));
 
-            simConnect.AISetAircraftFlightPlan(ObjectID, sPlan, (Enum)requestId);
+            simConnect.AISetAircraftFlightPlan(ObjectID, sPlan, requestId);
 
         }
 
@@ -366,7 +366,7 @@ namespace PrilaNor.Simconnect.Generic
             if (!IsConnected) return;
             if (!requestId.GetType().IsEnum)
                 throw new ArgumentException("requestId must be an enum", nameof(requestId));
-            simConnect.AICreateSimulatedObject(zTitle, MapInitPosition(initPos), (Enum)requestId);
+            simConnect.AICreateSimulatedObject(zTitle, MapInitPosition(initPos), requestId);
         }
 
         public void AIRemoveObject(uint ObjectID, Enum requestId)
@@ -374,7 +374,7 @@ namespace PrilaNor.Simconnect.Generic
             if (!IsConnected) return;
             if (!requestId.GetType().IsEnum)
                 throw new ArgumentException("requestId must be an enum", nameof(requestId));
-            simConnect.AIRemoveObject(ObjectID, (Enum)requestId);
+            simConnect.AIRemoveObject(ObjectID, requestId);
         }
         /// <summary>
         /// Calling this function produces a one-time or periodic data updatefrom the simulation. This data must have been

@@ -202,10 +202,9 @@ namespace PrilaNor.Simconnect.Msfs2020
             // 2) Make sure the definition id is an enum
             if (!definitionId.GetType().IsEnum)
                 throw new ArgumentException("definitionId must be an enum value", nameof(definitionId));
-            Enum sdkDef = (Enum)definitionId;
 
             simConnect?.AddToDataDefinition(
-                sdkDef,
+                (Enum)definitionId,
                 name,
                 unit,
                 sdkType,
@@ -267,10 +266,10 @@ namespace PrilaNor.Simconnect.Msfs2020
                 throw new ArgumentException("eventId must be an enum", nameof(eventId));
 
             simConnect.TransmitClientEvent(
-                0,
+                SimConnect.SIMCONNECT_OBJECT_ID_USER,
                 eventId,
                 data,
-                (Enum)NotificationGroupsEnum.GROUP0,
+                NotificationGroupsEnum.GROUP0,
                 SIMCONNECT_EVENT_FLAG.GROUPID_IS_PRIORITY
             );
         }
@@ -328,11 +327,9 @@ namespace PrilaNor.Simconnect.Msfs2020
         {
             if (!IsConnected) return;
 
-            // Should already be the right enum type, but validate and unwrap
+            // Should already be the right enum type, but validate
             if (!requestId.GetType().IsEnum)
                 throw new ArgumentException("requestId must be an enum", nameof(requestId));
-
-            Enum sdkReq = (Enum)requestId;
 
             simConnect.AICreateEnrouteATCAircraft(
                 sTitle,
@@ -341,7 +338,7 @@ namespace PrilaNor.Simconnect.Msfs2020
                 sPlan,
                 dFlightPlanPosition,
                 bTouchAndGo,
-                sdkReq);
+                requestId);
         }
 
         public void CreateParkedAtcAircraft(
@@ -480,13 +477,9 @@ namespace PrilaNor.Simconnect.Msfs2020
         {
             if (!IsConnected) return;
 
-            // Unwrap to your domain enums
-            var sdkDef = (Enum)dataEnum;
-            var sdkId = (Enum)requestEnum;
-
             simConnect.RequestDataOnSimObject(
-                 sdkId,   // your request-ID enum
-                 sdkDef,  // your data-definition enum
+                 requestEnum,
+                 dataEnum,
                  SimConnect.SIMCONNECT_OBJECT_ID_USER,
                  MapSimFrameType(period),
                  MapSimRequestFlag(flags),

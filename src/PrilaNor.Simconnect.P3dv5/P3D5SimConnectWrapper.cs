@@ -235,19 +235,14 @@ public class P3D5SimConnectWrapper : ISimConnectWrapper, IDisposable
 
         foreach (var variable in variables)
         {
-            string name = variable.Name;
-            string unit = variable.Unit;
-            SimDataType type = variable.Type;
-            float epsilon = variable.Epsilon;
-
-            SIMCONNECT_DATATYPE dataType = MapSimDataType(type);
+            SIMCONNECT_DATATYPE dataType = MapSimDataType(variable.Type);
 
             simConnect.AddToDataDefinition(
                 dwId,
-                name, // variable name
-                unit, // unit
+                variable.Name, // variable name
+                variable.Unit, // unit
                 dataType, // data type
-                epsilon, // epsilon
+                variable.Epsilon, // epsilon
                 SimConnect.SIMCONNECT_UNUSED);
         }
 
@@ -299,7 +294,7 @@ public class P3D5SimConnectWrapper : ISimConnectWrapper, IDisposable
         if (!eventId.GetType().IsEnum)
             throw new ArgumentException("eventId must be an enum", nameof(eventId));
 
-        simConnect.TransmitClientEvent(0,
+        simConnect.TransmitClientEvent(SimConnect.SIMCONNECT_OBJECT_ID_USER,
             eventId,
             data,
             NotificationGroupsEnum.GROUP0,

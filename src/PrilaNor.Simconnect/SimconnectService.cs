@@ -207,7 +207,7 @@ namespace PrilaNor.Simconnect
         {
             simConnect.Start();
         }
-        public void RegisterDefinition<T>(Enum dwId, IEnumerable<(string SimVar, string Unit, SimDataType new_type, float defaultval)> variables)
+        public void RegisterDefinition<T>(Enum dwId, IEnumerable<(string Name, string Unit, SimDataType Type, float Epsilon)> variables)
         {
             simConnect.RegisterDefinition<T>(dwId, variables);
         }
@@ -321,11 +321,11 @@ namespace PrilaNor.Simconnect
         /// <summary>
         /// Writes the provided flight plan data to a specified file.
         /// </summary>
-        public void WriteFlightPlan(string sPlandData, string sFilePath)
+        public void WriteFlightPlan(string sPlanData, string sFilePath)
         {
             try
             {
-                File.WriteAllText(sFilePath, sPlandData);
+                File.WriteAllText(sFilePath, sPlanData);
             }
             catch (Exception ex)
             {
