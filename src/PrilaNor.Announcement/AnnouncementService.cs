@@ -658,7 +658,7 @@ namespace PrilaNor.Announcement
                     c?.Where(a =>
                         (!string.IsNullOrEmpty(a.FmcPhase) && a.FmcPhase == fmcPhase.ToString()) ||
                         (!string.IsNullOrEmpty(a.FlightPhase) && a.FlightPhase == flightPhase.ToString()) ||
-                        string.Equals(a.FlightPhase, "Common", StringComparison.OrdinalIgnoreCase)).ToList() ?? null;
+                        string.Equals(a.FlightPhase, "Common", StringComparison.OrdinalIgnoreCase)).ToList();
 
                 // Filter by provided preconditions
                 availableAnnouncements = skipConditionChecks ? availableAnnouncements.Where(a => a.DataRefs.Count == 0 && a.Conditions.Count == 0).ToList() : availableAnnouncements;
@@ -667,19 +667,19 @@ namespace PrilaNor.Announcement
                 {
                     bool dataRefsConditionsMet = announcement.DataRefs.Count == 0 || announcement.DataRefs.All(dataRefConfig =>
                     {
-                        if (!_dataRefs.TryGetValue(dataRefConfig.DataRef, out DataRef dataRefValue))
+                        if (!_dataRefs.TryGetValue(dataRefConfig.DataRef, out DataRef dataRef))
                             return false;
 
-                        return dataRefValue.value != null && EvaluateCondition(Convert.ToString(dataRefValue.value, CultureInfo.InvariantCulture),
+                        return dataRef.value != null && EvaluateCondition(Convert.ToString(dataRef.value, CultureInfo.InvariantCulture),
                                 dataRefConfig.Operator, dataRefConfig.Value);
                     });
 
 
                     bool flightConditionsMeet = announcement.Conditions.Count == 0 || announcement.Conditions.All(condition =>
                     {
-                        string dataRefValue = _flightService.GetFlightCondition(condition.Condition)?.ToString();
+                        string flightConditionValue = _flightService.GetFlightCondition(condition.Condition)?.ToString();
 
-                        return EvaluateCondition(dataRefValue, condition.Operator, condition.Value);
+                        return EvaluateCondition(flightConditionValue, condition.Operator, condition.Value);
                     });
 
                     // Evaluate if matches all conditions and not play yet

@@ -11,13 +11,13 @@ using PrilaNor.Configuration;
 
 public class ConfigurationDataService : IDisposable
 {
-    private readonly string _connectionString;
+    private readonly string _dbPath;
     private readonly string _migrationsPath;
 
     public ConfigurationDataService()
     {
         string programDataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "PrilaNor");
-        _connectionString = Path.Combine(programDataPath, "SimsationAI.db");
+        _dbPath = Path.Combine(programDataPath, "SimsationAI.db");
         _migrationsPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Migrations");
         ApplyMigrations();
     }
@@ -49,7 +49,7 @@ public class ConfigurationDataService : IDisposable
 
     public AppDataConnection CreateConnection()
     {
-        return new AppDataConnection(_connectionString);
+        return new AppDataConnection(_dbPath);
     }
 
     public void SaveMany<T, TKey>(IEnumerable<T> items, Expression<Func<T, TKey>> keySelector) where T : class

@@ -183,10 +183,9 @@ namespace PrilaNor.Flight.Polling
                                 return;
 
                             // If changed, update and invoke callbacks
-                            var newValue = value;
-                            if (!Equals(newValue, monitor.lastValue))
+                            if (!Equals(value, monitor.lastValue))
                             {
-                                _prosimMonitors[variableType] = (monitor.timer, monitor.callback, monitor.isPaused, monitor.pollingInterval, newValue);
+                                _prosimMonitors[variableType] = (monitor.timer, monitor.callback, monitor.isPaused, monitor.pollingInterval, value);
                                 monitor.callback?.Invoke(value);
 
                                 // Raise generic event

@@ -84,7 +84,7 @@ namespace PrilaNor.Flight
                 Airport airportData = _airportLoaderService.GetAirportByLatLong(Convert.ToDouble(latData), Convert.ToDouble(longData), 5);
                 AirportPosition airportPosition = airportData == null ? null : _airportLoaderService.FindNearestPosition(airportData.ICAO, Convert.ToDouble(latData), Convert.ToDouble(longData), 20);
 
-                if ((object)_Gate != (object)airportPosition)
+                if (_Gate != airportPosition)
                 {
                     _Gate = airportPosition;
                     Logger.LogDebug("AtGate changed to: " + (_Gate != null ? _Gate.Name : "null"), airportPosition);

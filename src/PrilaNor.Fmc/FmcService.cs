@@ -89,45 +89,43 @@ namespace PrilaNor.Fmc
 
             string Get(string name) => doc.Root?.Elements(name).FirstOrDefault()?.Value;
 
-            var display = new
+            return new
             {
                 title = Normalize(Get("title")),
                 titlePage = Normalize(Get("titlePage")),
                 lines,
                 scratchpad = Normalize(Get("scratchpad"))
             };
-
-            return display;
         }
         private void onCdu1Display(object obj)
         {
-            var dataRef = obj as string ?? obj?.ToString();
-            if (string.IsNullOrWhiteSpace(dataRef)) return;
+            var displayXml = obj as string ?? obj?.ToString();
+            if (string.IsNullOrWhiteSpace(displayXml)) return;
             object payload;
             try
             {
-                payload = ParseCduDisplayXml(dataRef);
+                payload = ParseCduDisplayXml(displayXml);
             }
             catch (Exception ex)
             {
                 Logger.LogError("Failed to parse CDU1 display XML", ex);
-                payload = new { raw = dataRef };
+                payload = new { raw = displayXml };
             }
             _webSocket.Broadcast(new WebSockMessage { Topic = "fmc/display/1", Payload = payload });
         }
         private void onCdu2Display(object obj)
         {
-            var dataRef = obj as string ?? obj?.ToString();
-            if (string.IsNullOrWhiteSpace(dataRef)) return;
+            var displayXml = obj as string ?? obj?.ToString();
+            if (string.IsNullOrWhiteSpace(displayXml)) return;
             object payload;
             try
             {
-                payload = ParseCduDisplayXml(dataRef);
+                payload = ParseCduDisplayXml(displayXml);
             }
             catch (Exception ex)
             {
                 Logger.LogError("Failed to parse CDU2 display XML", ex);
-                payload = new { raw = dataRef };
+                payload = new { raw = displayXml };
             }
             _webSocket.Broadcast(new WebSockMessage { Topic = "fmc/display/2", Payload = payload });
         }
@@ -349,8 +347,7 @@ namespace PrilaNor.Fmc
         {
             lock (_lock)
             {
-                var currentLeg = Legs?.FirstOrDefault();
-                return currentLeg;
+                return Legs?.FirstOrDefault();
             }
         }
 

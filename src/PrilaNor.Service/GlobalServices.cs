@@ -340,7 +340,7 @@ namespace PrilaNor.Service
 
 
                 using var db = ConfigurationDataService!.CreateConnection();
-                var result = await db.InsertOrReplaceAsync(payload);
+                await db.InsertOrReplaceAsync(payload);
                 await GlobalWebServer.Json(context, payload, HttpStatusCode.OK);
             }
             catch (Exception ex)
@@ -394,8 +394,8 @@ namespace PrilaNor.Service
                 OnInitialized.Emit(("ProsimService.DataRefDescriptions", false));
 
                 var dataRefDescriptions = ProsimService!.Connection!.getDataRefDescriptions();
-                var currentL12MCount = ConfigurationDataService!.Count<ProsimDefinition>();
-                if (dataRefDescriptions.Count() != currentL12MCount)
+                var storedDefinitionCount = ConfigurationDataService!.Count<ProsimDefinition>();
+                if (dataRefDescriptions.Count() != storedDefinitionCount)
                 {
                     var dataRefDescArray = dataRefDescriptions.Select(desc => new ProsimDefinition()
                     {

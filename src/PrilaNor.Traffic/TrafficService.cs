@@ -74,15 +74,15 @@ namespace PrilaNor.Traffic
                 {
                     lock (this._broadcastLock)
                     {
-                        _webSocket.Broadcast(new WebSockMessage { Topic = "traffic", Payload = _aiTraffic.Values.Cast<AiTrafficObject>().ToList() });
+                        _webSocket.Broadcast(new WebSockMessage { Topic = "traffic", Payload = _aiTraffic.Values.ToList() });
                     }
                 }
             }, null, 0, _broadcastDelay);
         }
 
-        private void OnAiTrafficAdded(AiTrafficObject aiTrfTrafficObject)
+        private void OnAiTrafficAdded(AiTrafficObject aiTrafficObject)
         {
-            if (_aiTraffic.TryAdd(aiTrfTrafficObject.AircraftId, aiTrfTrafficObject))
+            if (_aiTraffic.TryAdd(aiTrafficObject.AircraftId, aiTrafficObject))
             {
             }
         }
