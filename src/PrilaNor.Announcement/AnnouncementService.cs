@@ -133,6 +133,7 @@ namespace PrilaNor.Announcement
                     {
                         // Dispose/stop the previous audio player if playing
                         var prev = announcements[idx];
+                        CancelPendingStart(prev);
                         prev.AudioPlayer?.Stop();
                         prev.AudioPlayer?.Dispose();
                         dbModel.HasPlayed = false;
@@ -300,6 +301,7 @@ namespace PrilaNor.Announcement
 
                 _announcement = found;
 
+                _announcement.AudioPlayer?.Dispose();
                 _announcement.AudioPlayer = new AudioPlayer(_announcement.Device, AudioLogger);
 
                 _announcement.AudioPlayer.OnAudioStarted += AudioPlayer_OnAudioStarted;
@@ -537,11 +539,14 @@ namespace PrilaNor.Announcement
                 announcements.Clear();
             }
 
-            foreach (var d in _dataRefs?.Values)
+            lock (_dataRefs)
             {
-                d.onDataChange -= DataRef_onDataChange;
+                foreach (var d in _dataRefs?.Values)
+                {
+                    d.onDataChange -= DataRef_onDataChange;
+                }
+                _dataRefs.Clear();
             }
-            _dataRefs.Clear();
         }
 
         public void LoadConfig()
@@ -667,8 +672,10 @@ namespace PrilaNor.Announcement
                 {
                     bool dataRefsConditionsMet = announcement.DataRefs.Count == 0 || announcement.DataRefs.All(dataRefConfig =>
                     {
-                        if (!_dataRefs.TryGetValue(dataRefConfig.DataRef, out DataRef dataRef))
-                            return false;
+                        DataRef dataRef;
+                        lock (_dataRefs)
+                            if (!_dataRefs.TryGetValue(dataRefConfig.DataRef, out dataRef))
+                                return false;
 
                         return dataRef.value != null && EvaluateCondition(Convert.ToString(dataRef.value, CultureInfo.InvariantCulture),
                                 dataRefConfig.Operator, dataRefConfig.Value);
@@ -783,7 +790,9 @@ namespace PrilaNor.Announcement
                     {
                         lock (_pendingStarts)
                         {
-                            _pendingStarts.Remove(announcement.Id);
+                            // Only this start's entry: a newer start of the same announcement may stand in its place.
+                            if (_pendingStarts.TryGetValue(announcement.Id, out var pending) && pending == cts)
+                                _pendingStarts.Remove(announcement.Id);
                         }
                     }
                 }, cts.Token);

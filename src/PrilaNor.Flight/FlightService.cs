@@ -329,6 +329,8 @@ public class FlightService : IDisposable
         }
         catch (Exception e)
         {
+            Logger.LogError("Error finding the nearest facilities", e);
+            context.Response.StatusCode = 500;
         }
     }
 
@@ -384,6 +386,8 @@ public class FlightService : IDisposable
     public void Disconnect()
     {
         _connectWorker.CancelAsync();
+        _recurringNotifier?.Dispose();
+        _IsRegistered = false;
     }
 
     public class FlightChange
@@ -480,8 +484,8 @@ public class FlightService : IDisposable
 
                             if (_OriginAirport == null)
                             {
+                                NotifyFlightChange(VariableType.ORIGIN_AIRPORT, airport?.ICAO, _OriginAirport?.ICAO, airport);
                                 _OriginAirport = airport;
-                                NotifyFlightChange(VariableType.ORIGIN_AIRPORT, airport?.ICAO, _OriginAirport?.ICAO, _OriginAirport);
                                 _Origin = airport?.ICAO;
                             }
                             
@@ -802,6 +806,7 @@ public class FlightService : IDisposable
                 }
             }
             
+            if (_connectWorker.CancellationPending) return;
             _recurringNotifier = new RecurringNotifier(1000);
             _recurringNotifier.SetCallback(OnRecurringNotifier);
             _recurringNotifier.Start();
@@ -1043,7 +1048,10 @@ public class FlightService : IDisposable
 
     public object? GetProsimVariable(VariableType variableType)
     {
-        if (_dataRefs.TryGetValue(variableType, out var dataRef))
+        bool found;
+        DataRef dataRef;
+        lock (_dataRefs) found = _dataRefs.TryGetValue(variableType, out dataRef);
+        if (found)
         {
             if (dataRef.DataRefState == DataRefStateEnum.OK)
             {
@@ -1090,6 +1098,9 @@ public class FlightService : IDisposable
         _recurringNotifier?.Dispose();
         _connectWorker?.CancelAsync();
         _connectWorker?.Dispose();
+        _prosim.Connection.onDataRefsUpdated -= OnDataRefsUpdated;
+        _statusQueue?.CompleteAdding();
+        _statusWorker?.Join();
         _statusQueue?.Dispose();
         Logger.Dispose();
     }

@@ -147,6 +147,7 @@ namespace PrilaNor.Prosim
             catch (Exception ex)
             {
                 Logger.LogError("❌ Error loading airports.xml: " + ex.Message, ex);
+                _airports.Clear();
             }
         }
 

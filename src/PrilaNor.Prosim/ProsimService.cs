@@ -128,7 +128,7 @@ namespace PrilaNor.Prosim
                 HtmlNode table = doc.DocumentNode.SelectSingleNode("//table");
                 HtmlNodeCollection rows = table.SelectNodes(".//tr[position()>1]");
                 List<object> result = new List<object>();
-                foreach (HtmlNode row in rows)
+                foreach (HtmlNode row in rows ?? Enumerable.Empty<HtmlNode>())
                 {
                     var cells = row.SelectNodes("./td");
                     result.Add(new
@@ -150,7 +150,8 @@ namespace PrilaNor.Prosim
             }
             catch (Exception ex)
             {
-                await GlobalWebServer.Json(ctx, new List<object>(), HttpStatusCode.OK);
+                Logger.LogError("Failed to read ProSim's data ref values", ex);
+                await GlobalWebServer.Json(ctx, new List<object>(), HttpStatusCode.InternalServerError);
             }
         }
 
@@ -193,6 +194,7 @@ namespace PrilaNor.Prosim
         {
             get
             {
+                if (_databaseInfo == null) return new ProsimMainDatabaseInfo();
                 return new ProsimMainDatabaseInfo
                 {
                     IsAvailable = _databaseInfo.IsAvailable,
@@ -252,8 +254,10 @@ namespace PrilaNor.Prosim
             }
             _dataRefCache.Clear();
 
-            // Then dispose the connection
-            this.Disconnect();
+            // Then dispose the connection, connected or not
+            connection.onConnect -= OnConnected;
+            connection.onDisconnect -= OnDisconnect;
+            connection.Dispose();
 
         }
 
@@ -320,7 +324,7 @@ namespace PrilaNor.Prosim
                 throw new ArgumentException("DataRef cannot be null or empty.", nameof(dataRef));
 
             // Thread-safe cache: if it exists, return existing instance
-            return _dataRefCache.GetOrAdd(dataRef, key =>
+            var cached = _dataRefCache.GetOrAdd(dataRef, key =>
             {
                 try
                 {
@@ -332,6 +336,10 @@ namespace PrilaNor.Prosim
                     return null;
                 }
             });
+            // A DataRef that failed is not kept, so that the next call tries again.
+            if (cached == null)
+                ((ICollection<KeyValuePair<string, DataRef>>)_dataRefCache).Remove(new KeyValuePair<string, DataRef>(dataRef, null));
+            return cached;
         }
 
         public DataRef RegisterDataRef(VariableType variableType, int interval = 100, bool register = true)

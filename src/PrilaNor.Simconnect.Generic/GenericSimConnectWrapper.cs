@@ -78,6 +78,9 @@ namespace PrilaNor.Simconnect.Generic
                 catch (Exception ex)
                 {
                     Logger.LogError("Unexpected SimConnect error", ex);
+                    if (_isConnected)
+                        OnConnected.Emit(false);
+
                     _isConnected = false;
                     simConnect?.Dispose();
                     simConnect = null;
@@ -148,10 +151,12 @@ namespace PrilaNor.Simconnect.Generic
         public void Dispose()
         {
             _isDisposed = true;
+            // The worker ends first, so that the connection it uses or is making is disposed after it, not under it.
+            _workerThread?.Join();
+            _isConnected = false;
             OnConnected.Emit(false);
 
             simConnect?.Dispose();
-            _workerThread?.Join();
         }
 
         public void AddToDataDefinition(object definitionId, string name, string unit, SimDataType type, float epsilon = 0)

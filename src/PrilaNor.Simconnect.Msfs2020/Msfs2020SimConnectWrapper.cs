@@ -178,12 +178,14 @@ namespace PrilaNor.Simconnect.Msfs2020
         public void Dispose()
         {
             _isDisposed = true;
+            // The worker ends first, so that the connection it uses or is making is disposed after it, not under it.
+            _workerThread?.Join();
+            _isConnected = false;
 
             // Signal that we are no longer connected
             OnConnected.Emit(false);
 
             SafeDispose();
-            _workerThread?.Join();
         }
         #region --- Wrapper Methods
 

@@ -194,9 +194,11 @@ public class P3D5SimConnectWrapper : ISimConnectWrapper, IDisposable
     public void Dispose()
     {
         _isDisposed = true;
+        // The worker ends first, so that the session it uses or is making is disposed after it, not under it.
+        _workerThread?.Join();
+        _isConnected = false;
         _onConnected.Emit(false);
         SafeDispose();
-        _workerThread?.Join();
     }
 
     #region Client Methods

@@ -32,7 +32,7 @@ namespace PrilaNor.Simconnect
         public bool IsConnected => _isConnected;
         public event RecvAssignedObjectId OnAssignedObjectId;
         public event DataReceived OnDataRxEvent;
-        private uint _nextRequestId = 900;
+        private int _nextRequestId = 900;
         private readonly ConcurrentDictionary<uint, TrackedAircraft> _trackedAircraft = new ConcurrentDictionary<uint, TrackedAircraft>();
 
         private bool _isDisposed;
@@ -198,10 +198,7 @@ namespace PrilaNor.Simconnect
         }
         public uint GetNextRequestId()
         {
-            int id = (int)_nextRequestId;
-            id = Interlocked.Increment(ref id);
-            _nextRequestId = (uint)id;
-            return _nextRequestId;
+            return (uint)Interlocked.Increment(ref _nextRequestId);
         }
         public void Start()
         {

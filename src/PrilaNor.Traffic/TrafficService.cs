@@ -114,6 +114,8 @@ namespace PrilaNor.Traffic
             }
 
             _prosim.Connected.Unsubscribe(OnConnected);
+            _prosim.Connection.onAiTrafficAdded -= new ProSimConnect.aiTrafficAddedDelegate(OnAiTrafficAdded);
+            _prosim.Connection.onAiTrafficRemoved -= new ProSimConnect.aiTrafficRemovedDelegate(OnAiTrafficRemoved);
             _aiTraffic.Clear();
         }
 

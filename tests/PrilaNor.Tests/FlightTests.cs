@@ -221,12 +221,17 @@ namespace PrilaNor.Tests
             {
                 Assert.True(TestEnvironment.Eventually(() => (int)TestEnvironment.GetJson("/radios")["Com1ActiveFreq"] == -1));
                 Assert.False((bool)TestEnvironment.GetJson("/radios")["Com1Active"]);
+                // The flight's values, stale while ProSim is away, are no longer sent.
+                using var idle = new SocketClient();
+                Assert.Null(idle.WaitFor("flight/service/monitor", timeoutMs: 3000));
             }
             finally
             {
                 TestEnvironment.ProSim.Start();
             }
             Assert.True(TestEnvironment.Eventually(() => (int)TestEnvironment.GetJson("/radios")["Com1ActiveFreq"] == 121980));
+            using var resumed = new SocketClient();
+            Assert.NotNull(resumed.WaitFor("flight/service/monitor"));
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -84,6 +85,16 @@ namespace PrilaNor.Tests
             Assert.Equal("Gate 501", (string)gate["value"]);
             Assert.Equal("No", (string)gate["isWritable"]);
             Assert.Equal("8", (string)gate["stringLength"]);
+            // ProSim unreachable is an error, not an empty page.
+            TestEnvironment.ProSim.Stop();
+            try
+            {
+                Assert.Equal(HttpStatusCode.InternalServerError, TestEnvironment.Http.GetAsync("/datarefs/values").Result.StatusCode);
+            }
+            finally
+            {
+                TestEnvironment.ProSim.Start();
+            }
 
             new ProsimService(null, GlobalWebServer.GetInstance(), WebSocketManager.GetInstance());
             Assert.Equal("ProSim IP address not configured.", (string)TestEnvironment.GetJson("/datarefs/values")["error"]);
@@ -132,6 +143,13 @@ namespace PrilaNor.Tests
         [Fact]
         public void AirportsLoadAndAnswerLookUps()
         {
+            // A malformed value midway through the file leaves no airports, not those read before it.
+            var file = Path.Combine(TestEnvironment.ProgramData, "Prosim-AR", "Database", "airports.xml");
+            File.WriteAllText(file, File.ReadAllText(file).Replace("<lat>52.308601</lat>", "<lat>north</lat>"));
+            new AirportLoaderService(GlobalWebServer.GetInstance()).LoadAirports();
+            Assert.Empty(TestEnvironment.GetJson("/airports"));
+            File.Copy(TestEnvironment.Data("airports.xml"), file, true);
+
             var airports = new AirportLoaderService(GlobalWebServer.GetInstance());
             // Read on a machine whose decimal separator is a comma.
             TestEnvironment.InCulture("de-DE", airports.LoadAirports);

@@ -65,6 +65,8 @@ namespace PrilaNor.Tests
             _services.Add(service);
             service.Start();
             Assert.True(TestEnvironment.Eventually(() => service.IsConnected));
+            // Connected is set before the client events are mapped.
+            Assert.True(Simulator("MapClientEventToSimEvent REFUELING -> REQUEST_FUEL_KEY"));
             return service;
         }
 
@@ -88,6 +90,8 @@ namespace PrilaNor.Tests
             var idle = new SimconnectService(GlobalWebServer.GetInstance(), SimType.MSFS2020, WebSocketManager.GetInstance());
             idle.StartFlightPlan("B738", "G-IDLE", 100, "plan.pln", false);
             Assert.Contains("SimConnect not connected, cannot start flight plan.", Written());
+            // Each tracked aircraft gets its own request id, also when asked for at once.
+            Assert.Equal(10000, Enumerable.Range(0, 10000).AsParallel().Select(_ => idle.GetNextRequestId()).Distinct().Count());
 
             var service = Connected(SimType.MSFS2020);
             var assigned = new ConcurrentQueue<AssignedObjectIdEventArgs>();
