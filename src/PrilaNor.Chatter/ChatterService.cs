@@ -46,6 +46,8 @@ public class ChatterService : IDisposable
         catch (Exception ex)
         {
             Console.WriteLine("Error creating data references: " + ex.Message);
+            // Not running, so that the next connection tries again.
+            _isRunning = false;
         }
     }
 
@@ -138,5 +140,11 @@ public class ChatterService : IDisposable
             5, 0);
     }
 
-    public void Dispose() => Stop();
+    public void Dispose()
+    {
+        Stop();
+        _simConnect.OnConnected.Unsubscribe(OnSimconnectConnected);
+        _simConnect.DataRxEvent -= DataRxEvent;
+        _backgroundWorker?.Dispose();
+    }
 }

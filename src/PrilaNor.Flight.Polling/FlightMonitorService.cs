@@ -222,6 +222,7 @@ namespace PrilaNor.Flight.Polling
 
         public void Dispose()
         {
+            _prosim.Connected.Unsubscribe(OnProsimConnected);
             StopAllTimers();
             _setupWorker.Dispose();
             Logger.Dispose();

@@ -132,6 +132,7 @@ namespace PrilaNor.Fmc
 
         private void StartFlightPlanBroadcast()
         {
+            _flightPlanBroadcastTimer?.Dispose();
             _flightPlanBroadcastTimer = new Timer(_ =>
             {
                 if (_plan != null)
@@ -218,6 +219,7 @@ namespace PrilaNor.Fmc
                     if (fplNode.Element("origin")?.Value != Origin)
                     {
                         Origin = fplNode.Element("origin")?.Value;
+                        OriginRunway = fplNode.Element("originRunway")?.Value;
                         GetOriginRunway();
                         OnOriginChanged?.Emit(Origin);
                     }
@@ -280,9 +282,11 @@ namespace PrilaNor.Fmc
                     OnOriginRunwayData?.Emit(OriginRunwayData);
                     Logger.LogDebug($"Origin runway data for {Origin} RW{OriginRunway} loaded successfully.", OriginRunwayData);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    Logger.LogError($"Failed to load origin runway data for {Origin} RW{OriginRunway}", ex);
                     OriginRunwayData = null;
+                    OnOriginRunwayData?.Emit(OriginRunwayData);
                 }
             }
         }
@@ -331,14 +335,9 @@ namespace PrilaNor.Fmc
                     };
                     Legs.Add(leg);
                 }
-                if (_lockedOriginLeg == null)
-                {
-                    _lockedOriginLeg = Legs.Find(l => l.DisplayString != null && l.DisplayString.StartsWith("RW", StringComparison.OrdinalIgnoreCase) && l.Via == "Sid");
-                }
-                if (_lockedDestLeg == null)
-                {
-                    _lockedDestLeg = Legs.Find(l => l.DisplayString != null && l.DisplayString.StartsWith("RW", StringComparison.OrdinalIgnoreCase) && l.Via != "Sid");
-                }
+                // Each plan's runway legs, with their times; a runway leg already flown keeps the last one seen.
+                _lockedOriginLeg = Legs.Find(l => l.DisplayString != null && l.DisplayString.StartsWith("RW", StringComparison.OrdinalIgnoreCase) && l.Via == "Sid") ?? _lockedOriginLeg;
+                _lockedDestLeg = Legs.Find(l => l.DisplayString != null && l.DisplayString.StartsWith("RW", StringComparison.OrdinalIgnoreCase) && l.Via != "Sid") ?? _lockedDestLeg;
                 HasArrival = Legs.Any(f => f.Via == "Arrival");
             }
         }

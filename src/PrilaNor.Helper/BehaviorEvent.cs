@@ -34,16 +34,13 @@ namespace PrilaNor.Helper
 
         public void Subscribe(EventHandler<T> handler)
         {
-            bool hasValue;
-            T value;
+            // The latest value is given under the lock, so that a value emitted meanwhile comes after it.
             lock (_lock)
             {
                 _handlers.Add(handler);
-                hasValue = _hasValue;
-                value = _value;
+                if (_hasValue)
+                    Invoke(handler, _value);
             }
-            if (hasValue)
-                Invoke(handler, value);
         }
 
         public void Unsubscribe(EventHandler<T> handler)

@@ -192,7 +192,7 @@ namespace PrilaNor.Radio
                         }, interval: 1000),
 
                     FlightVariable.Create(VariableType.NAV2_ACTIVE,
-                        () => Nav2ActiveFreq, v => Nav2ActiveFreq = v, GetLock(VariableType.NAV2_STANDBY),
+                        () => Nav2ActiveFreq, v => Nav2ActiveFreq = v, GetLock(VariableType.NAV2_ACTIVE),
                         null, onDataChange: (newVal, oldVal) =>
                         {
                             Nav2ActiveFreq = newVal;
@@ -232,6 +232,11 @@ namespace PrilaNor.Radio
                 Com1StandbyFreq = -1;
                 Com2ActiveFreq = -1;
                 Com2StandbyFreq = -1;
+                Nav1ActiveFreq = -1;
+                Nav1StandbyFreq = -1;
+                Nav2ActiveFreq = -1;
+                Nav2StandbyFreq = -1;
+                SendRadiosToWebSocket();
             }
         }
 

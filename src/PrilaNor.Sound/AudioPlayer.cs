@@ -45,9 +45,19 @@ namespace PrilaNor.Sound
         {
             Stop();
             var reader = new WaveFileReader(file);
-            var samples = new VolumeSampleProvider((loop ? new LoopStream(reader) : (WaveStream)reader).ToSampleProvider()) { Volume = volume };
-            var output = new SoundCardOutput(_device);
-            output.Init(new SampleToWaveProvider(samples));
+            SoundCardOutput output = null;
+            try
+            {
+                var samples = new VolumeSampleProvider((loop ? new LoopStream(reader) : (WaveStream)reader).ToSampleProvider()) { Volume = volume };
+                output = new SoundCardOutput(_device);
+                output.Init(new SampleToWaveProvider(samples));
+            }
+            catch
+            {
+                output?.Dispose();
+                reader.Dispose();
+                throw;
+            }
             output.PlaybackStopped += (_, __) =>
             {
                 lock (_lock)

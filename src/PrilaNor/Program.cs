@@ -36,6 +36,7 @@ namespace PrilaNor
                 }
                 catch (SocketException ex) when (ex.SocketErrorCode == SocketError.AddressAlreadyInUse && DateTime.UtcNow < deadline)
                 {
+                    listener.Stop();
                     Thread.Sleep(250);
                 }
             }

@@ -96,6 +96,28 @@ namespace PrilaNor.Tests
             Assert.Equal("PRL123", (string)TestEnvironment.GetJson("/flight-plan/xml").SelectToken("$..flightNumber"));
             Assert.True(TestEnvironment.Eventually(() => _flight.FmcService.OriginRunwayData?.Single()["runway_identifier"] as string == "RW27R"));
 
+            // A changed plan's times replace the first plan's.
+            Set(new Values { ["aircraft.fms.flightPlanXml"] = Plan().Replace("<ETA>1250</ETA>", "<ETA>1305</ETA>") });
+            Assert.NotNull(socket.WaitFor("flight/plan/summary", p => (string)p["etaDestination"] == "1305"));
+            // A plan from another airport and runway looks that pair up, not the new airport with the old runway.
+            var looked = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            EventHandler<Dictionary<string, object>[]> lookedUp = (_, e) => looked.Enqueue(string.Concat(e.Select(r => $"{r["airport_identifier"]} {r["runway_identifier"]}")));
+            _flight.FmcService.OnOriginRunwayData.Subscribe(lookedUp);
+            Set(new Values { ["aircraft.fms.flightPlanXml"] = Plan().Replace("<origin>EGLL</origin>", "<origin>EHAM</origin>").Replace("<originRunway>27R</originRunway>", "<originRunway>06</originRunway>") });
+            Assert.True(TestEnvironment.Eventually(() => looked.Contains("EHAM RW06")));
+            _flight.FmcService.OnOriginRunwayData.Unsubscribe(lookedUp);
+            Assert.Equal(new[] { "EGLL RW27R", "EHAM RW06" }, looked);
+
+            // Started again, the web server registers its routes again, and the summary still goes out every 2 s.
+            GlobalWebServer.GetInstance().Stop();
+            GlobalWebServer.GetInstance().Start();
+            using var counted = new SocketClient();
+            int summaries = 0;
+            var end = DateTime.UtcNow.AddMilliseconds(4500);
+            while (counted.WaitFor("flight/plan/summary", timeoutMs: Math.Max(0, (int)(end - DateTime.UtcNow).TotalMilliseconds)) != null)
+                summaries++;
+            Assert.InRange(summaries, 1, 3);
+
             Set(new Values { ["aircraft.fms.flightPlanXml"] = "<flightplan><route>" });
             Assert.True(TestEnvironment.Eventually(() => !TestEnvironment.GetJson("/flight-plan/legs").Any()));
             Assert.Equal(JTokenType.Null, TestEnvironment.GetJson("/flight-plan/origin").Type);
@@ -221,6 +243,8 @@ namespace PrilaNor.Tests
             {
                 Assert.True(TestEnvironment.Eventually(() => (int)TestEnvironment.GetJson("/radios")["Com1ActiveFreq"] == -1));
                 Assert.False((bool)TestEnvironment.GetJson("/radios")["Com1Active"]);
+                Assert.Equal(-1, (int)TestEnvironment.GetJson("/radios")["Nav1ActiveFreq"]);
+                Assert.NotNull(socket.WaitFor("radios", p => (int)p["Com1ActiveFreq"] == -1 && (int)p["Nav2StandbyFreq"] == -1));
                 // The flight's values, stale while ProSim is away, are no longer sent.
                 using var idle = new SocketClient();
                 Assert.Null(idle.WaitFor("flight/service/monitor", timeoutMs: 3000));
