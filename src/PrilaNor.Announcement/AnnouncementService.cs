@@ -518,6 +518,7 @@ namespace PrilaNor.Announcement
 
         public void Dispose()
         {
+            _prosim.Connection.onDataRefsUpdated -= OnDataRefsUpdated;
             Stop();
             Cleanup();
             _checkNotifier?.Dispose();

@@ -437,6 +437,7 @@ namespace PrilaNor.Fmc
 
         public void Dispose()
         {
+            _prosimService.Connected.Unsubscribe(OnConnected);
             if (_flightPlanBroadcastTimer != null)
             {
                 _flightPlanBroadcastTimer.Dispose();

@@ -295,6 +295,7 @@ namespace PrilaNor.Radio
 
         public void Dispose()
         {
+            _prosimService.Connected.Unsubscribe(OnProsimConnected);
         }
         
         private void SetDataRefValue<T>(VariableType type, T value, Func<T, bool>? isValid = null)
