@@ -387,7 +387,6 @@ public class FlightService : IDisposable
     {
         _connectWorker.CancelAsync();
         _recurringNotifier?.Dispose();
-        _IsRegistered = false;
     }
 
     public class FlightChange
