@@ -252,6 +252,12 @@ namespace PrilaNor.Tests
         public void DelayedStartIsCancelledAndPlayingStopsWhenAConditionFails()
         {
             using var socket = new SocketClient();
+            // An announcement changed while its start is pending starts as changed: here, later.
+            int edited = Create(new { Announcement = "Boarding", FlightPhase = "Common", SoundFile = "chime.wav", Device = "Cabin", Volume = 80, Delay = 2 });
+            _http.SendAsync(Patch($"/announcements/{edited}", new { Id = edited, Delay = 30 })).Result.EnsureSuccessStatusCode();
+            Assert.Null(socket.WaitFor("announcement/playing", p => (int)p["id"] == edited, timeoutMs: 4000));
+            _http.DeleteAsync($"/announcements/{edited}").Result.EnsureSuccessStatusCode();
+
             int delayed = Create(Seatbelt("Delayed", delay: 5));
             SetAndCheck("system.switches.S_OH_SEATBELT", 1);
             SetAndCheck("system.switches.S_OH_SEATBELT", 0);
